@@ -1,0 +1,90 @@
+using Valvalix.HardwareAPI.Internal.Remote.EntryTypes;
+using Newtonsoft.Json;
+using System;
+using System.Threading.Tasks;
+using System.Net;
+using System.Net.Http;
+using Newtonsoft.Json.Serialization;
+
+namespace Valvalix.HardwareAPI.Internal.Remote
+{
+    static class RestAPI
+    {
+        private static readonly HttpClient s_HttpClient;
+        private const string HOST = "https://api.devices.example";
+
+        static RestAPI()
+        {
+            s_HttpClient = new HttpClient();
+        }
+
+        private async static Task<GetResponse<T>> Get<T>(string service, object arg0, string endpoint, QueryString queryString = default)
+        {
+            // With the default query string, the URI ends at the endpoint segment, for example
+            // HOST/devices/5/name.
+            string uri = $"{HOST}/{service}/{arg0}/{endpoint}{queryString}";
+            HttpResponseMessage responseMessage = await s_HttpClient.GetAsync(uri);
+
+            // Only 200 counts as success; any other status, including other 2xx codes, throws with
+            // the response attached.
+            if (responseMessage.StatusCode == HttpStatusCode.OK)
+            {
+                string json = await responseMessage.Content.ReadAsStringAsync();
+                GetResponse<T> response = JsonConvert.DeserializeObject<GetResponse<T>>(json);
+
+                return response;
+            }
+
+            throw new RestAPIResponseException(responseMessage);
+        }
+
+        private async static Task<FindResponse<T>> Find<T>(string contentType, QueryString queryString = default)
+        {
+            string uri = $"{HOST}/{contentType}{queryString}";
+            HttpResponseMessage responseMessage = await s_HttpClient.GetAsync(uri);
+
+            if (responseMessage.StatusCode == HttpStatusCode.OK)
+            {
+                string json = await responseMessage.Content.ReadAsStringAsync();
+                FindResponse<T> response = JsonConvert.DeserializeObject<FindResponse<T>>(json);
+
+                return response;
+            }
+
+            throw new RestAPIResponseException(responseMessage);
+        }
+
+        public static async Task<string> GetDeviceName(int id)
+        {
+            GetResponse<DeviceEntry> response = await Get<DeviceEntry>("devices", id, "name");
+            // Blank names are reported as null; a null data object would throw here.
+            if (!string.IsNullOrWhiteSpace(response.data.device_name))
+            {
+                return response.data.device_name;
+            }
+
+            return null;
+        }
+
+        public static async Task<string> GetDeviceName(Guid extendedId)
+        {
+            GetResponse<DeviceEntry> response = await Get<DeviceEntry>("devices", extendedId, "name");
+            if (!string.IsNullOrWhiteSpace(response.data.device_name))
+            {
+                return response.data.device_name;
+            }
+
+            return null;
+        }
+    }
+
+    class RestAPIResponseException : Exception
+    {
+        public HttpResponseMessage message { get; }
+
+        internal RestAPIResponseException(HttpResponseMessage message)
+        {
+            this.message = message;
+        }
+    }
+}

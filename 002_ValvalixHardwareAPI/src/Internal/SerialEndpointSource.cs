@@ -1,0 +1,106 @@
+using Valvalix.IO.Ports;
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace Valvalix.HardwareAPI.Internal
+{
+    public class SerialEndpointSource : EndpointSource<SerialEndpoint>
+    {
+        /// <summary>
+        /// Port names are compared ignoring case, so "com3" and "COM3" share one cached endpoint.
+        /// </summary>
+        public static readonly IEqualityComparer<string> portNameComparer = StringComparer.OrdinalIgnoreCase;
+
+        static SerialEndpointSource s_DefaultSource;
+
+        /// <summary>
+        /// Lazy creation is not locked, so two threads starting at once can each build a separate
+        /// source.
+        /// </summary>
+        public static SerialEndpointSource defaultSource => s_DefaultSource ?? (s_DefaultSource = new SerialEndpointSource());
+
+        private readonly object m_EndpointsMutex = 
+            new object();
+        private readonly Dictionary<string, SerialEndpoint> m_Endpoints = 
+            new Dictionary<string, SerialEndpoint>(portNameComparer);
+
+        public SerialEndpointSource()
+            : base("serial")
+        {
+        }
+
+        /// <summary>
+        /// Endpoints are cached per port name and reused on later calls; ports that disappear stay
+        /// in the cache but are not yielded.
+        /// </summary>
+        public override IEnumerable<SerialEndpoint> GetEndpoints()
+        {
+            foreach (var portName in SerialPort.GetPortNames())
+            {
+                SerialEndpoint endpoint;
+                // This enumeration reads and writes the cache without taking m_EndpointsMutex,
+                // unlike TryGetEndpoint.
+                if (!m_Endpoints.TryGetValue(portName, out endpoint))
+                {
+                    endpoint = new SerialEndpoint(portName);
+                    m_Endpoints.Add(portName, endpoint);
+                }
+
+                yield return endpoint;
+            }
+        }
+
+        /// <summary>
+        /// This check is case-sensitive, unlike the lookup in TryGetEndpoint.
+        /// </summary>
+        public override bool IsAvailable(string address) =>
+            SerialPort.GetPortNames().Contains(address);
+
+        public override bool IsValid(string address) =>
+            AddressValidators.Serial(address);
+
+        public override bool TryGetEndpoint(string address, out SerialEndpoint endpoint)
+        {
+            if (IsValid(address))
+            {
+                lock (m_EndpointsMutex)
+                {
+                    // A cached endpoint is returned even if its port is no longer listed.
+                    if (m_Endpoints.TryGetValue(address, out endpoint))
+                    {
+                        return true;
+                    }
+
+                    // A valid address whose port is not listed leaves endpoint at the default null
+                    // from the failed lookup.
+                    if (SerialPort.GetPortNames().Contains(address, portNameComparer))
+                    {
+                        endpoint = new SerialEndpoint(address);
+                        m_Endpoints.Add(address, endpoint);
+
+                        return true;
+                    }
+                }
+            }
+            else
+            {
+                endpoint = null;
+            }
+
+            return false;
+        }
+
+        public override bool TryGetEndpoint(string address, out IEndpoint endpoint)
+        {
+            if (TryGetEndpoint(address, out SerialEndpoint seep))
+            {
+                endpoint = seep;
+                return true;
+            }
+
+            endpoint = null;
+            return false;
+        }
+    }
+}

@@ -1,0 +1,26 @@
+using System;
+using Valvalix.HardwareAPI.Runtime;
+
+namespace Valvalix.HardwareAPI.Interop
+{
+    [Serializable]
+    internal struct CacheEntry
+    {
+        public const string FILE_VERSION = "0.0.8";
+        public string fileVersion;
+        public ProcessInfo processInfo;
+        public byte responseHeaderCode;
+        public DeviceInfo deviceInfo;
+        public ExtendedDeviceInfo? extendedDeviceInfo;
+
+        /// <summary>
+        /// Clears processInfo to its default value and returns the changed copy. The argument is a
+        /// struct, so the caller's own value stays unchanged.
+        /// </summary>
+        public static CacheEntry UpdateProcessInfo(CacheEntry h)
+        {
+            h.processInfo = default(ProcessInfo);
+            return h;
+        }
+    }
+}

@@ -1,0 +1,55 @@
+using System;
+
+namespace Valvalix.HardwareAPI.Runtime
+{
+    public class Disposable : IDisposable
+    {
+        protected object disposedMutex { get; }
+        protected bool disposed { get; private set; }
+
+        protected Disposable()
+        {
+            disposedMutex = new object();
+        }
+        
+        /// <summary>
+        /// The finalizer calls Dispose, which runs the dispose hooks on the finalizer thread.
+        /// </summary>
+        ~Disposable()
+        {
+            if (disposed) return;
+            
+            Dispose();
+        }
+     
+        protected void ThrowIfDisposed()
+        {
+            if (disposed) throw new ObjectDisposedException(GetType().Name);
+        }
+
+        protected virtual void PerformDispose()
+        {
+            
+        }
+        
+        protected virtual void BeginDispose()
+        {
+            
+        }
+        
+        /// <summary>
+        /// Hooks run under disposedMutex, and the flag is set only after they return. An exception
+        /// in a hook leaves the object not disposed, so a later Dispose can try again.
+        /// </summary>
+        public void Dispose()
+        {
+            lock (disposedMutex)
+            {
+                if (disposed) return;
+                BeginDispose();
+                PerformDispose();
+                disposed = true;
+            }
+        }
+    }
+}
