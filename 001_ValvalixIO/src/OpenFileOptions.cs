@@ -9,6 +9,8 @@ namespace Valvalix.IO
     public enum OpenFileOptions
     {
         DeleteExisting = 1 << 0,
-        CreateDirectories = 1 << 1
+        CreateDirectories = 1 << 1,
+        Write = DeleteExisting,
+        EnsureDirectoryExists = CreateDirectories
     }
 }

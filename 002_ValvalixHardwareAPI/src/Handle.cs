@@ -9,6 +9,8 @@ using Valvalix.HardwareAPI.Internal.Caching;
 using Valvalix.HardwareAPI.Runtime.Mathematics;
 using Valvalix.HardwareAPI.Transport;
 
+using static Valvalix.HardwareAPI.Internal.Async;
+
 namespace Valvalix.HardwareAPI
 {
     public class Handle : Device, IOrientationTrackedDevice
@@ -65,25 +67,25 @@ namespace Valvalix.HardwareAPI
         private ConcurrentQueue<HandleStatusPayload> m_HandleStatusQueue; 
 
         public IHandleMessageBus messageBus { 
-            get => m_MessageBusMutex.SharedRead(ref m_MessageBus); 
-            protected internal set => m_MessageBusMutex.SharedWrite(ref m_MessageBus, value); 
+            get => SharedRead(m_MessageBusMutex, ref m_MessageBus); 
+            protected internal set => SharedWrite(m_MessageBusMutex, ref m_MessageBus, value); 
         }
 
-        public (float x, float y, float z, float w) orientation { get => m_DataModel.status.mutex.SharedRead(ref m_DataModel.status.value.orientation); }
+        public (float x, float y, float z, float w) orientation { get => SharedRead(m_DataModel.status.mutex, ref m_DataModel.status.value.orientation); }
 
         /// <summary>
         /// Any sensor level above zero counts as attached.
         /// </summary>
-        public bool isAttached { get => m_DataModel.status.mutex.SharedRead(ref m_DataModel.status.value.hallEffectSensorLevel) > 0; }
+        public bool isAttached { get => SharedRead(m_DataModel.status.mutex, ref m_DataModel.status.value.hallEffectSensorLevel) > 0; }
 
         /// <summary>
         /// The index must be below the current count of status bytes, or the list indexer throws.
         /// </summary>
-        public byte GetStatusByte(int index) => m_DataModel.status.mutex.WithReadLock(() => m_DataModel.status.value.userData[index]);
+        public byte GetStatusByte(int index) => WithReadLock(m_DataModel.status.mutex, () => m_DataModel.status.value.userData[index]);
 
         public int GetStatusBytes(byte[] buffer, int offset)
         {
-            return m_DataModel.status.mutex.WithReadLock(() => {
+            return WithReadLock(m_DataModel.status.mutex, () => {
                 // At most the room left after the offset is copied. The full count is returned, so
                 // a result larger than the space available shows the copy was cut short. The
                 // offset must not exceed buffer.Length.
@@ -99,7 +101,7 @@ namespace Valvalix.HardwareAPI
             // consistent snapshot.
             if (clear) collection.Clear();
 
-            return m_DataModel.status.mutex.WithReadLock(() => {
+            return WithReadLock(m_DataModel.status.mutex, () => {
                 for (int i = 0; i < m_DataModel.status.value.userData.Count; i++)
                 {
                     collection.Add(m_DataModel.status.value.userData[i]);
@@ -109,7 +111,7 @@ namespace Valvalix.HardwareAPI
         }
 
 
-        public HandleType type => m_DataModel.control.mutex.SharedRead(ref m_DataModel.control.value.type);
+        public HandleType type => SharedRead(m_DataModel.control.mutex, ref m_DataModel.control.value.type);
 
         private void InitializeState(IHandleMessageBus messageBus)
         {
@@ -118,7 +120,7 @@ namespace Valvalix.HardwareAPI
 
             // Device IDs of 0xf000 and above are treated as wireless handles, and all others as
             // wired.
-            m_DataModel.control.mutex.SharedWrite(ref m_DataModel.control.value.type, deviceInfo.deviceId >= 0xf000 ? HandleType.Wireless : HandleType.Wired);
+            SharedWrite(m_DataModel.control.mutex, ref m_DataModel.control.value.type, deviceInfo.deviceId >= 0xf000 ? HandleType.Wireless : HandleType.Wired);
         }
         private void StartTasks(IConnection connection, IHandleMessageBus messageBus)
         {
@@ -151,7 +153,7 @@ namespace Valvalix.HardwareAPI
 
             (m_MessageBus as AsyncMessageBus)?.DisposeAndWaitAll();
 
-            switch (m_DataModel.control.mutex.SharedRead(ref m_DataModel.control.value.type))
+            switch (SharedRead(m_DataModel.control.mutex, ref m_DataModel.control.value.type))
             {
                 case HandleType.Wired: messageBus = new HandleMessageBus(connection.stream); break;
                 case HandleType.Wireless: messageBus = new AsyncHandleMessageBus(connection.stream); break;
@@ -159,12 +161,12 @@ namespace Valvalix.HardwareAPI
                 default: messageBus = new AsyncHandleMessageBus(connection.stream); break;
             }
 
-            m_MessageBusMutex.SharedWrite(ref m_MessageBus, messageBus);
+            SharedWrite(m_MessageBusMutex, ref m_MessageBus, messageBus);
         }
         private void GetDeviceInfo(IHandleMessageBus messageBus)
         {
             SetStatus(DeviceStatus.GettingDeviceInfo);
-            deviceInfo = Timeout(token, messageBus.DeviceWakeupRequest);
+            deviceInfo = Timeout(token, messageBus.DeviceWakeupRequest, 100);
         }
         /// <summary>
         /// Errors during setup are passed to Fault instead of escaping the constructor. The
@@ -181,7 +183,7 @@ namespace Valvalix.HardwareAPI
                 InitializeState(messageBus);
                 // The device info cache entry is written on a background task, so a slow cache
                 // does not delay construction.
-                Run(t => CacheAPI.SetEndpointEntry(endpoint, HeaderCode.HandleInfo, deviceInfo));
+                Run(t => CacheAPI.SetEndpointEntry(endpoint, HeaderCode.HANDLE_ID, deviceInfo));
             }
             catch (Exception ex) 
             {
@@ -199,7 +201,7 @@ namespace Valvalix.HardwareAPI
             {
                 CreateMessageBus(connection, out var messageBus);
                 InitializeState(messageBus);
-                Run(t => CacheAPI.SetEndpointEntry(endpoint, HeaderCode.HandleInfo, deviceInfo));
+                Run(t => CacheAPI.SetEndpointEntry(endpoint, HeaderCode.HANDLE_ID, deviceInfo));
             }
             catch (Exception ex) 
             {
@@ -212,14 +214,14 @@ namespace Valvalix.HardwareAPI
         public Handle(string addressNamespace, string address) : this(ConnectionUtility.GetEndpoint(addressNamespace, address), default) { }
         public Handle(string address) : this(ConnectionUtility.InferAddressNamespace(address), address) { }
 
-        public void PauseControlTasks()  => m_DataModel.control.mutex.SharedWrite(ref m_DataModel.control.value.paused, true); 
-        public void ResumeControlTasks() => m_DataModel.control.mutex.SharedWrite(ref m_DataModel.control.value.paused, false); 
+        public void PauseControlTasks()  => SharedWrite(m_DataModel.control.mutex, ref m_DataModel.control.value.paused, true); 
+        public void ResumeControlTasks() => SharedWrite(m_DataModel.control.mutex, ref m_DataModel.control.value.paused, false); 
 
         /// <summary>
         /// Any type other than wired or wireless throws here. This takes the outer loop through
         /// Fault and a reconnect.
         /// </summary>
-        private bool IsMessageBusForHandleType(IHandleMessageBus messageBus) => m_DataModel.control.mutex.SharedRead(ref m_DataModel.control.value.type) switch
+        private bool IsMessageBusForHandleType(IHandleMessageBus messageBus) => SharedRead(m_DataModel.control.mutex, ref m_DataModel.control.value.type) switch
         {
             HandleType.Wired => messageBus is HandleMessageBus,
             HandleType.Wireless => messageBus is AsyncHandleMessageBus,
@@ -234,7 +236,7 @@ namespace Valvalix.HardwareAPI
                 // removes the handler so a bus that has been replaced no longer feeds the queue.
                 messageBus.onReceiveHandleStatusPayload += m_HandleStatusQueue.Enqueue;
 
-                var (control, controlTimestamp) = m_DataModel.control.mutex.SharedRead(ref m_DataModel.control.value, ref m_DataModel.control.timestamp);
+                var (control, controlTimestamp) = SharedRead(m_DataModel.control.mutex, ref m_DataModel.control.value, ref m_DataModel.control.timestamp);
                 
                 var userDataBuffer = new float[byte.MaxValue];
                 var colorBuffer = new float[3];
@@ -265,7 +267,7 @@ namespace Valvalix.HardwareAPI
                     // The control block is re-read only when its timestamp has moved since the
                     // last read. A rate change then takes effect on the next cycle without taking
                     // a lock on every pass.
-                    if (m_DataModel.control.mutex.SharedReadDiff(ref m_DataModel.control.value, ref m_DataModel.control.timestamp, controlTimestamp, out control))
+                    if (SharedReadDiff(m_DataModel.control.mutex, ref m_DataModel.control.value, ref m_DataModel.control.timestamp, controlTimestamp, out control))
                         idealCycle = TimeSpan.FromTicks(10000000 / control.wirelessIoRate);
 
                     // While paused, the loop sends and reads nothing. It wakes every 100 ms to
@@ -279,15 +281,15 @@ namespace Valvalix.HardwareAPI
                     // The user data is copied to an array under the read lock, so the send below
                     // runs outside the lock and later SetStateBytes calls cannot change a request
                     // already in flight.
-                    m_DataModel.state.mutex.WithReadLock(() => requestPayload.userData = m_DataModel.state.value.userData.ToArray());
+                    WithReadLock(m_DataModel.state.mutex, () => requestPayload.userData = m_DataModel.state.value.userData.ToArray());
 
                     messageBus.SendHandleState(requestPayload);
 
                     // Status arrives on the bus's receive event rather than as a reply. The model
                     // is only updated when the queue holds at least one payload, so a cycle with
                     // no reply keeps the previous orientation and sensor level.
-                    if (m_HandleStatusQueue.TryConsumeAll(out var responsePayload))
-                        m_DataModel.status.mutex.WithWriteLock(() =>
+                    if (TryConsumeAll(m_HandleStatusQueue, out var responsePayload))
+                        WithWriteLock(m_DataModel.status.mutex, () =>
                         {
                             m_DataModel.status.value.hallEffectSensorLevel = responsePayload.hallEffectSensorLevel;
                             m_DataModel.status.value.orientation = (responsePayload.orientationX, responsePayload.orientationY, responsePayload.orientationZ, responsePayload.orientationW);
@@ -298,7 +300,7 @@ namespace Valvalix.HardwareAPI
                             }
                         }, ref m_DataModel.state.timestamp);
                     
-                    stopwatch.BalancedWaitRestart(idealCycle, minimumCycle, cancellationToken);
+                    BalancedWaitRestart(stopwatch, idealCycle, minimumCycle, cancellationToken);
                 }
             } 
             finally 
@@ -309,7 +311,7 @@ namespace Valvalix.HardwareAPI
 
         private void WiredInnerCommunicationLoop(CancellationToken cancellationToken, HandleMessageBus messageBus)
         {          
-            var (control, controlTimestamp) = m_DataModel.control.mutex.SharedRead(ref m_DataModel.control.value, ref m_DataModel.control.timestamp);
+            var (control, controlTimestamp) = SharedRead(m_DataModel.control.mutex, ref m_DataModel.control.value, ref m_DataModel.control.timestamp);
                 
             var userDataBuffer = new float[byte.MaxValue];
             var colorBuffer = new float[3];
@@ -338,7 +340,7 @@ namespace Valvalix.HardwareAPI
                     return;
                 }
 
-                if (m_DataModel.control.mutex.SharedReadDiff(ref m_DataModel.control.value, ref m_DataModel.control.timestamp, controlTimestamp, out control))
+                if (SharedReadDiff(m_DataModel.control.mutex, ref m_DataModel.control.value, ref m_DataModel.control.timestamp, controlTimestamp, out control))
                     idealCycle = TimeSpan.FromTicks(10000000 / control.wiredIoRate);
             
                 if (control.paused)
@@ -349,7 +351,7 @@ namespace Valvalix.HardwareAPI
 
                 var mb = messageBus;
 
-                m_DataModel.state.mutex.WithReadLock(() => {
+                WithReadLock(m_DataModel.state.mutex, () => {
                     // The request buffer holds byte.MaxValue (255) bytes, and the length is sent
                     // as a single byte.
                     m_DataModel.state.value.userData.CopyTo(bufferedRequestPayload.userDataBuffer, bufferedRequestPayload.userDataOffset);
@@ -375,7 +377,7 @@ namespace Valvalix.HardwareAPI
                     continue;
                 }
 
-                m_DataModel.status.mutex.WithWriteLock(() => {
+                WithWriteLock(m_DataModel.status.mutex, () => {
                     m_DataModel.status.value.hallEffectSensorLevel = responsePayload.hallEffectSensorLevel;
                     m_DataModel.status.value.orientation = (responsePayload.orientationX, responsePayload.orientationY, responsePayload.orientationZ, responsePayload.orientationW);
                     m_DataModel.status.value.userData.Clear();
@@ -385,7 +387,7 @@ namespace Valvalix.HardwareAPI
                     }   
                 }, ref m_DataModel.state.timestamp);
 
-                stopwatch.BalancedWaitRestart(idealCycle, minimumCycle, cancellationToken);
+                BalancedWaitRestart(stopwatch, idealCycle, minimumCycle, cancellationToken);
             }
         }
         /// <summary>
@@ -411,7 +413,7 @@ namespace Valvalix.HardwareAPI
 
                     SetStatus(DeviceStatus.Active);
 
-                    switch(m_DataModel.control.mutex.SharedRead(ref m_DataModel.control.value.type))
+                    switch(SharedRead(m_DataModel.control.mutex, ref m_DataModel.control.value.type))
                     {
                         case HandleType.Wired: WiredInnerCommunicationLoop(cancellationToken, messageBus as HandleMessageBus); break;
                         case HandleType.Wireless: WirelessInnerCommunicationLoop(cancellationToken, messageBus as AsyncHandleMessageBus); break;
@@ -445,7 +447,7 @@ namespace Valvalix.HardwareAPI
             {
                 ThrowIfDisposed();
                 
-                m_DataModel.state.mutex.WithWriteLock(() => {
+                WithWriteLock(m_DataModel.state.mutex, () => {
                     // The outgoing bytes are replaced as a whole under the write lock, so the loop
                     // never sends a mix of old and new data.
                     m_DataModel.state.value.userData.Clear();
@@ -468,7 +470,7 @@ namespace Valvalix.HardwareAPI
                 try {
                     // The calibration is the inverse of the current orientation, taken from the
                     // current pose.
-                    var calibration = m_DataModel.status.value.orientation.InverseQuaternion();
+                    var calibration = MathUtility.InverseQuaternion(m_DataModel.status.value.orientation);
 
                     m_DataModel.calibration.value.orientation = calibration;
 

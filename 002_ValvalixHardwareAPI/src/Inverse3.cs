@@ -812,7 +812,7 @@ namespace Valvalix.HardwareAPI
                 InitializeState(messageBus);
 
                 // The cache write runs in the background and does not delay the constructor.
-                Run(t => CacheAPI.SetEndpointEntry(endpoint, HeaderCode.DeviceWakeupCode, deviceInfo));
+                Run(t => CacheAPI.SetEndpointEntry(endpoint, HeaderCode.DEVICE_ID, deviceInfo));
             }
             catch(Exception exception)
             {
@@ -833,7 +833,7 @@ namespace Valvalix.HardwareAPI
                 CreateMessageBus(connection, out var messageBus);
                 InitializeState(messageBus);
 
-                Run(t => CacheAPI.SetEndpointEntry(endpoint, HeaderCode.DeviceWakeupCode, deviceInfo));
+                Run(t => CacheAPI.SetEndpointEntry(endpoint, HeaderCode.DEVICE_ID, deviceInfo));
             }
             catch(Exception exception)
             {
@@ -947,7 +947,7 @@ namespace Valvalix.HardwareAPI
 
         private void InitializeFields()
         {
-            m_Kinematics = new Kinematics();
+            m_Kinematics = new Kinematics(Kinematics.DefaultParameters());
 
             m_MessageBusMutex               = NewLock();
 

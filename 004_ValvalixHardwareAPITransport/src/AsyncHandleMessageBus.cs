@@ -26,7 +26,7 @@ namespace Valvalix.HardwareAPI.Transport
 		/// Both per-write and per-read timeouts default to 100 ms, and the base is given a
 		/// 1024-byte buffer.
 		/// </summary>
-		public AsyncHandleMessageBus(Stream stream, int millisecondsTimeoutPerWrite = 100, int millisecondsTimeoutPerRead = 100, CancellationToken cancellationToken = new CancellationToken()) : base(stream, bufferSize : 1024, millisecondsTimeoutPerWrite, millisecondsTimeoutPerRead, cancellationToken)
+		public AsyncHandleMessageBus(Stream stream, int millisecondsTimeoutPerWrite = 100, int millisecondsTimeoutPerRead = 100, CancellationToken cancellationToken = new CancellationToken()) : base(stream, bufferLength : 1024, millisecondsTimeoutPerWrite, millisecondsTimeoutPerRead, cancellationToken)
 		{
 		}
 

@@ -18,6 +18,6 @@ public class BufferedHandleStatePayloadWriter : IMessageWriter<BufferedHandleSta
         }
     }
 
-    public void Write(in BinaryWriter writer) => Write(in writer, in data);
+    public void Write(in BinaryWriter writer) => Write(in writer, data);
 }
 }

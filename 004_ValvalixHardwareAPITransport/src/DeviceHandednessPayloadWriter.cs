@@ -14,6 +14,6 @@ public class DeviceHandednessPayloadWriter : IMessageWriter<DeviceHandednessPayl
         writer.Write((byte)data.handedness);
     }
 
-    public void Write(in BinaryWriter writer) => Write(in writer, in data);
+    public void Write(in BinaryWriter writer) => Write(in writer, data);
 }
 }

@@ -16,6 +16,6 @@ public class EndEffectorForcePayloadWriter : IMessageWriter<EndEffectorForcePayl
         writer.Write(data.forceZ);
     }
 
-    public void Write(in BinaryWriter writer) => Write(in writer, in data);
+    public void Write(in BinaryWriter writer) => Write(in writer, data);
 }
 }

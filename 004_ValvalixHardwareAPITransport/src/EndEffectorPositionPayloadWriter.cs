@@ -16,6 +16,6 @@ public class EndEffectorPositionPayloadWriter : IMessageWriter<EndEffectorPositi
         writer.Write(data.positionZ);
     }
 
-    public void Write(in BinaryWriter writer) => Write(in writer, in data);
+    public void Write(in BinaryWriter writer) => Write(in writer, data);
 }
 }

@@ -15,6 +15,6 @@ public class GravityCompensationPayloadWriter : IMessageWriter<GravityCompensati
         writer.Write(data.gravityScaleFactor);
     }
 
-    public void Write(in BinaryWriter writer) => Write(in writer, in data);
+    public void Write(in BinaryWriter writer) => Write(in writer, data);
 }
 }

@@ -14,6 +14,6 @@ public class HandleErrorPayloadWriter : IMessageWriter<HandleErrorPayload>
         writer.Write(data.deviceId);
     }
 
-    public void Write(in BinaryWriter writer) => Write(in writer, in data);
+    public void Write(in BinaryWriter writer) => Write(in writer, data);
 }
 }

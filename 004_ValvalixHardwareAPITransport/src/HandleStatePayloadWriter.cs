@@ -23,6 +23,6 @@ public class HandleStatePayloadWriter : IMessageWriter<HandleStatePayload>
         }
     }
 
-    public void Write(in BinaryWriter writer) => Write(in writer, in data);
+    public void Write(in BinaryWriter writer) => Write(in writer, data);
 }
 }

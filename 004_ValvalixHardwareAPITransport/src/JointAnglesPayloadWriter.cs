@@ -16,6 +16,6 @@ public class JointAnglesPayloadWriter : IMessageWriter<JointAnglesPayload>
         writer.Write(data.motor3Angle);
     }
 
-    public void Write(in BinaryWriter writer) => Write(in writer, in data);
+    public void Write(in BinaryWriter writer) => Write(in writer, data);
 }
 }

@@ -16,6 +16,6 @@ public class JointTorquesPayloadWriter : IMessageWriter<JointTorquesPayload>
         writer.Write(data.motor3Torque);
     }
 
-    public void Write(in BinaryWriter writer) => Write(in writer, in data);
+    public void Write(in BinaryWriter writer) => Write(in writer, data);
 }
 }

@@ -14,6 +14,6 @@ public class TorqueScalingPayloadWriter : IMessageWriter<TorqueScalingPayload>
         writer.Write(data.enabled);
     }
 
-    public void Write(in BinaryWriter writer) => Write(in writer, in data);
+    public void Write(in BinaryWriter writer) => Write(in writer, data);
 }
 }

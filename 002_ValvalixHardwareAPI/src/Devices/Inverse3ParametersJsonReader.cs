@@ -4,15 +4,16 @@ using Newtonsoft.Json.Linq;
 
 namespace Valvalix.HardwareAPI.Devices
 {
-    using Inverse3.Kinematics;
-    using HardwareAPI.Kinematics;
+    using Valvalix.IO;
+    using static Inverse3.Kinematics;
+    using Runtime.Kinematics;
     using System;
 
     /// <summary>
     /// Reads kinematic parameters from a JSON object that has "pantograph", "frame0", "frame1" and
     /// "frameP" members, the same layout the JSON writer produces.
     /// </summary>
-    internal class Inverse3ParametersJsonReader : IInverse3ParametersReader
+    internal class Inverse3ParametersJsonReader : IStreamReader<Parameters>
     {
         private PantographOffsets ReadPantographOffsets(JObject pantographOffsetsObject)
         {

@@ -2,15 +2,16 @@ using System.IO;
 
 namespace Valvalix.HardwareAPI.Devices
 {
-    using Inverse3.Kinematics;
-    using HardwareAPI.Kinematics;
+    using Valvalix.IO;
+    using static Inverse3.Kinematics;
+    using Runtime.Kinematics;
     using Newtonsoft.Json;
 
     /// <summary>
     /// Writes parameters in the exact key layout Inverse3ParametersJsonReader expects; renaming a
     /// property here breaks reading the file back.
     /// </summary>
-    internal class Inverse3ParametersJsonWriter : IInverse3ParametersWriter
+    internal class Inverse3ParametersJsonWriter : IStreamWriter<Parameters>
     {
         private void WritePantographOffsets(JsonWriter jsonWriter, PantographOffsets p)
         {

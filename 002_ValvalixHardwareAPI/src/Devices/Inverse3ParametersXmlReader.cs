@@ -3,12 +3,13 @@ using System.IO;
 
 namespace Valvalix.HardwareAPI.Devices
 {
-    using Inverse3.Kinematics;
+    using Valvalix.IO;
+    using static Inverse3.Kinematics;
 
     /// <summary>
     /// XML format placeholder; any call throws NotImplementedException.
     /// </summary>
-    internal class Inverse3ParametersXmlReader : IInverse3ParametersReader
+    internal class Inverse3ParametersXmlReader : IStreamReader<Parameters>
     {
         public Parameters Read(in Stream stream)
         {

@@ -3,12 +3,13 @@ using System.IO;
 
 namespace Valvalix.HardwareAPI.Devices
 {
-    using Inverse3.Kinematics;
+    using Valvalix.IO;
+    using static Inverse3.Kinematics;
 
     /// <summary>
     /// XML format placeholder; any call to Write throws NotImplementedException.
     /// </summary>
-    internal class Inverse3ParametersXmlWriter : IInverse3ParametersWriter
+    internal class Inverse3ParametersXmlWriter : IStreamWriter<Parameters>
     {
         public void Write(in Parameters parameters, in Stream stream)
         {

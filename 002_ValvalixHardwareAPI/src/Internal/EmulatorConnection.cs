@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 
-using Valvalix.HardwareAPI.Runtime.Generated;
 
 namespace Valvalix.HardwareAPI.Internal
 {

@@ -16,7 +16,7 @@ namespace Valvalix.HardwareAPI.Internal
         /// endpoints.
         /// </summary>
         public bool hasAttributes => m_Attributes.Count > 0;
-        public IEnumerable<(string attribute, string value)> attributes
+        public IEnumerable<(string name, string value)> attributes
         {
             get
             {

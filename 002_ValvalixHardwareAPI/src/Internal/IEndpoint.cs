@@ -60,8 +60,6 @@ namespace Valvalix.HardwareAPI.Internal
         FoundWithExtendedInfo
     }
 
-    public delegate void DeviceQueryEventHandler(DeviceQueryEvent evt);
-
     public interface IEndpointSource
     {
         string addressNamespace { get; }

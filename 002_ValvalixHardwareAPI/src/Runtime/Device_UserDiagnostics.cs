@@ -1,5 +1,4 @@
 using System;
-using Valvalix.HardwareAPI.Runtime.Generated;
 
 namespace Valvalix.HardwareAPI.Runtime
 {

@@ -563,6 +563,15 @@ namespace Valvalix.HardwareAPI.Runtime
                     }
                 }
 
+                bool ICollection<KeyValuePair<TKey, TValue>>.Contains(KeyValuePair<TKey, TValue> item)
+                {
+                    lock (disposedMutex)
+                    {
+                        ThrowIfDisposed();
+                        return (m_Table.m_Entries as ICollection<KeyValuePair<TKey, TValue>>).Contains(item);
+                    }
+                }
+
                 void ICollection<KeyValuePair<TKey, TValue>>.CopyTo(KeyValuePair<TKey, TValue>[] array, int arrayIndex)
                 {
                     lock (disposedMutex)

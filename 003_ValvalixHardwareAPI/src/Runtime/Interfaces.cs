@@ -47,6 +47,10 @@ namespace Valvalix.HardwareAPI.Runtime
     void Write(in BinaryWriter writer, in T data);
   }
 
+  public interface IController
+  {
+  }
+
   /// <summary>
   /// Update takes the state by ref, so controllers change the caller's copy directly.
   /// </summary>
