@@ -3,3 +3,5 @@
 set -euo pipefail
 cd "$(dirname "$0")"
 mkdir -p out
+gcc -O2 -Wall -o out/valvalix-device device/valvalix-device.c -lm -lpthread
+gcc -shared -fPIC -O2 -Wall -o out/libvalvalix-inverse-c.so inverse/valvalix-inverse-c.c -lpthread

@@ -261,7 +261,7 @@ namespace Valvalix.Inverse
                     CallClear(_onServiceListClients, poll.rid, (ServiceListClients) data);
                     break;
                 case PollType.ServiceGetClient:
-                    CallClear(_onServiceGetClient, poll.rid, (ServiceGetClient) data);
+                    CallClear(_onServiceGetClient, poll.rid, ((ServiceGetClient) data).cid, (ServiceGetClient) data);
                     break;
                 // The error goes to the handler of the failed request if one exists. All other
                 // pending handlers for that id are then dropped.

@@ -15,8 +15,9 @@ namespace Valvalix.IO.Ports
         public const int READ_TIMEOUT = 1000;
 
         private readonly System.IO.Ports.SerialPort m_Port;
+        private PortStream m_Stream;
 
-        public Stream BaseStream { get; private set; }
+        public Stream BaseStream => m_Stream;
 
         public SerialPort(string portName, int baudRate)
         {
@@ -27,10 +28,14 @@ namespace Valvalix.IO.Ports
         public void Open()
         {
             m_Port.Open();
-            BaseStream = new PortStream(m_Port);
+            m_Stream = new PortStream(m_Port);
         }
 
-        public void DiscardInBuffer() => m_Port.DiscardInBuffer();
+        public void DiscardInBuffer()
+        {
+            m_Port.DiscardInBuffer();
+            m_Stream?.Discard();
+        }
 
         public void DiscardOutBuffer() => m_Port.DiscardOutBuffer();
 
@@ -65,9 +70,16 @@ namespace Valvalix.IO.Ports
             return new[] { new KeyValuePair<string, string>("device", target?.FullName ?? Path.GetFullPath(portName)) };
         }
 
+        /// <summary>
+        /// Each read of the system port takes a turn of its IO loop, so all the bytes waiting are
+        /// taken at once and handed out from m_Buffer.
+        /// </summary>
         private class PortStream : Stream
         {
             private readonly System.IO.Ports.SerialPort m_Port;
+            private readonly byte[] m_Buffer = new byte[4096];
+            private int m_Position;
+            private int m_Length;
 
             public PortStream(System.IO.Ports.SerialPort port)
             {
@@ -80,8 +92,41 @@ namespace Valvalix.IO.Ports
             public override long Length => throw new NotSupportedException();
             public override long Position { get => throw new NotSupportedException(); set => throw new NotSupportedException(); }
 
-            public override int ReadByte() => m_Port.BytesToRead > 0 ? m_Port.BaseStream.ReadByte() : -1;
-            public override int Read(byte[] buffer, int offset, int count) => m_Port.BaseStream.Read(buffer, offset, count);
+            public override int ReadByte()
+            {
+                if (m_Position == m_Length)
+                {
+                    var available = m_Port.BytesToRead;
+                    if (available == 0)
+                    {
+                        return -1;
+                    }
+                    Fill(available);
+                }
+                return m_Buffer[m_Position++];
+            }
+
+            public override int Read(byte[] buffer, int offset, int count)
+            {
+                if (m_Position == m_Length)
+                {
+                    Fill(Math.Max(1, m_Port.BytesToRead));
+                }
+                var copied = Math.Min(count, m_Length - m_Position);
+                Array.Copy(m_Buffer, m_Position, buffer, offset, copied);
+                m_Position += copied;
+                return copied;
+            }
+
+            public void Discard() => m_Position = m_Length = 0;
+
+            private void Fill(int count)
+            {
+                m_Position = 0;
+                m_Length = 0;
+                m_Length = m_Port.BaseStream.Read(m_Buffer, 0, Math.Min(count, m_Buffer.Length));
+            }
+
             public override void Write(byte[] buffer, int offset, int count) => m_Port.BaseStream.Write(buffer, offset, count);
             public override void Flush() => m_Port.BaseStream.Flush();
             public override long Seek(long offset, SeekOrigin origin) => throw new NotSupportedException();

@@ -13,6 +13,11 @@ namespace Valvalix.HardwareAPI.Internal.Remote
         private static readonly HttpClient s_HttpClient;
         private const string HOST = "https://api.devices.example";
 
+        /// <summary>
+        /// The setting VALVALIX_NAME_SERVICE, when given, points the requests at another address.
+        /// </summary>
+        private static string host => Environment.GetEnvironmentVariable("VALVALIX_NAME_SERVICE") ?? HOST;
+
         static RestAPI()
         {
             s_HttpClient = new HttpClient();
@@ -22,7 +27,7 @@ namespace Valvalix.HardwareAPI.Internal.Remote
         {
             // With the default query string, the URI ends at the endpoint segment, for example
             // HOST/devices/5/name.
-            string uri = $"{HOST}/{service}/{arg0}/{endpoint}{queryString}";
+            string uri = $"{host}/{service}/{arg0}/{endpoint}{queryString}";
             HttpResponseMessage responseMessage = await s_HttpClient.GetAsync(uri);
 
             // Only 200 counts as success; any other status, including other 2xx codes, throws with
@@ -40,7 +45,7 @@ namespace Valvalix.HardwareAPI.Internal.Remote
 
         private async static Task<FindResponse<T>> Find<T>(string contentType, QueryString queryString = default)
         {
-            string uri = $"{HOST}/{contentType}{queryString}";
+            string uri = $"{host}/{contentType}{queryString}";
             HttpResponseMessage responseMessage = await s_HttpClient.GetAsync(uri);
 
             if (responseMessage.StatusCode == HttpStatusCode.OK)
