@@ -7,7 +7,7 @@ namespace Valvalix.HardwareAPI
 	/// Wraps a value behind a shared reader/writer lock so a control loop and its caller can
 	/// exchange it across threads.
 	/// </summary>
-	public struct ControlDelegateArgsHandle<T>
+	public class ControlDelegateArgsHandle<T>
 		where T : struct
 	{
 		public T value

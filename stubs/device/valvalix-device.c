@@ -12,11 +12,27 @@
  * On stdout: one line "ready LINKNAME /dev/pts/N" once it listens. SIGTERM/SIGINT remove the
  * link and end it. Unknown request bytes are dropped one at a time (resync on the next byte).
  *
+ * Requests (little-endian, float32) and what the stand-in does with them:
+ *   0x0A wakeup        arm: 0x0B id type=1 v1.2 device-Guid; handle: 0xD0 0 id type=2 v1.1.
+ *                      Replies still queued for the port (a client gone or paused) are dropped.
+ *   0x0D 0xD1 / 0xD2   same two bytes, 0, device Guid (from type and id) / firmware Guid.
+ *   0x0E 0xE1/E2/E3    + 0 get | 1 set + body: gravity compensation (bool, float), torque
+ *                      scaling (bool), handedness (u8); a set is what a later get returns.
+ *   0x0E 0xE0 save     0x0E 0xE0 + number of settings changed since the last save.
+ *   0x0C / 0xAC / 0xAA / 0xAB   orientation w,x,y,z (fixed, 30 deg about z) / power 1 /
+ *                      temperature 31.5 / motor currents (follow the last torques or force).
+ *   0x1A torques, 0x1C angle targets + 3 floats    0x1B + 3 angles, 3 angular velocities.
+ *   0x2A force, 0x2C position target + 3 floats    0x2B + position xyz, velocity xyz.
+ *   handle: 0xDB u16 id, u8 len, bytes   0xDA u16 id, u8 error 0, u8 hall 200, w,x,y,z
+ *                      (fixed, 20 deg about x), u8 len, bytes: the user data last sent.
+ *           0xDA       the same status, user data unchanged.  0xDF u16 id   0xDF id, error 0.
+ *
  * Arm state: cursor position/velocity (metres, m/s) and joint angles (degrees) with joint
  * velocities (rad/s, the unit the SDK's Jacobian works in), kept consistent with the forward and
- * inverse kinematics of the SDK's default parameters. No gravity, no spring: a force pushes a
- * damped mass, a position target is approached, torques drive damped joints, and the cursor is
- * kept within a sphere of 8 cm around the rest point (0, -0.15, 0.15).
+ * inverse kinematics of the SDK's default parameters. Motion runs on the real time between
+ * commands. No gravity, no spring: a force pushes a damped mass (1 N gives 0.1 m/s), a position
+ * target is approached (time constant 50 ms), torques drive damped joints, angle targets are
+ * approached, and the cursor is kept within 8 cm of the rest point (0, -0.15, 0.15).
  */
 #define _GNU_SOURCE
 #include <errno.h>
@@ -146,7 +162,7 @@ static void advance(int mode, const float cmd[3])
     double t = now(), dt = t - g_last, np[3], nq[3];
     g_last = t;
     if (dt > 0.02) dt = 0.02;
-    if (dt <= 0) return;
+    if (dt <= 0 || !isfinite(cmd[0]) || !isfinite(cmd[1]) || !isfinite(cmd[2])) return;
     if (mode == FORCE || mode == POSITION) {
         double v[3], d2 = 0;
         for (int i = 0; i < 3; i++) {

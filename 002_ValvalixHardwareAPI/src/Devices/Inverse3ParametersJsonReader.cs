@@ -25,15 +25,15 @@ namespace Valvalix.HardwareAPI.Devices
             var l2 = (JValue)pantographOffsetsObject["l2"];
             var L2 = (JValue)pantographOffsetsObject["L2"];
 
-            // Convert.ToSingle accepts both integer and floating JSON numbers, so a value written
-            // as 2 reads back as 2.0f.
+            // Convert.ToDouble accepts both integer and floating JSON numbers, so a value written
+            // as 2 reads back as 2.0.
             var parameters = new PantographOffsets
             {
-                ap = Convert.ToSingle(ap.Value),
-                l1 = Convert.ToSingle(l1.Value),
-                L1 = Convert.ToSingle(L1.Value),
-                l2 = Convert.ToSingle(l2.Value),
-                L2 = Convert.ToSingle(L2.Value)
+                ap = Convert.ToDouble(ap.Value),
+                l1 = Convert.ToDouble(l1.Value),
+                L1 = Convert.ToDouble(L1.Value),
+                l2 = Convert.ToDouble(l2.Value),
+                L2 = Convert.ToDouble(L2.Value)
             };
 
             return parameters;
@@ -48,10 +48,10 @@ namespace Valvalix.HardwareAPI.Devices
 
             var parameters = new FrameOffsets
             {
-                d = Convert.ToSingle(d.Value),
-                a = Convert.ToSingle(a.Value),
-                theta = Convert.ToSingle(theta.Value),
-                alpha = Convert.ToSingle(alpha.Value)
+                d = Convert.ToDouble(d.Value),
+                a = Convert.ToDouble(a.Value),
+                theta = Convert.ToDouble(theta.Value),
+                alpha = Convert.ToDouble(alpha.Value)
             };
 
             return parameters;

@@ -401,8 +401,8 @@ namespace Valvalix.HardwareAPI.Runtime
                         ThrowIfDisposed();
                         if (m_Table.keyValidator?.Invoke(key) == false)
                             throw new InvalidKeyException<TKey>(key);
-                        if (m_Table.keyValidator?.Invoke(key) == false)
-                            throw new InvalidKeyException<TKey>(key);
+                        if (m_Table.valueValidator?.Invoke(value) == false)
+                            throw new InvalidValueException<TValue>(value);
                         if (m_Table.entryValidator?.Invoke(key, value) == false)
                             throw new InvalidEntryException<TKey, TValue>(key, value);
 
