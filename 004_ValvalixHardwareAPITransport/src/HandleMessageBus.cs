@@ -348,7 +348,8 @@ namespace Valvalix.HardwareAPI.Transport
 				CheckHeaderByte(ref readByteCount, ref headerByte);
 
 				readByteCount = 1;
-				int expectedDataByteCount = 25;
+				// The status is 21 bytes before its user data, which may be empty.
+				int expectedDataByteCount = 21;
 				writtenByteCount = ReceiveDataBytes(ref readByteCount, ref expectedDataByteCount);
 
 				readByteCount = 1;

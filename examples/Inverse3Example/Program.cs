@@ -12,7 +12,7 @@ using (var device = new Inverse3(address))
         Thread.Sleep(10);
     Thread.Sleep(200);
 
-    Console.WriteLine($"status:   {device.status} {device.exception}");
+    Console.WriteLine($"status:   {device.status} {device.exception?.Message}");
     Console.WriteLine($"info:     {device.deviceInfo}");
     Console.WriteLine($"name:     {device.name ?? "(none)"}");
     Console.WriteLine($"position: {device.cursorPosition}");
