@@ -50,7 +50,10 @@ namespace Valvalix.Tests.Devices
         {
             m_Process.Kill();
             m_Process.WaitForExit();
-            Environment.CurrentDirectory = root;
+            if (Environment.CurrentDirectory == folder)
+            {
+                Environment.CurrentDirectory = root;
+            }
             Directory.Delete(folder, true);
         }
 
