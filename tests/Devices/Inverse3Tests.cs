@@ -13,7 +13,7 @@ namespace Valvalix.Tests.Devices
         /// The constructor gives the device 10 ms for each request after the wakeup, which a
         /// pseudo terminal on a busy machine now and then misses: such a device is opened again.
         /// </summary>
-        static Inverse3 Open(StandIn standIn)
+        internal static Inverse3 Open(StandIn standIn)
         {
             var device = new Inverse3(standIn.address);
             for (var attempt = 0; attempt < 3 && device.exception is OperationCanceledException; attempt++)

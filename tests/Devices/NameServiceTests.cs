@@ -8,13 +8,6 @@ namespace Valvalix.Tests.Devices
 {
     public class NameServiceTests
     {
-        static Inverse3 Open(StandIn standIn)
-        {
-            var device = new Inverse3(standIn.address);
-            Assert.True(StandIn.WaitFor(() => device.status == DeviceStatus.Active), $"{device.status} {device.exception}");
-            return device;
-        }
-
         [Fact]
         public void NamesComeFromTheServiceThenFromTheCache()
         {
@@ -25,13 +18,13 @@ namespace Valvalix.Tests.Devices
                 using (var service = StandIn.NameService("4672=Lefty"))
                 {
                     Environment.SetEnvironmentVariable("VALVALIX_NAME_SERVICE", service.address);
-                    using var device = Open(arm);
+                    using var device = Inverse3Tests.Open(arm);
                     Assert.Equal("Lefty", device.name);
                     Assert.True(StandIn.WaitFor(() => Directory.Exists(names) && Directory.GetFiles(names, "*", SearchOption.AllDirectories).Any(f => File.ReadAllText(f) == "Lefty")));
                 }
 
                 // The service is stopped: the second device takes the name from the cache.
-                using (var device = Open(arm))
+                using (var device = Inverse3Tests.Open(arm))
                 {
                     Assert.Equal("Lefty", device.name);
                 }
@@ -50,7 +43,7 @@ namespace Valvalix.Tests.Devices
             Environment.SetEnvironmentVariable("VALVALIX_NAME_SERVICE", service.address);
             try
             {
-                using var device = Open(arm);
+                using var device = Inverse3Tests.Open(arm);
                 Assert.Null(device.name);
                 Assert.Equal(4673, device.deviceInfo.deviceId);
             }

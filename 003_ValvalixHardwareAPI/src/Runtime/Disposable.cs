@@ -13,11 +13,13 @@ namespace Valvalix.HardwareAPI.Runtime
         }
         
         /// <summary>
-        /// The finalizer calls Dispose, which runs the dispose hooks on the finalizer thread.
+        /// The finalizer calls Dispose, which runs the dispose hooks on the finalizer thread. An
+        /// object whose constructor threw before this one ran (as in new Inverse3("not-a-port"))
+        /// has no mutex and nothing to dispose.
         /// </summary>
         ~Disposable()
         {
-            if (disposed) return;
+            if (disposedMutex == null || disposed) return;
             
             Dispose();
         }
