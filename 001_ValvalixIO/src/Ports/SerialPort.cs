@@ -12,7 +12,7 @@ namespace Valvalix.IO.Ports
     /// </summary>
     public class SerialPort : IDisposable
     {
-        public const int READ_TIMEOUT = 1000;
+        private const int READ_TIMEOUT = 1000;
 
         private readonly System.IO.Ports.SerialPort m_Port;
         private PortStream m_Stream;
@@ -122,8 +122,7 @@ namespace Valvalix.IO.Ports
 
             private void Fill(int count)
             {
-                m_Position = 0;
-                m_Length = 0;
+                Discard();
                 m_Length = m_Port.BaseStream.Read(m_Buffer, 0, Math.Min(count, m_Buffer.Length));
             }
 
