@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics.CodeAnalysis;
 using System.Threading;
+using System.Threading.Tasks;
 using Valvalix.HardwareAPI.Internal;
 using Valvalix.HardwareAPI.Runtime;
 
@@ -108,13 +109,14 @@ namespace Valvalix.HardwareAPI
 		}
 
 		/// <summary>
-		/// Runs the request as a task and waits up to the timeout. If the wait runs out,
+		/// Runs the request as a task on a thread of its own, so that the time it is given starts
+		/// when it does, and waits up to the timeout. If the wait runs out,
 		/// OperationCanceledException is thrown and the task is left running. Cancelling the token
 		/// throws as well.
 		/// </summary>
 		protected internal T Timeout<T>( CancellationToken cancellationToken, Func<T> request, int millisecondsTimeout )
 		{
-			var task = Run( t => request(), default );
+			var task = Run( t => request(), default, TaskCreationOptions.LongRunning );
 			if ( task.Wait( millisecondsTimeout, cancellationToken ) )
 			{
 				return task.Result;

@@ -3,6 +3,7 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Threading;
+using System.Threading.Tasks;
 
 using Valvalix.HardwareAPI.Internal;
 using Valvalix.HardwareAPI.Internal.Caching;
@@ -124,7 +125,7 @@ namespace Valvalix.HardwareAPI
         }
         private void StartTasks(IConnection connection, IHandleMessageBus messageBus)
         {
-            Run(t => OuterCommunicationLoop(t, connection, messageBus));
+            Run(t => OuterCommunicationLoop(t, connection, messageBus), default, TaskCreationOptions.LongRunning);
         }
 
         private void InitializeFields()

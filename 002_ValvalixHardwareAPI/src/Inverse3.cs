@@ -1324,10 +1324,10 @@ namespace Valvalix.HardwareAPI
 
         private void StartTasks(IConnection connection, Inverse3MessageBus messageBus)
         {
-            Run(t => OuterCommunicationLoop(t, connection, messageBus));
-            Run(t => StateSolverLoop(t));
-            Run(t => DataStorageLoop(t));
-            Run(t => PerformanceMonitoringLoop(t));
+            Run(t => OuterCommunicationLoop(t, connection, messageBus), default, TaskCreationOptions.LongRunning);
+            Run(t => StateSolverLoop(t), default, TaskCreationOptions.LongRunning);
+            Run(t => DataStorageLoop(t), default, TaskCreationOptions.LongRunning);
+            Run(t => PerformanceMonitoringLoop(t), default, TaskCreationOptions.LongRunning);
         }
 
 
@@ -1457,6 +1457,9 @@ namespace Valvalix.HardwareAPI
         private static DataModel.CursorState SolveCursorState(in Kinematics kinematics, in DataModel.JointStates jointStates,
     in float[] angles, in float[] angularVelocities)
         {
+            // The buffers are filled from the joint states: the solver loop's hold its last inverse solve.
+            (angles[0], angles[1], angles[2]) = jointStates.angles;
+            (angularVelocities[0], angularVelocities[1], angularVelocities[2]) = jointStates.angularVelocities;
             var position     = kinematics.ForwardKinematics(angles);
             var velocity     = kinematics.VelocityCalculation(angles, angularVelocities);
             var cursorState     = new DataModel.CursorState

@@ -348,8 +348,7 @@ namespace Valvalix.HardwareAPI.Transport
 				CheckHeaderByte(ref readByteCount, ref headerByte);
 
 				readByteCount = 1;
-				// The status is 21 bytes before its user data, which may be empty.
-				int expectedDataByteCount = 21;
+				int expectedDataByteCount = 25;
 				writtenByteCount = ReceiveDataBytes(ref readByteCount, ref expectedDataByteCount);
 
 				readByteCount = 1;

@@ -1,9 +1,9 @@
 /*
  * valvalix-device: a stand-in for an Inverse3 arm or a handle on a serial line, for the SDK's
  * tests and its example. It is not a device simulation beyond what the wire protocol needs
- * (see the "Wire protocol" table of the design notes): it opens a pseudo terminal, links the
- * slave side under the given name (on Linux a link `COM7` in the working folder is port COM7),
- * and answers each request from its own state until it is killed.
+ * (the requests listed below): it opens a pseudo terminal, links the slave side under the
+ * given name (on Linux a link `COM7` in the working folder is port COM7), and answers each
+ * request from its own state until it is killed.
  *
  *   valvalix-device inverse3|handle LINKNAME [--id N]
  *
@@ -16,6 +16,7 @@
  *   0x0A wakeup        arm: 0x0B id type=1 v1.2 device-Guid; handle: 0xD0 0 id type=2 v1.1.
  *                      Replies still queued for the port (a client gone or paused) are dropped.
  *   0x0D 0xD1 / 0xD2   same two bytes, 0, device Guid (from type and id) / firmware Guid.
+ *                      A handle also takes the one-byte form D1 / D2 and answers D1 / D2, 0, Guid.
  *   0x0E 0xE1/E2/E3    + 0 get | 1 set + body: gravity compensation (bool, float), torque
  *                      scaling (bool), handedness (u8); a set is what a later get returns.
  *   0x0E 0xE0 save     0x0E 0xE0 + number of settings changed since the last save.
@@ -24,7 +25,8 @@
  *   0x1A torques, 0x1C angle targets + 3 floats    0x1B + 3 angles, 3 angular velocities.
  *   0x2A force, 0x2C position target + 3 floats    0x2B + position xyz, velocity xyz.
  *   handle: 0xDB u16 id, u8 len, bytes   0xDA u16 id, u8 error 0, u8 hall 200, w,x,y,z
- *                      (fixed, 20 deg about x), u8 len, bytes: the user data last sent.
+ *                      (fixed, 20 deg about x), u8 len, bytes: the user data last sent. A wired
+ *                      handle pads the bytes with zeros to 4, a fixed 25 data bytes.
  *           0xDA       the same status, user data unchanged.  0xDF u16 id   0xDF id, error 0.
  *
  * Arm state: cursor position/velocity (metres, m/s) and joint angles (degrees) with joint
@@ -251,7 +253,7 @@ static void handle_status(void)
     u8(0xDA); u16(g_id); u8(g_error); u8(g_hall);
     for (int i = 0; i < 4; i++) f32(g_handle_orient[i]);
     u8(g_user_len);
-    for (int i = 0; i < g_user_len; i++) u8(g_user[i]);
+    for (int i = 0; i < g_user_len || (g_id < 0xF000 && i < 4); i++) u8(i < g_user_len ? g_user[i] : 0);
 }
 
 /* Answers the request at the start of b. Returns the bytes it used: 0 = wait for more,
@@ -280,6 +282,7 @@ static size_t request(const uint8_t *b, size_t n)
         handle_status();
         return 4 + b[3];
     case 0xDA: handle_status(); return 1;                   /* status query */
+    case 0xD1: case 0xD2: u8(b[0]); u8(0); guid(b[0] == 0xD2); return 1;  /* one-byte form */
     case 0xDF: NEED(3); u8(0xDF); u16(b[1] | b[2] << 8); u8(g_error); return 3;
     default: return 1;
     }

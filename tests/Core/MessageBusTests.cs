@@ -119,6 +119,7 @@ namespace Valvalix.Tests.Core
             {
                 var ex = Assert.Throws<ReceiveLengthException>(() => bus.EndEffectorForceRequest(default));
                 Assert.Equal((24, 1 + dataBytes), (ex.expectedDataLength, ex.bytesReceived.Length));
+                Assert.Equal(new byte[] { 0x2A }.Concat(new byte[12]), ex.bytesSent);
             }
             else
             {

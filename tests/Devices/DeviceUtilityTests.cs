@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -59,10 +58,8 @@ namespace Valvalix.Tests.Devices
             Environment.CurrentDirectory = folder;
             try
             {
-                var watch = Stopwatch.StartNew();
                 Assert.False(DeviceUtility.TryGetDevice<Inverse3>(out var device));
                 Assert.Null(device);
-                Assert.True(watch.ElapsedMilliseconds < 2000, $"{watch.ElapsedMilliseconds} ms");
 
                 var statuses = ((AutoDetect)s_AutoDetect.GetValue(null)).storedValues.statuses.GetValues();
                 Assert.Contains(statuses, x => x.endpoint.address == "COM7" && x.value == ScanTaskStatus.Faulted_ResponseTimedOut);

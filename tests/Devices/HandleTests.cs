@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Threading;
+using System.Threading.Tasks;
 using Valvalix.HardwareAPI;
+using Valvalix.HardwareAPI.Transport;
 using Xunit;
 
 namespace Valvalix.Tests.Devices
@@ -43,6 +45,33 @@ namespace Valvalix.Tests.Devices
             var calibrations = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "Valvalix", "HardwareAPI", "calibration", "orientation");
             handle.CalibrateOrientation();
             Assert.True(StandIn.WaitFor(() => System.IO.Directory.Exists(calibrations) && System.IO.Directory.GetFiles(calibrations, "*.json", System.IO.SearchOption.AllDirectories).Length > 0));
+        }
+
+        [Fact]
+        public void AWiredHandlesBusReadsTheFixedStatus()
+        {
+            using var standIn = StandIn.Device("handle", 0x0103);
+            using var handle = new Handle(standIn.address);
+            Assert.True(StandIn.WaitFor(() => handle.status == DeviceStatus.Active), $"{handle.status} {handle.exception}");
+            handle.SetStateBytes(new byte[] { 7 });
+            Assert.True(StandIn.WaitFor(() => handle.GetStatusBytes(new List<byte>()) == 1));
+            handle.PauseControlTasks();
+            Thread.Sleep(100);
+
+            // Fewer than 4 user bytes still make the fixed 25 data bytes of a status.
+            var query = Task.Run(((HandleMessageBus)handle.messageBus).HandleStatusQueryRequest);
+            Assert.True(query.Wait(2000));
+            Assert.Equal(new byte[] { 7 }, query.Result.userData);
+        }
+
+        [Fact]
+        public void AWirelessHandlesBusAsksForTheDeviceIdInOneByte()
+        {
+            using var standIn = StandIn.Device("handle", 0xF004);
+            using var handle = new Handle(standIn.address);
+            Assert.True(StandIn.WaitFor(() => handle.status == DeviceStatus.Active), $"{handle.status} {handle.exception}");
+
+            Assert.NotEqual(Guid.Empty, handle.messageBus.DeviceIdExtRequest().deviceId);
         }
     }
 }

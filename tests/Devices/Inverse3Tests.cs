@@ -79,6 +79,9 @@ namespace Valvalix.Tests.Devices
             var angles = (device.joint1Angle, device.joint2Angle, device.joint3Angle);
             device.SetJointAngleTargets(angles.Item1 + 10f, angles.Item2, angles.Item3);
             Assert.True(StandIn.WaitFor(() => Math.Abs(device.joint1Angle - angles.Item1 - 10f) < 0.5f));
+            // Under joint control the cursor is solved from the joint angles the arm reports.
+            var kinematics = new Inverse3.Kinematics(Inverse3.Kinematics.DefaultParameters());
+            Assert.True(StandIn.WaitFor(() => Distance(kinematics.ForwardKinematics(new[] { device.joint1Angle, device.joint2Angle, device.joint3Angle }), device.cursorPosition) < 0.002f));
 
             var before = device.joint1Angle;
             device.SetJointTorques(0.5f, 0f, 0f);
@@ -191,7 +194,9 @@ namespace Valvalix.Tests.Devices
                 // Calibrated, the device's orientation reads as the rest pose.
                 var rest = device.orientation;
                 Assert.Equal(1f, Math.Abs(rest.Item4), 4);
-                Thread.Sleep(200);
+                // The calibration reaches the cache in the background.
+                var file = Path.Combine(Path.GetTempPath(), "Valvalix", "HardwareAPI", "calibration", "orientation", $"{device.deviceInfo.deviceType}", $"{device.deviceInfo.deviceUuid}.json");
+                Assert.True(StandIn.WaitFor(() => File.Exists(file)));
             }
 
             using var again = Open(standIn);

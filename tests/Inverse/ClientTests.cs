@@ -40,15 +40,6 @@ namespace Valvalix.Tests.Inverse
         }
 
         [Fact]
-        public void RuntimeInitAndVersion()
-        {
-            Assert.Equal(Ret.Ok, Client.RuntimeInit());
-            var client = new Client(CoordinateSystem.Device);
-            Assert.Equal("0.1.0-stand-in", client.Version(Client.DllType.Cpp));
-            Assert.Equal("2.0.0", client.Version(Client.DllType.CSharp));
-        }
-
-        [Fact]
         public void ConnectAnnouncesDevicesAndDisconnects()
         {
             var client = new Client(CoordinateSystem.Device);

@@ -178,7 +178,7 @@ namespace Valvalix.HardwareAPI.Internal
 				var cancellationToken = token;
 				cancellationToken.WaitHandle.WaitOne( toElapsed - margin );
 			}
-			while ( stopwatch.Elapsed < duration );
+			while ( stopwatch.Elapsed < duration && !token.IsCancellationRequested );
 			TimeSpan elapsed = stopwatch.Elapsed;
 			stopwatch.Restart();
 			return elapsed;

@@ -63,8 +63,10 @@ namespace Valvalix.HardwareAPI.Runtime
         /// <summary>
         /// Holds disposedMutex so that no task can be added once Dispose has begun. Tasks that use
         /// the default token share the host source, and the others get their own linked source.
+        /// A task that runs as long as its host is started with TaskCreationOptions.LongRunning, so
+        /// that it holds no pool thread.
         /// </summary>
-        protected Task Run(Action<CancellationToken> action, CancellationToken cancellationToken = default)
+        protected Task Run(Action<CancellationToken> action, CancellationToken cancellationToken = default, TaskCreationOptions options = TaskCreationOptions.None)
         {
             lock (disposedMutex)
             {
@@ -72,7 +74,7 @@ namespace Valvalix.HardwareAPI.Runtime
 
                 cancellationToken = ResolveCancellationToken(cancellationToken, out var source);
 
-                var task = new Task(() => action.Invoke(cancellationToken), cancellationToken);
+                var task = new Task(() => action.Invoke(cancellationToken), cancellationToken, options);
                 lock (m_TaskMutex)
                 {
                     m_Tasks.Add(task, (source, cancellationToken));
@@ -83,7 +85,7 @@ namespace Valvalix.HardwareAPI.Runtime
             }
         }
         
-        protected Task<T> Run<T>(Func<CancellationToken, T> func, CancellationToken cancellationToken = default)
+        protected Task<T> Run<T>(Func<CancellationToken, T> func, CancellationToken cancellationToken = default, TaskCreationOptions options = TaskCreationOptions.None)
         {
             lock (disposedMutex)
             {
@@ -91,7 +93,7 @@ namespace Valvalix.HardwareAPI.Runtime
 
                 cancellationToken = ResolveCancellationToken(cancellationToken, out var source);
 
-                var task = new Task<T>(() => func.Invoke(cancellationToken), cancellationToken);
+                var task = new Task<T>(() => func.Invoke(cancellationToken), cancellationToken, options);
                 lock (m_TaskMutex)
                 {
                     m_Tasks.Add(task, (source, cancellationToken));

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Threading;
+using System.Threading.Tasks;
 using Valvalix.HardwareAPI.Runtime;
 using static System.TimeSpan;
 
@@ -111,8 +112,8 @@ namespace Valvalix.HardwareAPI.Transport
             m_ReceiveExceptionMutex = new object();
             // Each task increments the warmup counter once in MutualWait, so the loop below waits
             // for the count to reach 2.
-            Run(Receive, m_CancellationToken);
-            Run(Send, m_CancellationToken);
+            Run(Receive, m_CancellationToken, TaskCreationOptions.LongRunning);
+            Run(Send, m_CancellationToken, TaskCreationOptions.LongRunning);
 
             // Spins with no sleep until both tasks report in, and rethrows if either faults during
             // warmup.

@@ -30,6 +30,7 @@ namespace Valvalix.HardwareAPI.Transport
 
         protected List<MessageBusException> m_Exceptions;
         protected readonly ReaderWriterLockSlim m_Lock;
+        private int m_SentByteCount;
         public MessageBus(Stream stream, int bufferLength)
         {
             this.stream = stream;
@@ -83,7 +84,7 @@ namespace Valvalix.HardwareAPI.Transport
             if (dataBytesReceived == dataBytesExpected) return;
 
             stream.Flush();
-            var ex = new ReceiveLengthException(sendBuffer, (int)sendStream.Position, receiveBuffer, headerBytes + dataBytesReceived, dataBytesExpected);
+            var ex = new ReceiveLengthException(sendBuffer, m_SentByteCount, receiveBuffer, headerBytes + dataBytesReceived, dataBytesExpected);
             m_Exceptions.Add(ex);
             onException?.Invoke(ex);
 
@@ -101,7 +102,7 @@ namespace Valvalix.HardwareAPI.Transport
             if (dataBytesReceived >= dataBytesExpected) return;
 
             stream.Flush();
-            var ex = new ReceiveLengthException(sendBuffer, (int)sendStream.Position, receiveBuffer, headerBytes + dataBytesReceived, dataBytesExpected);
+            var ex = new ReceiveLengthException(sendBuffer, m_SentByteCount, receiveBuffer, headerBytes + dataBytesReceived, dataBytesExpected);
             m_Exceptions.Add(ex);
             onException?.Invoke(ex);
             throw ex;
@@ -115,18 +116,19 @@ namespace Valvalix.HardwareAPI.Transport
         {
             if (dataBytesRead >= dataBytesReceived) return;
 
-            var ex = new ReadLengthException(sendBuffer, (int)sendStream.Position, receiveBuffer, headerBytes + dataBytesReceived, dataBytesRead, data);
+            var ex = new ReadLengthException(sendBuffer, m_SentByteCount, receiveBuffer, headerBytes + dataBytesReceived, dataBytesRead, data);
             onException?.Invoke(ex);
             m_Exceptions.Add(ex);
         }
         
         /// <summary>
-        /// Resets the position after writing, so the next message starts at index 0.
+        /// Resets the position after writing, so the next message starts at index 0. The length
+        /// sent is kept for the exceptions of its reply.
         /// </summary>
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
         public void Send()
         {
-            int written = (int)sendStream.Position;
+            int written = m_SentByteCount = (int)sendStream.Position;
             stream.Write(sendBuffer, 0, written);
             sendStream.Position = 0;
         }

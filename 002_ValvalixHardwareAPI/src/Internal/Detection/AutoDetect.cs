@@ -93,7 +93,7 @@ namespace Valvalix.HardwareAPI.Internal.Detection
 				}
 
 				Interlocked.Increment(ref m_ActiveTaskCount);
-				Task.Run(() => Scan(endpoint));
+				Task.Factory.StartNew(() => Scan(endpoint), TaskCreationOptions.LongRunning);
 			}
 
 			m_HasStarted = true;
@@ -120,7 +120,7 @@ namespace Valvalix.HardwareAPI.Internal.Detection
 					var messageBus = new Inverse3MessageBus(connection.stream);
 					try
 					{
-						deviceInfo = Wait(Task.Run(messageBus.DeviceWakeupRequest), RESPONSE_TIMEOUT);
+						deviceInfo = Wait(Start(messageBus.DeviceWakeupRequest), RESPONSE_TIMEOUT);
 					}
 					// A handle answers the wakeup with its own header code: it is woken again on
 					// its own bus, which first drains the rest of the reply.
@@ -128,13 +128,13 @@ namespace Valvalix.HardwareAPI.Internal.Detection
 						when (exception.headerCodesReceived[0] == (byte)HeaderCode.HANDLE_ID)
 					{
 						isHandle = true;
-						deviceInfo = Wait(Task.Run(new HandleMessageBus(connection.stream).DeviceWakeupRequest), RESPONSE_TIMEOUT);
+						deviceInfo = Wait(Start(new HandleMessageBus(connection.stream).DeviceWakeupRequest), RESPONSE_TIMEOUT);
 					}
 
 					if (!isHandle && Has(AutoDetectFlags.GetHandedness))
 					{
 						SetStatus(endpoint, ScanTaskStatus.Busy_GetHandedness);
-						handedness = Wait(Task.Run(messageBus.GetHandednessRequest), RESPONSE_TIMEOUT).handedness;
+						handedness = Wait(Start(messageBus.GetHandednessRequest), RESPONSE_TIMEOUT).handedness;
 					}
 				}
 
@@ -196,6 +196,12 @@ namespace Valvalix.HardwareAPI.Internal.Detection
 
 			return name;
 		}
+
+		/// <summary>
+		/// A request runs on a thread of its own, so that its time starts when it does.
+		/// </summary>
+		private static Task<T> Start<T>(Func<T> request) =>
+			Task.Factory.StartNew(request, TaskCreationOptions.LongRunning);
 
 		/// <summary>
 		/// Throws the request's own exception, or TimeoutException when it runs out of time; a
