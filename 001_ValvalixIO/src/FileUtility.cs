@@ -8,11 +8,9 @@ namespace Valvalix.IO
         /// <param name="path"></param>
         public static void CleanDirectory( in string path )
         {
-            // GetDirectoryName yields the folder holding path, so every file beside path is
-            // deleted, not files under path itself; subfolders and their contents are left alone.
-            string dirname = System.IO.Path.GetDirectoryName( path );
-            // A bare file name or a root path gives an empty or null folder name, and then nothing
-            // is deleted.
+            // The files directly under path are deleted; subfolders and their contents are left alone.
+            string dirname = path;
+            // An empty or null path deletes nothing.
             if ( !string.IsNullOrWhiteSpace( dirname ) )
             {
                 if ( System.IO.Directory.Exists( dirname ) )

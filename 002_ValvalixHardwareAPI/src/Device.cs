@@ -101,7 +101,7 @@ namespace Valvalix.HardwareAPI
 			{
 				throw new Exception( "Use Fault( exception ) to set status to Faulted." );
 			}
-			Async.WithReadLock( in m_Mutex, () =>
+			Async.WithWriteLock( in m_Mutex, () =>
 			{
 				m_Status = status;
 				m_OnStatusChanged?.Invoke( m_Status );

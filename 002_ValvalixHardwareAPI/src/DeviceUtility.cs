@@ -71,7 +71,7 @@ namespace Valvalix.HardwareAPI
 				select x.Item2 as TDevice;
 
 			device = devices.FirstOrDefault();
-			return devices.Any();
+			return device != null;
 		}
 	}
 }

@@ -299,7 +299,7 @@ namespace Valvalix.HardwareAPI
                             {
                                 m_DataModel.status.value.userData.Add(responsePayload.userData[i]);
                             }
-                        }, ref m_DataModel.state.timestamp);
+                        }, ref m_DataModel.status.timestamp);
                     
                     BalancedWaitRestart(stopwatch, idealCycle, minimumCycle, cancellationToken);
                 }
@@ -354,9 +354,10 @@ namespace Valvalix.HardwareAPI
 
                 WithReadLock(m_DataModel.state.mutex, () => {
                     // The request buffer holds byte.MaxValue (255) bytes, and the length is sent
-                    // as a single byte.
-                    m_DataModel.state.value.userData.CopyTo(bufferedRequestPayload.userDataBuffer, bufferedRequestPayload.userDataOffset);
-                    bufferedRequestPayload.userDataLength = (byte) m_DataModel.state.value.userData.Count;
+                    // as a single byte, so at most the first 255 bytes are sent.
+                    var count = Math.Min(m_DataModel.state.value.userData.Count, bufferedRequestPayload.userDataBuffer.Length - bufferedRequestPayload.userDataOffset);
+                    m_DataModel.state.value.userData.CopyTo(0, bufferedRequestPayload.userDataBuffer, bufferedRequestPayload.userDataOffset, count);
+                    bufferedRequestPayload.userDataLength = (byte) count;
                 });
 
                 BufferedHandleStatusPayload responsePayload;
@@ -386,7 +387,7 @@ namespace Valvalix.HardwareAPI
                     {
                         m_DataModel.status.value.userData.Add(responsePayload.userDataBuffer[responsePayload.userDataOffset + i]);
                     }   
-                }, ref m_DataModel.state.timestamp);
+                }, ref m_DataModel.status.timestamp);
 
                 BalancedWaitRestart(stopwatch, idealCycle, minimumCycle, cancellationToken);
             }

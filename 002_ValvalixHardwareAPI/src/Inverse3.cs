@@ -2211,7 +2211,7 @@ namespace Valvalix.HardwareAPI
                     var response = messageBus.SetHandednessRequest(payload);
 
                     SharedWrite(in m_DataModel.configState.mutex, ref m_DataModel.configState.value.handedness, in response.handedness, ref m_DataModel.configState.timestamp, DateTime.Now);
-                    return handedness;
+                    return response.handedness;
                 }
                 catch (Exception exception)
                 {

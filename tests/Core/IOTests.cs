@@ -55,6 +55,22 @@ namespace Valvalix.Tests.Core
         }
 
         [Fact]
+        public void CleanDirectory_DeletesTheFilesUnderThePathOnly()
+        {
+            var inner = Path.Combine(m_Dir, "inner");
+            Directory.CreateDirectory(Path.Combine(inner, "sub"));
+            File.WriteAllText(Path.Combine(m_Dir, "beside.txt"), "x");
+            File.WriteAllText(Path.Combine(inner, "f.txt"), "x");
+            File.WriteAllText(Path.Combine(inner, "sub", "g.txt"), "x");
+
+            FileUtility.CleanDirectory(inner);
+
+            Assert.True(File.Exists(Path.Combine(m_Dir, "beside.txt")));
+            Assert.False(File.Exists(Path.Combine(inner, "f.txt")));
+            Assert.True(File.Exists(Path.Combine(inner, "sub", "g.txt")));
+        }
+
+        [Fact]
         public void OpenWrite_CreatesMissingFoldersOnlyWithCreateDirectories()
         {
             var path = Path.Combine(m_Dir, "a", "b", "f.bin");

@@ -6,7 +6,7 @@ namespace Valvalix.HardwareAPI.Internal
 {
     public class SerialEndpoint : Endpoint<SerialConnection>
     {
-        public override bool isAvailable => SerialPort.GetPortNames().Contains(address);
+        public override bool isAvailable => SerialPort.GetPortNames().Contains(address, SerialEndpointSource.portNameComparer);
 
         public SerialEndpoint(string address)
             : base("serial", address)

@@ -39,23 +39,21 @@ namespace Valvalix.HardwareAPI.Internal
             foreach (var portName in SerialPort.GetPortNames())
             {
                 SerialEndpoint endpoint;
-                // This enumeration reads and writes the cache without taking m_EndpointsMutex,
-                // unlike TryGetEndpoint.
-                if (!m_Endpoints.TryGetValue(portName, out endpoint))
+                lock (m_EndpointsMutex)
                 {
-                    endpoint = new SerialEndpoint(portName);
-                    m_Endpoints.Add(portName, endpoint);
+                    if (!m_Endpoints.TryGetValue(portName, out endpoint))
+                    {
+                        endpoint = new SerialEndpoint(portName);
+                        m_Endpoints.Add(portName, endpoint);
+                    }
                 }
 
                 yield return endpoint;
             }
         }
 
-        /// <summary>
-        /// This check is case-sensitive, unlike the lookup in TryGetEndpoint.
-        /// </summary>
         public override bool IsAvailable(string address) =>
-            SerialPort.GetPortNames().Contains(address);
+            SerialPort.GetPortNames().Contains(address, portNameComparer);
 
         public override bool IsValid(string address) =>
             AddressValidators.Serial(address);

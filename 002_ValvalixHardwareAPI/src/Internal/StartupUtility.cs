@@ -13,7 +13,7 @@ namespace Valvalix.HardwareAPI.Internal
         /// </summary>
         public static DateTime GetStartupTime(CancellationToken cancellationToken)
         {
-            Process process = new Process();
+            using Process process = new Process();
             process.StartInfo.FileName = "PowerShell.exe";
             process.StartInfo.Arguments = "Get-WinEvent -ProviderName Microsoft-Windows-Kernel-boot -MaxEvents 10 | Where-Object {$_.id -eq \"27\"} | select -ExpandProperty TimeCreated";
             process.StartInfo.UseShellExecute = false;
@@ -51,7 +51,9 @@ namespace Valvalix.HardwareAPI.Internal
             process.BeginErrorReadLine();
             while (true)
             {
-                // Cancellation throws but does not stop the PowerShell process.
+                // Cancellation stops the PowerShell process and throws.
+                if (cancellationToken.IsCancellationRequested)
+                    process.Kill();
                 cancellationToken.ThrowIfCancellationRequested();
 
                 if (process.HasExited)
@@ -63,8 +65,8 @@ namespace Valvalix.HardwareAPI.Internal
                 cancellationToken.WaitHandle.WaitOne(10);
             }
 
-            // We need to give the output data receive event time to finish processing.
-            cancellationToken.WaitHandle.WaitOne(10);
+            // Waits until the output data receive event has processed every line.
+            process.WaitForExit();
 
             // If no output line parsed, including when the process printed nothing, this throws.
             lock (syncObject)

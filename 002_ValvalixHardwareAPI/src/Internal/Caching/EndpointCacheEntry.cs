@@ -18,12 +18,12 @@ namespace Valvalix.HardwareAPI.Internal.Caching
 		public DeviceInfo deviceInfo;
 
 		/// <summary>
-		/// Returns a copy with processInfo cleared; the argument is a struct passed by value and is
-		/// left unchanged.
+		/// Returns a copy with processInfo set to the current process; the argument is a struct
+		/// passed by value and is left unchanged.
 		/// </summary>
 		public static EndpointCacheEntry UpdateProcessInfo(EndpointCacheEntry h)
 		{
-			h.processInfo = default;
+			h.processInfo = ProcessInfoCacheEntry.ForCurrentProcess();
 			return h;
 		}
 

@@ -35,6 +35,7 @@ namespace Valvalix.HardwareAPI.Internal.Remote
             if (responseMessage.StatusCode == HttpStatusCode.OK)
             {
                 string json = await responseMessage.Content.ReadAsStringAsync();
+                responseMessage.Dispose();
                 GetResponse<T> response = JsonConvert.DeserializeObject<GetResponse<T>>(json);
 
                 return response;
@@ -51,6 +52,7 @@ namespace Valvalix.HardwareAPI.Internal.Remote
             if (responseMessage.StatusCode == HttpStatusCode.OK)
             {
                 string json = await responseMessage.Content.ReadAsStringAsync();
+                responseMessage.Dispose();
                 FindResponse<T> response = JsonConvert.DeserializeObject<FindResponse<T>>(json);
 
                 return response;
