@@ -897,8 +897,8 @@ namespace Valvalix.Inverse
         /// <summary>
         /// Blocks the caller by driving Poll itself until the reply or an error for this request
         /// arrives. It returns null only when the loop ends with neither flag set, and throws on
-        /// timeout or on an error reply. It must not run while another thread polls the same
-        /// client, or that thread may dispatch the reply instead.
+        /// timeout, on a rejected send or on an error reply. It must not run while another
+        /// thread polls the same client, or that thread may dispatch the reply instead.
         /// </summary>
         private TReturn? Sync<TDelegate, TReturn>(Callback<TDelegate> onEvent, Func<byte, Ret> request)
             where TDelegate : Delegate where TReturn : struct
@@ -956,23 +956,24 @@ namespace Valvalix.Inverse
             // The error handler is registered under the same id, so an error reply for this
             // request stops the wait instead of running into the timeout.
             _onError.requests.AddOrUpdate(requestId, errorFn, (_, _) => errorFn);
-            request(requestId);
+            // A send the runtime rejects gets no reply, so its error ends the wait at once.
+            var ret = request(requestId);
 
-            var ret = Ret.Ok;
             // The deadline is one second after the request, in the nanosecond units that
             // Runtime.Now returns.
             var tsTimeout = Runtime.Now() + 1000000000;
             do
             {
-                if (Volatile.Read(ref eventFlag) || Volatile.Read(ref errorFlag)) break;
-                // The timeout is only checked when Poll does not return Ok. A Nil poll returns
-                // null, which also differs from Ok, so an idle wait still times out once the
-                // deadline passes.
-                if (Poll() != Ret.Ok && Runtime.Now() > tsTimeout)
+                if (ret != Ret.Ok || Volatile.Read(ref eventFlag) || Volatile.Read(ref errorFlag)) break;
+                // The deadline is checked before every poll, whatever the last one returned, so
+                // a stream of other messages (the states of an open device) cannot hold the wait
+                // open, while a reply dispatched by the last poll is still seen first.
+                if (Runtime.Now() > tsTimeout)
                 {
                     ret = Ret.ErrTimeout;
                     break;
                 }
+                Poll();
             } while (true);
 
             // Both per-request entries are removed on every exit path, so a late reply for this id

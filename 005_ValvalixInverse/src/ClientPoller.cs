@@ -32,7 +32,7 @@ namespace Valvalix.Inverse
         {
             _client = client_in;
             pollDelayNs = pollDelayNs_in;
-            _thr = new Thread(() => { Run(); });
+            _thr = new Thread(() => { Run(); }) { IsBackground = true };
             _thr.Start();
         }
 

@@ -60,6 +60,7 @@ namespace Valvalix.Tests.Inverse
             Assert.Equal((4, 1, 2u), (available, disconnected, stats.Value.devices));
             Assert.Equal(0ul, client.GetClientId());
             Assert.Equal(Ret.ErrUnknown, client.Ping());
+            Assert.Contains("ErrUnknown", Assert.Throws<Exception>(() => client.DeviceOpenSync(1)).Message);
         }
 
         [Fact]
@@ -141,6 +142,30 @@ namespace Valvalix.Tests.Inverse
                 client.JointsSetTorque(arm, new JointsTorque { torque = Vector3.UnitX });
                 Drain(client);
                 Assert.True(joints.angles.X > 0 && joints.angularVelocity.X > 0 && joints.angles.Y == 0);
+            });
+        }
+
+        [Fact]
+        public void SyncRequestTimesOutWhileStatesStream()
+        {
+            Run((client, arm) =>
+            {
+                // The states outrun a slow handler, and the full queue loses the reply.
+                client.CursorStateChanged += (_, _) => Thread.Sleep(2);
+                for (var i = 0; i < 300; i++) client.CursorSetForce(arm, new CursorForce());
+                var done = false;
+                var stream = new Thread(() =>
+                {
+                    var until = DateTime.UtcNow.AddSeconds(4);
+                    while (!Volatile.Read(ref done) && DateTime.UtcNow < until) client.CursorSetForce(arm, new CursorForce());
+                });
+                stream.Start();
+                var start = DateTime.UtcNow;
+                var e = Assert.Throws<Exception>(() => client.GetOrientationSync(arm));
+                Volatile.Write(ref done, true);
+                stream.Join();
+                Assert.Contains("ErrTimeout", e.Message);
+                Assert.True(DateTime.UtcNow - start < TimeSpan.FromSeconds(3));
             });
         }
 
@@ -301,14 +326,15 @@ namespace Valvalix.Tests.Inverse
             Run((client, arm) =>
             {
                 var states = 0;
-                client.CursorStateChanged += (_, _) => Interlocked.Increment(ref states);
+                var background = false;
+                client.CursorStateChanged += (_, _) => { background = Thread.CurrentThread.IsBackground; Interlocked.Increment(ref states); };
                 var poller = new ClientPoller(client);
                 try
                 {
                     for (var i = 0; i < 5; i++) client.CursorSetForce(arm, new CursorForce { force = Vector3.UnitZ });
                     var deadline = DateTime.UtcNow.AddSeconds(5);
                     while (Volatile.Read(ref states) < 5 && DateTime.UtcNow < deadline) Thread.Sleep(10);
-                    Assert.Equal(5, Volatile.Read(ref states));
+                    Assert.Equal((5, true), (Volatile.Read(ref states), background));
                 }
                 finally
                 {
