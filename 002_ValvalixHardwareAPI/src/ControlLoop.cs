@@ -54,7 +54,7 @@ namespace Valvalix.HardwareAPI
                 // it is the longest period and maxDuration the shortest, which makes Max then Min
                 // pin the value between them. Example: rates 100..1000 Hz give durations 10 ms..1
                 // ms.
-                value = TimeSpan.FromTicks(Math.Min(Math.Max(value.Ticks, minDuration.Ticks), maxDuration.Ticks));
+                value = TimeSpan.FromTicks(Math.Min(Math.Max(value.Ticks, maxDuration.Ticks), minDuration.Ticks));
                 lock (m_ExecutionStateMutex)
                 {
                     // Only a real change marks the state dirty, so setting the same value again
@@ -245,10 +245,12 @@ namespace Valvalix.HardwareAPI
                 if (localExecutionState.paused)
                 {
                     // Polls every 10 ms while paused, which also keeps draining interrupts so
-                    // queries still finish during a pause.
+                    // queries still finish during a pause. Cancellation throws, as it does when
+                    // running.
                     while (localExecutionState.paused)
                     {
                         cancellationToken.WaitHandle.WaitOne(TimeSpan.FromMilliseconds(10));
+                        cancellationToken.ThrowIfCancellationRequested();
                         localExecutionState = GetExecutionState();
                     }
                     // Runs only after a pause ends, before control steps start again.
@@ -291,6 +293,7 @@ namespace Valvalix.HardwareAPI
             while (true)
             {
                 cancellationToken.WaitHandle.WaitOne(countInterval);
+                cancellationToken.ThrowIfCancellationRequested();
                 lock (m_CountMutex)
                 {
                     // Publishes the steps counted during the last interval and zeroes the counter

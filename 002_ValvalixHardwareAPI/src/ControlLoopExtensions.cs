@@ -7,22 +7,37 @@ namespace Valvalix.HardwareAPI
     {
         /// <summary>
         /// Blocks the caller by spinning until the loop thread has run the query. Cancellation ends
-        /// the wait, but the queued interrupt may still run afterwards.
+        /// the wait, but the queued interrupt may still run afterwards. A query that throws ends
+        /// the wait with OperationInterruptedException, and the loop thread still gets the throw.
         /// </summary>
         internal static void AwaitQuery<TMessageBus, TState>(this ControlLoop<TMessageBus, TState> controlLoop, CancellationToken cancellationToken, Query<TMessageBus, TState> query)
             where TMessageBus : class, IMessageBus
             where TState : struct
         {
             bool complete = false;
+            System.Exception exception = null;
             controlLoop.BreakFor((CancellationToken a, TMessageBus messageBus, ref TState state) =>
             {
-                query(messageBus, ref state);
-                complete = true;
+                try
+                {
+                    query(messageBus, ref state);
+                }
+                catch (System.Exception x)
+                {
+                    exception = x;
+                    throw;
+                }
+                finally
+                {
+                    Volatile.Write(ref complete, true);
+                }
             });
-            while (!complete)
+            while (!Volatile.Read(ref complete))
             {
                 cancellationToken.ThrowIfCancellationRequested();
             }
+            if (exception != null)
+                throw new OperationInterruptedException(exception);
         }
 
         internal static T AwaitQuery<TMessageBus, TState, T>(this ControlLoop<TMessageBus, TState> controlLoop, CancellationToken cancellationToken, Query<TMessageBus, TState, T> query)
@@ -30,17 +45,34 @@ namespace Valvalix.HardwareAPI
             where TState : struct
             where T : struct
         {
-            // A null value means the query has not run yet, which is why T must be a struct.
-            T? nullable = null;
+            // The complete flag is published after the result, so a caller that sees it set also
+            // sees the whole result.
+            T result = default;
+            bool complete = false;
+            System.Exception exception = null;
             controlLoop.BreakFor((CancellationToken a, TMessageBus messageBus, ref TState state) =>
             {
-                nullable = query(messageBus, ref state);
+                try
+                {
+                    result = query(messageBus, ref state);
+                }
+                catch (System.Exception x)
+                {
+                    exception = x;
+                    throw;
+                }
+                finally
+                {
+                    Volatile.Write(ref complete, true);
+                }
             });
-            while (!nullable.HasValue)
+            while (!Volatile.Read(ref complete))
             {
                 cancellationToken.ThrowIfCancellationRequested();
             }
-            return nullable.Value;
+            if (exception != null)
+                throw new OperationInterruptedException(exception);
+            return result;
         }
 
         /// <summary>
@@ -52,15 +84,29 @@ namespace Valvalix.HardwareAPI
             where TState : struct
         {
             bool complete = false;
+            System.Exception exception = null;
             controlLoop.BreakFor((CancellationToken a, TMessageBus messageBus, ref TState state) =>
             {
-                operation(ref state);
-                complete = true;
+                try
+                {
+                    operation(ref state);
+                }
+                catch (System.Exception x)
+                {
+                    exception = x;
+                    throw;
+                }
+                finally
+                {
+                    Volatile.Write(ref complete, true);
+                }
             });
-            while (!complete)
+            while (!Volatile.Read(ref complete))
             {
                 cancellationToken.ThrowIfCancellationRequested();
             }
+            if (exception != null)
+                throw new OperationInterruptedException(exception);
         }
     }
 }

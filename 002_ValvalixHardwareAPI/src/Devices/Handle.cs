@@ -56,8 +56,9 @@ namespace Valvalix.HardwareAPI.Devices
             {
                 lock (m_ControlLoop.stateMutex)
                 {
-                    // Wraps the array the control loop keeps writing into, and the wrapper is
-                    // created while the lock is held.
+                    // Wraps the array of the latest status. The control loop puts a new array in
+                    // place for each status rather than writing into this one, so the wrapper
+                    // keeps the bytes it was read with.
                     return new ReadOnlyArray<byte>(m_ControlLoop.state.status.userData);
                 }
             }
@@ -140,8 +141,9 @@ namespace Valvalix.HardwareAPI.Devices
                         statusMessage.orientationY,
                         statusMessage.orientationZ,
                         statusMessage.orientationW);
-                    // Copies into the existing array, so the buffer must already exist and be at
-                    // least as long as the incoming data.
+                    // Copies into a new array of the incoming length, so a userData wrapper
+                    // handed out earlier is never written into.
+                    state.status.userData = new byte[statusMessage.userData.Length];
                     statusMessage.userData.CopyTo(state.status.userData, 0);
                 }
             }

@@ -243,11 +243,12 @@ namespace Valvalix.HardwareAPI.Devices
                 ThrowIfDisposed();
                 lock (m_ControlLoop.stateMutex)
                 {
-                    // Current encoder angles are copied under the state lock, so all three targets
-                    // come from the same tick.
+                    // Current encoder angles and cursor position are copied under the state lock,
+                    // so all targets come from the same tick; hold mode sends the cursor target.
                     m_ControlLoop.state.joint1.targetAngle = m_ControlLoop.state.joint1.encoderAngle;
                     m_ControlLoop.state.joint2.targetAngle = m_ControlLoop.state.joint2.encoderAngle;
                     m_ControlLoop.state.joint3.targetAngle = m_ControlLoop.state.joint3.encoderAngle;
+                    m_ControlLoop.state.cursor.target = m_ControlLoop.state.cursor.position;
                 }
                 m_IdleController.hold = true;
                 m_ControlLoop.controller = m_IdleController;

@@ -26,13 +26,25 @@ namespace Valvalix.HardwareAPI.Internal
       int hash = 2118541809; // "random" seed value
       // Multiplication wraps in unchecked int arithmetic, so overflow is expected and the result
       // can be negative, giving names such as "-123.json".
-      hash = hash * -1521134295 + device.endpoint.GetHashCode(); // values in the magnitude of 2^32 are used so there's no reason to use modulation
-      hash = hash * -1521134295 + device.GetType().GetHashCode();
+      hash = hash * -1521134295 + GetStableHash(device.endpoint.addressNamespace + ":" + device.endpoint.address); // values in the magnitude of 2^32 are used so there's no reason to use modulation
+      hash = hash * -1521134295 + GetStableHash(device.GetType().FullName);
       // Throws if deviceInfo has no value; a different endpoint, device type or info yields a
       // different file, so earlier calibration is not found.
       hash = hash * -1521134295 + device.deviceInfo.Value.GetHashCode();
 
       return string.Format("{0}.json", hash);
+    }
+
+    /// <summary>
+    /// String and Type hash codes differ from one process to the next, so the key hashes the
+    /// characters itself to find the same file in every run.
+    /// </summary>
+    static int GetStableHash(string s)
+    {
+      int hash = 0;
+      foreach (var c in s)
+        hash = hash * 31 + c;
+      return hash;
     }
 
     static void Save<T>(Device device, T calibration)

@@ -11,10 +11,10 @@ namespace Valvalix.HardwareAPI.Internal
   public class DeviceDatabase : Database
   {
     /// <summary>
-    /// Lazily created on first access without locking, so two threads reading it at the same moment
-    /// may each build a separate instance.
+    /// Lazily created on first access without locking; two threads reading it at the same moment
+    /// may each build an instance, but only the first one published is kept and returned.
     /// </summary>
-    public static DeviceDatabase defaultInstance => s_DefaultInstance ?? (s_DefaultInstance = new DeviceDatabase());
+    public static DeviceDatabase defaultInstance => System.Threading.LazyInitializer.EnsureInitialized(ref s_DefaultInstance);
     static DeviceDatabase s_DefaultInstance;
 
     /// <summary>

@@ -10,12 +10,14 @@ namespace Valvalix.HardwareAPI.Internal {
 		public static DeviceProvider defaultProvider {
 			get {
 				if (s_DefaultProvider == null) {
-					s_DefaultProvider = new DeviceProvider(DeviceDatabase.defaultInstance);
-					// Heuristics are registered only when the lazy default is first built.
+					var provider = new DeviceProvider(DeviceDatabase.defaultInstance);
+					// Heuristics are registered only when the lazy default is first built, before it
+					// is published; of two threads racing here only the first provider is kept.
 					// Registering the same device type a second time throws because Dictionary.Add
 					// rejects duplicate keys.
-					s_DefaultProvider.RegisterDeviceType<Inverse3>(new TypeHeuristic((HeaderCode)11, 4, 2));
-					s_DefaultProvider.RegisterDeviceType<Handle>(new TypeHeuristic((HeaderCode)208, 1));
+					provider.RegisterDeviceType<Inverse3>(new TypeHeuristic((HeaderCode)11, 4, 2));
+					provider.RegisterDeviceType<Handle>(new TypeHeuristic((HeaderCode)208, 1));
+					System.Threading.Interlocked.CompareExchange(ref s_DefaultProvider, provider, null);
 				}
 				return s_DefaultProvider;
 			}

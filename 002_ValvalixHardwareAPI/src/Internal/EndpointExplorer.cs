@@ -147,8 +147,13 @@ namespace Valvalix.HardwareAPI.Internal
                     connection = endpoint.Connect();
 					// 2. Did connect succeed?
 					//    This ensures all checks are performed immediately regardless
-					//    of lazy loading.
-					return connection.status == ConnectionStatus.Open;
+					//    of lazy loading. A connection that did not open is disposed
+					//    here, so only an open one reaches the caller.
+					if (connection.status == ConnectionStatus.Open)
+						return true;
+					connection.Dispose();
+					connection = null;
+					return false;
                 }
                 catch (Exception e)
                 {
@@ -331,6 +336,9 @@ namespace Valvalix.HardwareAPI.Internal
                 var task = Run(
                 	t => { try { sw.Start(); return request(t); } finally { sw.Stop(); } },
                 	source.Token);
+                // The linked source is released when the request ends, which can be after a
+                // timeout has already thrown from here.
+                task.ContinueWith(_ => source.Dispose());
 
                 try
                 {
@@ -476,6 +484,9 @@ namespace Valvalix.HardwareAPI.Internal
 							{
 								didWriteToCache = false;
 							}
+
+							// Kept for the responseTimes property and for later unforced polls.
+							m_ResponseTimes = responseTimes;
 
 		                    return true;
 		                }
@@ -657,8 +668,9 @@ namespace Valvalix.HardwareAPI.Internal
 					            		cachedExtendedDeviceInfo);
 					            	RaiseOnPollCache(evt);
 
-			            			// If extended data does not exist in cache, poll endpoint.
-					            	if (readSkipExt && !cachedExtendedDeviceInfo.HasValue)
+			            			// If extended data does not exist in cache, or ForceExtended is set, poll
+			            			// endpoint, unless SkipExtended is set.
+					            	if (!readSkipExt && (readForceExt || !cachedExtendedDeviceInfo.HasValue))
 					            	{
 										PollEndpointInternal(
 					            			cancellationToken,
@@ -668,7 +680,7 @@ namespace Valvalix.HardwareAPI.Internal
 					            			true, // Force query - we've already checked the cache
 					            			readDontCache,
 					            			true, // Skip standard - We already have this info from cache
-					            			readForceExt,
+					            			readSkipExt,
 					            			out didUpdateCache,
 					            			millisecondsTimeout,
 					            			out var responseTimes);
@@ -712,7 +724,7 @@ namespace Valvalix.HardwareAPI.Internal
 			            			readForce,
 			            			readDontCache,
 			            			false,
-			            			readForceExt,
+			            			readSkipExt,
 			            			out didUpdateCache,
 			            			millisecondsTimeout,
 			            			out var endpointResponseTimes))
@@ -750,7 +762,7 @@ namespace Valvalix.HardwareAPI.Internal
 			            			readForce,
 			            			readDontCache,
 			            			false,
-			            			readForceExt,
+			            			readSkipExt,
 			            			out var didUpdateCache,
 			            			millisecondsTimeout,
 			            			out var endpointResponseTimes))
@@ -973,12 +985,13 @@ namespace Valvalix.HardwareAPI.Internal
         	get
         	{
         		// The check is not locked, so two threads racing on first use can each build an
-        		// explorer, and only the last assignment is kept.
+        		// explorer, but only the first one published is kept and handed out.
         		if (s_DefaultExplorer == null)
 				{
-					s_DefaultExplorer = new EndpointExplorer(DeviceDatabase.defaultInstance);
-					s_DefaultExplorer.RegisterSource<SerialEndpoint>(
+					var explorer = new EndpointExplorer(DeviceDatabase.defaultInstance);
+					explorer.RegisterSource<SerialEndpoint>(
 						SerialEndpointSource.defaultSource);
+					Interlocked.CompareExchange(ref s_DefaultExplorer, explorer, null);
 				}
 				return s_DefaultExplorer;
 			}
@@ -1199,9 +1212,10 @@ namespace Valvalix.HardwareAPI.Internal
 	            catch (OperationCanceledException)
 	            { }
 	            
-	            // Cancellation reaches pending polls through the linked token; the source is not
-	            // disposed here.
+	            // Cancellation reaches pending polls through the linked token; the source is then
+	            // disposed, which releases its registration on the caller's token.
 	            source.Cancel();
+	            source.Dispose();
             }
         }
         public void ScanAndPoll(
@@ -1231,6 +1245,7 @@ namespace Valvalix.HardwareAPI.Internal
 	            { }
             
 	            source.Cancel();
+	            source.Dispose();
             }
         }
 
@@ -1262,10 +1277,10 @@ namespace Valvalix.HardwareAPI.Internal
 		                group.onPollCache += OnPollCache;
 		                group.onPollEndpoint += OnPollEndpoint;
 		                
-		                this.m_SourcesByType.Add(type, source);
 		                this.m_SourcesByAddressNamespace.Add(
 							source.addressNamespace,
 							source);
+		                this.m_SourcesByType.Add(type, source);
 		                this.m_Groups.Add(source, group);
 		            }
 		            else

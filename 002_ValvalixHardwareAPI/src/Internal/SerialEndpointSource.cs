@@ -15,10 +15,9 @@ namespace Valvalix.HardwareAPI.Internal
         static SerialEndpointSource s_DefaultSource;
 
         /// <summary>
-        /// Lazy creation is not locked, so two threads starting at once can each build a separate
-        /// source.
+        /// Created on first use; two threads starting at once get the same source.
         /// </summary>
-        public static SerialEndpointSource defaultSource => s_DefaultSource ?? (s_DefaultSource = new SerialEndpointSource());
+        public static SerialEndpointSource defaultSource => System.Threading.LazyInitializer.EnsureInitialized(ref s_DefaultSource);
 
         private readonly object m_EndpointsMutex = 
             new object();

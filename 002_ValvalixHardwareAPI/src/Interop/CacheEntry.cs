@@ -14,12 +14,12 @@ namespace Valvalix.HardwareAPI.Interop
         public ExtendedDeviceInfo? extendedDeviceInfo;
 
         /// <summary>
-        /// Clears processInfo to its default value and returns the changed copy. The argument is a
+        /// Sets processInfo to the current process and returns the changed copy. The argument is a
         /// struct, so the caller's own value stays unchanged.
         /// </summary>
         public static CacheEntry UpdateProcessInfo(CacheEntry h)
         {
-            h.processInfo = default(ProcessInfo);
+            h.processInfo = ProcessInfo.ForCurrentProcess();
             return h;
         }
     }

@@ -12,7 +12,7 @@ namespace Valvalix.HardwareAPI.Interop
         {
             // Reads the boot time through PowerShell from kernel-boot event id 27 among the latest
             // ten events. Windows only.
-            var process = new Process();
+            using var process = new Process();
             process.StartInfo.FileName = "PowerShell.exe";
             process.StartInfo.Arguments = "Get-WinEvent -ProviderName Microsoft-Windows-Kernel-boot -MaxEvents 10 | Where-Object {$_.id -eq \"27\"} | select -ExpandProperty TimeCreated";
             process.StartInfo.UseShellExecute = false;
@@ -54,13 +54,15 @@ namespace Valvalix.HardwareAPI.Interop
             process.BeginErrorReadLine();
             while (true)
             {
+                // Cancellation stops the PowerShell process and throws.
+                if (cancellationToken.IsCancellationRequested)
+                    process.Kill();
                 cancellationToken.ThrowIfCancellationRequested();
                 if (process.HasExited) break;
                 cancellationToken.WaitHandle.WaitOne(10);
             }
-            // Gives asynchronous output callbacks a short extra moment to finish after the process
-            // exits.
-            cancellationToken.WaitHandle.WaitOne(10);
+            // Waits until the asynchronous output callbacks have processed every line.
+            process.WaitForExit();
             lock (lockObj)
             {
                 if (!parseSucceeded)

@@ -31,7 +31,7 @@ namespace Valvalix.HardwareAPI.Runtime
       // The entry for headerCode must implement IMessageWriter<TRequestData>; otherwise the
       // as-cast yields null and the Write call throws.
       var                      requestWriter = m_MessageWriterTable[headerCode] as IMessageWriter<TRequestData>;
-      requestWriter.Write(sendStreamWriter, requestData, out _);
+      requestWriter.Write(sendStreamWriter, requestData);
       Send();
 
       int responseHeader = 0;
@@ -43,7 +43,7 @@ namespace Valvalix.HardwareAPI.Runtime
 
       // The reader is chosen by the response's header code, not the request's.
       var responseReader = m_MessageReaderTable[headerCode] as IMessageReader<TResponseData>;
-      responseReader.Read(receiveStreamReader, out var responseData, out _);
+      responseReader.Read(receiveStreamReader, out var responseData);
 
       return responseData;
     }

@@ -21,8 +21,8 @@ namespace Valvalix.HardwareAPI.Runtime
 
     private MessageType[] BuildMessageTable(IEnumerable<MessageType> messageTypes)
     {
-      // Indexed directly by header code. Codes with no type stay null.
-      MessageType[] messageTable = new MessageType[byte.MaxValue];
+      // Indexed directly by header code, 0 to 255. Codes with no type stay null.
+      MessageType[] messageTable = new MessageType[byte.MaxValue + 1];
 
       foreach (MessageType type in messageTypes)
         messageTable[type.headerType.code] = type;

@@ -26,7 +26,8 @@ namespace Valvalix.HardwareAPI.Interop.Remote
 			m_Hostname = new Uri(hostname);
 			m_Mutex = new object();
 			m_HttpClient = new HttpClient();
-			m_Encoding = Encoding.UTF8;
+			// UTF-8 without a preamble, so no byte order mark is written ahead of the JSON body.
+			m_Encoding = new UTF8Encoding(false);
 			// Fixed 4096-byte backing array, reused for every post. The MemoryStream over it
 			// cannot grow, so a payload must fit in 4096 bytes.
 			m_Buffer = new byte[4096];
@@ -74,10 +75,21 @@ namespace Valvalix.HardwareAPI.Interop.Remote
 				// Rewinding lets each post overwrite the previous payload. Only bytes up to
 				// Position are sent, so leftover bytes are ignored.
 				m_Stream.Position = 0;
-				write();
-				// The flush pushes the JSON through the StreamWriter into m_Buffer, so Position
-				// reflects the full payload before it is copied out.
-				m_JsonTextWriter.Flush();
+				try
+				{
+					write();
+					// The flush pushes the JSON through the StreamWriter into m_Buffer, so Position
+					// reflects the full payload before it is copied out.
+					m_JsonTextWriter.Flush();
+				}
+				catch
+				{
+					// A throw leaves the writers mid-object with unsent text buffered, so new ones
+					// take their place and the next post starts clean.
+					m_StreamWriter = new StreamWriter(m_Stream, m_Encoding);
+					m_JsonTextWriter = new JsonTextWriter(m_StreamWriter);
+					throw;
+				}
 				var content = new StringContent(Encoding.UTF8.GetString(m_Buffer, 0, (int)m_Stream.Position), m_Encoding, "application/json");
 				// Fire-and-forget. The body is copied into a string first, so the shared buffer
 				// can be reused once the lock is released.
