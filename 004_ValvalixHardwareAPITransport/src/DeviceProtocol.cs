@@ -7,7 +7,7 @@ namespace Valvalix.HardwareAPI.Transport
 	public struct DeviceIdExtPayload
 	{
 		/// <summary>
-		/// Decoded from the 16-byte extended reply, which is exactly the size of a Guid.
+		/// Decoded from the 16-byte Guid that follows the ignored byte of the extended reply.
 		/// </summary>
 		public Guid deviceId;
 	}
@@ -74,7 +74,8 @@ namespace Valvalix.HardwareAPI.Transport
 	public struct FirmwareVersionExtPayload
 	{
 		/// <summary>
-		/// Decoded from the 16-byte firmware reply and stored as a Guid, not as a version number.
+		/// Decoded from the 16-byte Guid that follows the ignored byte of the firmware reply, and
+		/// stored as a Guid, not as a version number.
 		/// </summary>
 		public Guid firmwareVersionId;
 	}

@@ -75,8 +75,9 @@ namespace Valvalix.HardwareAPI.Transport
 				CheckHeaderByte(ref readByteCount, ref headerByte);
 
 				readByteCount = 2;
-				// The reply holds 16 data bytes, the same size as the Guid in DeviceIdExtPayload.
-				int expectedDataByteCount = 16;
+				// The reply holds 17 data bytes: one ignored byte, then the 16-byte Guid of
+				// DeviceIdExtPayload.
+				int expectedDataByteCount = 17;
 				writtenByteCount = ReceiveDataBytes(ref readByteCount, ref expectedDataByteCount);
 
 				readByteCount = 2;
@@ -121,7 +122,7 @@ namespace Valvalix.HardwareAPI.Transport
 				CheckHeaderByte(ref readByteCount, ref headerByte);
 
 				readByteCount = 2;
-				int expectedDataByteCount = 16;
+				int expectedDataByteCount = 17;
 				writtenByteCount = ReceiveDataBytes(ref readByteCount, ref expectedDataByteCount);
 
 				readByteCount = 2;

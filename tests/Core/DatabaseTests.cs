@@ -79,6 +79,14 @@ namespace Valvalix.Tests.Core
         }
 
         [Fact]
+        public void ReadOnlyArray_WrappersOfOneArrayAreEqual()
+        {
+            var a = new[] { 1, 2 };
+            Assert.Equal(new ReadOnlyArray<int>(a), new ReadOnlyArray<int>(a));
+            Assert.NotEqual(new ReadOnlyArray<int>(a), new ReadOnlyArray<int>(1, 2));
+        }
+
+        [Fact]
         public void Synchronize_MirrorsLaterChangesUntilDisposed()
         {
             var table = new Database.Table<string, int>();

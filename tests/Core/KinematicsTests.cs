@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using Valvalix.HardwareAPI;
 using Valvalix.HardwareAPI.Devices;
+using Valvalix.HardwareAPI.Runtime.Kinematics;
 using Valvalix.IO;
 using Xunit;
 
@@ -62,6 +63,18 @@ namespace Valvalix.Tests.Core
             var offset = Inverse3.Kinematics.DefaultParameters();
             offset.pantograph.ap = 0.01;
             Assert.Throws<NotSupportedException>(() => new Inverse3.Kinematics(offset).InverseKinematics((0.2f, 0f, 0.1f), ref angles));
+        }
+
+        // Cranks up at (0, 1) and (1, 1); a longer L2 makes the angle at Pa obtuse or right, and
+        // Pee stays on the branch to the left of H.
+        [Theory]
+        [InlineData(1.5, -0.125, 1.992)]
+        [InlineData(1.4142135623730951, 0.0, 2.0)]
+        public void PantographSolve_ObtuseOrRightAngleAtPa_KeepsTheBranch(double L2, double x, double y)
+        {
+            var o = new PantographOffsets { l1 = 1, L1 = 1, l2 = 1, L2 = L2, ap = 1 };
+            var pee = KinematicsUtility.Solve(o, Math.PI / 2, Math.PI / 2).Pee;
+            Assert.Equal((x, y), (Math.Round(pee.x, 3), Math.Round(pee.y, 3)));
         }
 
         // Written through StreamWriterExtensions.Write(data, path, options) into a new folder.

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using Valvalix.HardwareAPI.Transport;
 using Xunit;
 using static Valvalix.HardwareAPI.Transport.MessageBus;
@@ -16,6 +17,7 @@ namespace Valvalix.Tests.Core
         readonly MemoryStream m_Written = new MemoryStream();
         public Func<byte[], byte[]> responder;
         public int maxChunk = int.MaxValue;
+        public int writeDelay;
 
         public ReplyStream(params byte[] pending) => Feed(pending);
         public void Feed(byte[] bytes) { lock (m_Gate) foreach (var b in bytes) m_Replies.Enqueue(b); }
@@ -33,6 +35,7 @@ namespace Valvalix.Tests.Core
         }
         public override void Write(byte[] buffer, int offset, int count)
         {
+            Thread.Sleep(writeDelay);
             var frame = buffer.Skip(offset).Take(count).ToArray();
             lock (m_Gate) m_Written.Write(frame);
             if (responder != null) Feed(responder(frame));
@@ -45,6 +48,14 @@ namespace Valvalix.Tests.Core
         public override void Flush() { }
         public override long Seek(long o, SeekOrigin s) => throw new NotSupportedException();
         public override void SetLength(long v) => throw new NotSupportedException();
+    }
+
+    /// <summary>The older bus of Runtime; nothing in the build derives from it.</summary>
+    sealed class RuntimeBus : Valvalix.HardwareAPI.Runtime.AsyncMessageBus
+    {
+        public RuntimeBus(Stream stream, int writeTimeout) : base(stream, 16, writeTimeout) { }
+        protected override void ReadMessage(byte headerCode, BinaryReader binaryReader) { }
+        public void Send(byte headerCode) => Write(headerCode);
     }
 
     public class MessageBusTests
@@ -131,7 +142,7 @@ namespace Valvalix.Tests.Core
         }
 
         [Fact]
-        public void HandleBus_Wakeup_GathersAReplySplitAcrossReads()
+        public void HandleBus_WakeupAndExtendedIds_GatherRepliesSplitAcrossReads()
         {
             var stream = new ReplyStream { maxChunk = 1 };
             var bus = new HandleMessageBus(stream);
@@ -141,6 +152,12 @@ namespace Valvalix.Tests.Core
 
             Assert.Equal(new byte[] { 0x0A }, stream.TakeWritten());
             Assert.Equal((9, 0x1234, 4, 1, 2), (info.handleDataRemaining, info.deviceId, info.deviceType, info.deviceMajorVersion, info.deviceMinorVersion));
+
+            // two header bytes, one ignored byte, the Guid
+            stream.Feed(new byte[] { 0x0D, 0xD1, 0 }.Concat(s_Guid.ToByteArray()).ToArray());
+            Assert.Equal(s_Guid, bus.DeviceIdExtRequest().deviceId);
+            stream.Feed(new byte[] { 0x0D, 0xD2, 0 }.Concat(s_Guid.ToByteArray()).ToArray());
+            Assert.Equal(s_Guid, bus.FirmwareVersionExtRequest().firmwareVersionId);
         }
 
         [Fact]
@@ -163,15 +180,30 @@ namespace Valvalix.Tests.Core
             Assert.Equal(new byte[] { 9, 8, 7, 6 }, reply.userData);
         }
 
-        [Fact]
-        public void AsyncHandleBus_Wakeup_IsAnsweredThroughTheReceiveTask()
+        // A send that outlasts the write timeout is waited out, not left to the next write.
+        [Theory]
+        [InlineData(0, 5000)]
+        [InlineData(300, 100)]
+        public void AsyncHandleBus_Wakeup_IsAnsweredThroughTheReceiveTask(int writeDelay, int writeTimeout)
         {
-            var stream = new ReplyStream { responder = f => new byte[] { 0xD0, 0, 0x34, 0x12, 4, 1, 2 } };
-            using var bus = new AsyncHandleMessageBus(stream, 5000, 5000);
+            var stream = new ReplyStream { writeDelay = writeDelay, responder = f => new byte[] { 0xD0, 0, 0x34, 0x12, 4, 1, 2 } };
+            using var bus = new AsyncHandleMessageBus(stream, writeTimeout, 5000);
 
             var info = bus.DeviceWakeupRequest();
 
             Assert.Equal((0x1234, 4, 2), (info.deviceId, info.deviceType, info.deviceMinorVersion));
+            Assert.Equal(new byte[] { 0x0A }, stream.TakeWritten());
+        }
+
+        [Fact]
+        public void RuntimeBus_SendSlowerThanTheWriteTimeout_IsWaitedOut()
+        {
+            var stream = new ReplyStream { writeDelay = 300 };
+            using var bus = new RuntimeBus(stream, 100);
+
+            bus.Send(0x0A);
+
+            Assert.Equal(new byte[] { 0x0A }, stream.TakeWritten());
         }
 
         [Fact]

@@ -586,7 +586,7 @@ namespace Valvalix.HardwareAPI.Runtime
                     lock (disposedMutex)
                     {
                         ThrowIfDisposed();
-                        return Drop(item.Key);
+                        return (m_Table.m_Entries as ICollection<KeyValuePair<TKey, TValue>>).Contains(item) && Drop(item.Key);
                     }
                 }
 

@@ -10,7 +10,7 @@ namespace Valvalix.HardwareAPI.Runtime
     {
         public IMessageBus messageBus { get; }
         public Exception innerException { get; }
-        public WriteException(IMessageBus messageBus, string message, Exception innerException = null) : base(message)
+        public WriteException(IMessageBus messageBus, string message, Exception innerException = null) : base(message, innerException)
         {
             this.messageBus = messageBus;
             this.innerException = innerException;
@@ -41,9 +41,11 @@ namespace Valvalix.HardwareAPI.Runtime
         private Stopwatch m_WriteStopwatch;
         /// <summary>
         /// Set by a writer thread and cleared by the send task to hand over one message at a time;
-        /// read in busy loops on both sides.
+        /// read in busy loops on both sides. A writer that times out clears it under the send
+        /// mutex.
         /// </summary>
         private bool m_WriteFlag;
+        private object m_SendMutex;
         public TimeSpan writeTimeout
         {
             get { lock (m_WriteMutex) return m_WriteTimeout; }
@@ -74,6 +76,7 @@ namespace Valvalix.HardwareAPI.Runtime
             m_BinaryWriter = new BinaryWriter(m_WriteStream);
             m_BinaryReader = new BinaryReader(this.stream);
             m_WriteMutex = new object();
+            m_SendMutex = new object();
             m_WriteStopwatch = new Stopwatch();
 
             m_CancellationTokenSource = new CancellationTokenSource();
@@ -161,8 +164,16 @@ namespace Valvalix.HardwareAPI.Runtime
                     // position.
                     if (m_WriteFlag)
                     {
-                        stream.Write(m_WriteBuffer, 0, (int)m_WriteStream.Position);
-                        m_WriteFlag = false;
+                        // Sends under the send mutex, so a writer that timed out cannot take the
+                        // message back or refill the buffer while it goes out.
+                        lock (m_SendMutex)
+                        {
+                            if (m_WriteFlag)
+                            {
+                                stream.Write(m_WriteBuffer, 0, (int)m_WriteStream.Position);
+                                m_WriteFlag = false;
+                            }
+                        }
                     }
                 }
             }
@@ -214,12 +225,12 @@ namespace Valvalix.HardwareAPI.Runtime
         /// <summary>
         /// Blocks the writer until the send task clears the flag, the send task faults, or
         /// writeTimeout elapses; example: with the default 100 ms, a write not picked up within 100
-        /// ms throws.
+        /// ms throws, and a send already under way is waited out.
         /// </summary>
         private void RaiseWriteFlagAndWait()
         {
             m_WriteFlag = true;
-            m_WriteStopwatch.Start();
+            m_WriteStopwatch.Restart();
 
             while (m_WriteFlag)
             {
@@ -234,11 +245,16 @@ namespace Valvalix.HardwareAPI.Runtime
                     }
                 }
 
-                // The stopwatch is stopped but not reset on these throw paths, so the next write
-                // starts counting from the time already elapsed.
+                // Takes the message back unless the send task has sent it, so it is not sent
+                // later and the next write does not refill the buffer while it goes out.
                 if (m_WriteStopwatch.Elapsed > writeTimeout)
                 {
                     m_WriteStopwatch.Stop();
+                    lock (m_SendMutex)
+                    {
+                        if (!m_WriteFlag) break;
+                        m_WriteFlag = false;
+                    }
                     throw new WriteException(this, "Write timeout.");
                 }
             }

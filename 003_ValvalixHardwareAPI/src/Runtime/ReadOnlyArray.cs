@@ -14,7 +14,7 @@ namespace Valvalix.HardwareAPI.Runtime
 
 	  public ReadOnlyArray(params T[] array) => m_Array = array;
 
-	  public override bool Equals(object obj) => m_Array == obj;
+	  public override bool Equals(object obj) => obj is ReadOnlyArray<T> other && m_Array == other.m_Array;
 
 	  public override int GetHashCode() => m_Array.GetHashCode();
   }

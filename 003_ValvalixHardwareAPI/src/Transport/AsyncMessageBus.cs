@@ -50,6 +50,7 @@ namespace Valvalix.HardwareAPI.Transport
         protected readonly BinaryWriter m_BinaryWriter;
         protected readonly BinaryReader m_BinaryReader;
         private object m_WriteMutex;
+        private object m_SendMutex;
         private System.Diagnostics.Stopwatch m_WriteStopwatch;
         private bool m_WriteFlag;
         private long m_Warmup;
@@ -94,6 +95,7 @@ namespace Valvalix.HardwareAPI.Transport
             m_BinaryWriter = new BinaryWriter(m_WriteStream);
             m_BinaryReader = new BinaryReader(stream);
             m_WriteMutex = new object();
+            m_SendMutex = new object();
             
             m_WriteStopwatch = new System.Diagnostics.Stopwatch();
             
@@ -177,11 +179,17 @@ namespace Valvalix.HardwareAPI.Transport
                     cancellationToken.ThrowIfCancellationRequested();
                         
                     if (!m_WriteFlag) continue;
-                    // Only the bytes written since the position was reset are sent, taken from the
-                    // start of the buffer.
-                    stream.Write(m_WriteBuffer, 0, (int) m_WriteStream.Position);
-                    // Clearing the flag is the signal that ends RaiseWriteFlagAndWait.
-                    m_WriteFlag = false;
+                    // Sent under the send mutex, so a writer that timed out cannot take the message
+                    // back or refill the buffer while it goes out.
+                    lock (m_SendMutex)
+                    {
+                        if (!m_WriteFlag) continue;
+                        // Only the bytes written since the position was reset are sent, taken from
+                        // the start of the buffer.
+                        stream.Write(m_WriteBuffer, 0, (int) m_WriteStream.Position);
+                        // Clearing the flag is the signal that ends RaiseWriteFlagAndWait.
+                        m_WriteFlag = false;
+                    }
                 }
             }
             catch (Exception exception)
@@ -227,7 +235,8 @@ namespace Valvalix.HardwareAPI.Transport
 
         /// <summary>
         /// Called with the write mutex held, so only one message is staged at a time. Spins until
-        /// Send clears the flag, Send faults, or the write timeout passes.
+        /// Send clears the flag, Send faults, or the write timeout passes; a send already under way
+        /// when it passes is waited out.
         /// </summary>
         private void RaiseWriteFlagAndWait()
         {
@@ -248,6 +257,13 @@ namespace Valvalix.HardwareAPI.Transport
 
                 if (m_WriteStopwatch.Elapsed <= writeTimeout) continue;
                 m_WriteStopwatch.Stop();
+                // Takes the message back unless Send has sent it, so it is not sent later and the
+                // next write does not refill the buffer while it goes out.
+                lock (m_SendMutex)
+                {
+                    if (!m_WriteFlag) break;
+                    m_WriteFlag = false;
+                }
                 throw new WriteException(this, "Write timeout.");
             }
             m_WriteStopwatch.Stop();
@@ -286,8 +302,9 @@ namespace Valvalix.HardwareAPI.Transport
         protected T WaitForReceive<T>(ref T? nullablePayload, object nullablePayloadMutex, CancellationToken token = default) where T : struct
         {
             // A caller token is linked with the bus token so that either one can cancel the wait.
+            CancellationTokenSource linkedSource = null;
             if(token == default) token = m_CancellationToken;
-            else token = CancellationTokenSource.CreateLinkedTokenSource(m_CancellationToken, token).Token;
+            else token = (linkedSource = CancellationTokenSource.CreateLinkedTokenSource(m_CancellationToken, token)).Token;
 
             var stopwatch = new System.Diagnostics.Stopwatch();
             stopwatch.Start();
@@ -321,6 +338,7 @@ namespace Valvalix.HardwareAPI.Transport
             finally
             {
                 stopwatch.Stop();
+                linkedSource?.Dispose();
             }
         }
         
@@ -330,8 +348,9 @@ namespace Valvalix.HardwareAPI.Transport
         /// </summary>
         protected void WaitForReceive<T>(ref T response, CancellationToken token = default) where T : VariegatedResponse
         {
+            CancellationTokenSource linkedSource = null;
             if(token == default) token = m_CancellationToken;
-            else token = CancellationTokenSource.CreateLinkedTokenSource(m_CancellationToken, token).Token;
+            else token = (linkedSource = CancellationTokenSource.CreateLinkedTokenSource(m_CancellationToken, token)).Token;
             
             var stopwatch = new System.Diagnostics.Stopwatch();
             stopwatch.Start();
@@ -359,6 +378,7 @@ namespace Valvalix.HardwareAPI.Transport
             finally
             {
                 stopwatch.Stop();
+                linkedSource?.Dispose();
             }
         }
     }

@@ -223,6 +223,7 @@ namespace Valvalix.HardwareAPI.Transport
             {
                 // ignored
             }
+            m_Lock.Dispose();
         }
 
         public class MessageBusException : Exception

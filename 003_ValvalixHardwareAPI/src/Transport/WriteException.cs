@@ -8,10 +8,10 @@ namespace Valvalix.HardwareAPI.Transport
         public Exception innerException { get; }
 
         /// <summary>
-        /// The inner exception is kept in its own property and is not passed to the base, so
-        /// Exception.InnerException stays null.
+        /// The inner exception is kept in its own property and is also passed to the base, so
+        /// Exception.InnerException holds it too.
         /// </summary>
-        public WriteException(IMessageBus messageBus, string message, Exception innerException = null) : base(message)
+        public WriteException(IMessageBus messageBus, string message, Exception innerException = null) : base(message, innerException)
         {
             this.messageBus = messageBus;
             this.innerException = innerException;

@@ -54,9 +54,10 @@ namespace Valvalix.HardwareAPI.Runtime.Kinematics
             h1.x = p.L1 * dotResult * H.x;
             h1.y = p.L1 * dotResult * H.y;
             double crossResult = Sqrt(1 - dotResult * dotResult);
-            double h1Length = Sqrt(h1.x * h1.x + h1.y * h1.y);
-            h2.x = -p.L1 * crossResult * h1.y / h1Length;
-            h2.y = p.L1 * crossResult * h1.x / h1Length;
+            // h2 is perpendicular to H itself: h1 points against H when the angle at Pa is
+            // obtuse, and is zero when it is right.
+            h2.x = -p.L1 * crossResult * H.y;
+            h2.y = p.L1 * crossResult * H.x;
             Pee = (Pa.x + h1.x + h2.x, Pa.y + h1.y + h2.y);
             return solution;
         }

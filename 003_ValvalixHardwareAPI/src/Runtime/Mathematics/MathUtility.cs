@@ -193,8 +193,8 @@ namespace Valvalix.HardwareAPI.Runtime.Mathematics
         }
 
         /// <summary>
-        /// Negates the vector part and scales by 1/|q|. That is the true inverse only for unit
-        /// quaternions, where it equals the conjugate; otherwise divide by |q|² instead.
+        /// Negates the vector part and scales by 1/|q|², which gives the inverse of any non-zero
+        /// quaternion; for unit quaternions it equals the conjugate.
         /// </summary>
         public static (float x, float y, float z, float w) InverseQuaternion(in (float x, float y, float z, float w) q)
         {
@@ -202,7 +202,7 @@ namespace Valvalix.HardwareAPI.Runtime.Mathematics
             // A zero quaternion is returned unchanged rather than producing NaN.
             if (length != 0)
             {
-                float inverseLength = 1.0f / length;
+                float inverseLength = 1.0f / (length * length);
                 return (q.x * -inverseLength, q.y * -inverseLength, q.z * -inverseLength, q.w * inverseLength);
             }
             else return q;
@@ -223,18 +223,18 @@ namespace Valvalix.HardwareAPI.Runtime.Mathematics
             public static string Label(string label, int labelWidth = DEFAULT_LABEL_WIDTH) => (label + ": ").PadRight(labelWidth, ' ');
             public static string Format(double n, int precision)
             {
-                // With precision 3 the format is "0.000" and the minimum width is 5, so 1.5 prints
-                // as "1.500". Negative numbers or values of 10 and up are wider and lose
-                // alignment.
+                // With precision 3 the format is "0.000" and the minimum width is 5, padded to 6,
+                // so 1.5 prints as " 1.500". Values of -10 and below or of 10 and up are wider and
+                // lose alignment.
                 string format = "0." + new string('0', precision);
                 // There is no separating space: column gaps come only from PadLeft, so wide values
                 // run into each other.
-                return n.ToString(format).PadLeft(precision + 2, ' ');
+                return n.ToString(format).PadLeft(precision + 3, ' ');
             }
             public static string Format(float n, int precision)
             {
                 string format = "0." + new string('0', precision);
-                return n.ToString(format).PadLeft(precision + 2, ' ');
+                return n.ToString(format).PadLeft(precision + 3, ' ');
             }
 
             public static string Format(string label, double n, int precision = DEFAULT_PRECISION, int labelWidth = DEFAULT_LABEL_WIDTH) => Label(label, labelWidth) + Format(n, precision);
