@@ -212,7 +212,8 @@ namespace Valvalix.Tests.Devices
             Assert.Throws<ArgumentException>(() => new Inverse3("not-a-port"));
 
             using var device = new Inverse3(Path.Combine(Path.GetTempPath(), "none", "COM9"));
-            Assert.Equal(DeviceStatus.Faulted, device.status);
+            // The loop retries at once, so the status passes through OpeningConnection.
+            Assert.True(StandIn.WaitFor(() => device.status == DeviceStatus.Faulted));
             Assert.NotNull(device.exception);
         }
     }
