@@ -1457,7 +1457,7 @@ namespace Valvalix.HardwareAPI
         private static DataModel.CursorState SolveCursorState(in Kinematics kinematics, in DataModel.JointStates jointStates,
     in float[] angles, in float[] angularVelocities)
         {
-            // The buffers are filled from the joint states: the solver loop's hold its last inverse solve.
+            // The buffers are filled from the joint states; before this they held the solver loop's last inverse solve.
             (angles[0], angles[1], angles[2]) = jointStates.angles;
             (angularVelocities[0], angularVelocities[1], angularVelocities[2]) = jointStates.angularVelocities;
             var position     = kinematics.ForwardKinematics(angles);
