@@ -1,4 +1,4 @@
-/* Stand-in for the native library valvalix-inverse-c and its device service, for tests and the example: written from the calls in 005_ValvalixInverse/src/Runtime.cs, it keeps one simulated Inverse3 and one VerseGrip in process and answers requests on a per-client reply queue. */
+/* Stand-in for the native library valvalix-inverse-c and its device service, for tests and the example: written from the calls in Valvalix.Inverse/src/Runtime.cs, it keeps one simulated Inverse3 and one VerseGrip in process and answers requests on a per-client reply queue. */
 #include <pthread.h>
 #include <stdbool.h>
 #include <stdint.h>
@@ -10,7 +10,7 @@
 
 enum { OK = 0, ERR_UNKNOWN = 1, ERR_TIMEOUT = 2 };
 
-/* Same numbers as PollType in 005_ValvalixInverse/src/Enums.cs. */
+/* Same numbers as PollType in Valvalix.Inverse/src/Enums.cs. */
 enum {
     P_NIL, P_PONG, P_DISCONNECTED, P_DEVICE_AVAILABLE, P_DEVICE_REMOVED, P_DEVICE_OPENED,
     P_DEVICE_CLOSED, P_STATUS_UPDATE_INVERSE, P_STATUS_UPDATE_VERSEGRIP, P_FIRMWARE, P_CURSOR,
@@ -28,7 +28,7 @@ enum { HAND_RIGHT = 2 };
 #define MASS 0.1f    /* cursor mass, kg */
 #define INERTIA 0.01f
 
-/* The structs below mirror 005_ValvalixInverse/src/Structs.cs field for field. */
+/* The structs below mirror Valvalix.Inverse/src/Structs.cs field for field. */
 typedef struct { float x, y, z; } vec3;
 typedef struct { float x, y, z, w; } quat;
 typedef struct { uint8_t type; uint64_t owner_cid; } device_t;
