@@ -9,13 +9,12 @@ namespace Valvalix.IO
         public static void CleanDirectory( in string path )
         {
             // The files directly under path are deleted; subfolders and their contents are left alone.
-            string dirname = path;
             // An empty or null path deletes nothing.
-            if ( !string.IsNullOrWhiteSpace( dirname ) )
+            if ( !string.IsNullOrWhiteSpace( path ) )
             {
-                if ( System.IO.Directory.Exists( dirname ) )
+                if ( System.IO.Directory.Exists( path ) )
                 {
-                    string[] fileNames = System.IO.Directory.GetFiles( dirname );
+                    string[] fileNames = System.IO.Directory.GetFiles( path );
                     foreach ( string filename in fileNames )
                     {
                         // Any file that is locked or read-only throws here and stops the loop,
@@ -90,7 +89,7 @@ namespace Valvalix.IO
         }
 
         /// <summary>
-        /// CReate a file containing text.
+        /// Create a file containing text.
         /// </summary>
         /// <param name="path"></param>
         /// <param name="options"></param>
