@@ -57,8 +57,8 @@ namespace Valvalix.IO.Sockets
             Port = port;
             // This connects to the first address the local host name resolves to, not to loopback;
             // that address may be IPv6, and the socket family follows it.
-            var hostIpv4 = System.Net.Dns.GetHostEntry( System.Net.Dns.GetHostName() );
-            System.Net.IPAddress localAddress = hostIpv4.AddressList[0];
+            var hostEntry = System.Net.Dns.GetHostEntry( System.Net.Dns.GetHostName() );
+            System.Net.IPAddress localAddress = hostEntry.AddressList[0];
             System.Net.IPEndPoint endPoint = new System.Net.IPEndPoint( localAddress, port );
 
             try
