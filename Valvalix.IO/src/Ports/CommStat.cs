@@ -1,6 +1,4 @@
 using System.Runtime.InteropServices;
-using System.Security.Permissions;
-using Microsoft.Win32.SafeHandles;
 
 namespace Valvalix.IO.Ports
 {

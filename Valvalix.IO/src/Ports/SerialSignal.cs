@@ -1,6 +1,4 @@
 using System;
-using System.Security.Permissions;
-using Microsoft.Win32.SafeHandles;
 
 namespace Valvalix.IO.Ports
 {
