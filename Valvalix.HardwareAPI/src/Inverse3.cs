@@ -1031,7 +1031,7 @@ namespace Valvalix.HardwareAPI
             SetStatus(DeviceStatus.GettingDeviceInfo);
 
             // The wakeup gets a longer timeout than the follow-up requests.
-            deviceInfo = (DeviceInfo)Timeout(token, messageBus.DeviceWakeupRequest, 100);
+            deviceInfo = Timeout(token, messageBus.DeviceWakeupRequest, 100);
         }
 
 
@@ -1061,7 +1061,7 @@ namespace Valvalix.HardwareAPI
                 this.name = name;
             else
             {
-                var task = RestAPI.GetDeviceName((int)deviceInfo.deviceId);
+                var task = RestAPI.GetDeviceName(deviceInfo.deviceId);
 
                 try
                 {
@@ -2150,7 +2150,7 @@ namespace Valvalix.HardwareAPI
                 try
                 {
                     // The device's reply, not the requested value, is stored and returned.
-                    gravityCompensation = (GravityCompensation)messageBus.SetGravityCompensationRequest(gravityCompensation);
+                    gravityCompensation = messageBus.SetGravityCompensationRequest(gravityCompensation);
 
                     SharedWrite(in m_DataModel.configState.mutex, ref m_DataModel.configState.value.gravityCompensation, in gravityCompensation, ref m_DataModel.configState.timestamp, DateTime.Now);
                     return gravityCompensation;
@@ -2177,7 +2177,7 @@ namespace Valvalix.HardwareAPI
 
                 try
                 {
-                    torqueScaling = (TorqueScaling)messageBus.SetTorqueScalingRequest(torqueScaling);
+                    torqueScaling = messageBus.SetTorqueScalingRequest(torqueScaling);
 
                     SharedWrite(in m_DataModel.configState.mutex, ref m_DataModel.configState.value.torqueScaling, in torqueScaling, ref m_DataModel.configState.timestamp, DateTime.Now);
                     return torqueScaling;

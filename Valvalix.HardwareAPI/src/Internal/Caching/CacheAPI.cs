@@ -99,9 +99,7 @@ namespace Valvalix.HardwareAPI.Internal.Caching
 #pragma warning disable RECS0022
 		    try
 			{
-			    // The cast to OrientationCacheEntry is a user-defined conversion declared outside
-			    // these files.
-			    s_OrientationCalibrationTable.SetEntry(deviceInfo, (OrientationCacheEntry)calibration);
+			    s_OrientationCalibrationTable.SetEntry(deviceInfo, calibration);
 		    }
 		    catch (Exception)
 		    {
@@ -116,7 +114,7 @@ namespace Valvalix.HardwareAPI.Internal.Caching
 		    // calibration set to default.
 		    if (s_OrientationCalibrationTable.TryGetEntry(deviceInfo, out OrientationCacheEntry entry))
 		    {
-			    calibration = ((float x, float y, float z, float w))entry;
+			    calibration = entry;
 			    return true;
 		    }
 

@@ -181,7 +181,7 @@ namespace Valvalix.HardwareAPI.Internal.Detection
 			SetStatus(endpoint, ScanTaskStatus.Busy_GetName_Remote);
 			try
 			{
-				name = Wait(RestAPI.GetDeviceName((int)deviceInfo.deviceId), NAME_TIMEOUT);
+				name = Wait(RestAPI.GetDeviceName(deviceInfo.deviceId), NAME_TIMEOUT);
 			}
 			catch (Exception)
 			{
