@@ -239,9 +239,6 @@ namespace Valvalix.HardwareAPI
 
                 var (control, controlTimestamp) = SharedRead(m_DataModel.control.mutex, ref m_DataModel.control.value, ref m_DataModel.control.timestamp);
                 
-                var userDataBuffer = new float[byte.MaxValue];
-                var colorBuffer = new float[3];
-  
                 Stopwatch stopwatch = new Stopwatch();
 
                 // A TimeSpan tick is 100 ns, so 10,000,000 ticks make one second. At the default
@@ -314,9 +311,6 @@ namespace Valvalix.HardwareAPI
         {          
             var (control, controlTimestamp) = SharedRead(m_DataModel.control.mutex, ref m_DataModel.control.value, ref m_DataModel.control.timestamp);
                 
-            var userDataBuffer = new float[byte.MaxValue];
-            var colorBuffer = new float[3];
-
             Stopwatch stopwatch = new Stopwatch();
 
             TimeSpan idealCycle = TimeSpan.FromTicks(10000000 / control.wiredIoRate);
@@ -350,8 +344,6 @@ namespace Valvalix.HardwareAPI
                     continue; 
                 }
 
-                var mb = messageBus;
-
                 WithReadLock(m_DataModel.state.mutex, () => {
                     // The request buffer holds byte.MaxValue (255) bytes, and the length is sent
                     // as a single byte, so at most the first 255 bytes are sent.
@@ -366,11 +358,11 @@ namespace Valvalix.HardwareAPI
                 // flushes the stream and, on a serial link, drops both port buffers so the next
                 // request starts from an empty line.
                 try {
-                    responsePayload = mb.HandleStateRequestWithBufferedResponse(bufferedRequestPayload);
+                    responsePayload = messageBus.HandleStateRequestWithBufferedResponse(bufferedRequestPayload);
                 } 
                 catch (MessageBus.MessageBusException) {
                     cancellationToken.WaitHandle.WaitOne(20);
-                    mb.stream.Flush();
+                    messageBus.stream.Flush();
                     if(connection is SerialConnection serialConnection)
                     {
                         serialConnection.serialPort.DiscardInBuffer();

@@ -1127,15 +1127,11 @@ namespace Valvalix.HardwareAPI
             payload.forceY = cursorForce.Item2;
             payload.forceZ = cursorForce.Item3;
             var endEffectorStates = messageBus.EndEffectorForceRequest(payload);
-            // These are read-only aliases for passing on by reference. No copy of the control
-            // snapshot is made.
-            ref readonly var k = ref kinematics;
-            ref readonly var c = ref control;
             // The timestamp is taken after the device reply, so it marks when the state was
             // received.
             long ts = DateTime.Now.Ticks;
 
-            PushCursorState(in k, in c, endEffectorStates, in ts, ref angles, ref angularVelocities);
+            PushCursorState(in kinematics, in control, endEffectorStates, in ts, ref angles, ref angularVelocities);
         }
 
 
@@ -1149,11 +1145,9 @@ namespace Valvalix.HardwareAPI
             payload.positionY = cursorPosition.Item2;
             payload.positionZ = cursorPosition.Item3;
             var endEffectorStates = messageBus.EndEffectorPositionRequest(payload);
-            ref readonly var k = ref kinematics;
-            ref readonly var c = ref control;
             long ts = DateTime.Now.Ticks;
 
-            PushCursorState(in k, in c, endEffectorStates, in ts, ref angles, ref angularVelocities);
+            PushCursorState(in kinematics, in control, endEffectorStates, in ts, ref angles, ref angularVelocities);
         }
 
 
@@ -1167,11 +1161,9 @@ namespace Valvalix.HardwareAPI
             payload.motor2Torque = jointTorques.Item2;
             payload.motor3Torque = jointTorques.Item3;
             var states = messageBus.JointTorquesRequest(payload);
-            ref readonly var k = ref kinematics;
-            ref readonly var c = ref control;
             long ts = DateTime.Now.Ticks;
 
-            PushJointStates(in k, in c, states, in ts, in angles, in angularVelocities);
+            PushJointStates(in kinematics, in control, states, in ts, in angles, in angularVelocities);
         }
 
 
@@ -1185,11 +1177,9 @@ namespace Valvalix.HardwareAPI
             payload.motor2Angle = jointAngles.Item2;
             payload.motor3Angle = jointAngles.Item3;
             var states = messageBus.JointAnglesRequest(payload);
-            ref readonly var k = ref kinematics;
-            ref readonly var c = ref control;
             long ts = DateTime.Now.Ticks;
 
-            PushJointStates(in k, in c, states, in ts, in angles, in angularVelocities);
+            PushJointStates(in kinematics, in control, states, in ts, in angles, in angularVelocities);
         }
 
 
@@ -1462,13 +1452,12 @@ namespace Valvalix.HardwareAPI
             (angularVelocities[0], angularVelocities[1], angularVelocities[2]) = jointStates.angularVelocities;
             var position     = kinematics.ForwardKinematics(angles);
             var velocity     = kinematics.VelocityCalculation(angles, angularVelocities);
-            var cursorState     = new DataModel.CursorState
+            return new DataModel.CursorState
             {
                 type     = StateType.Solved,
                 position = position,
                 velocity = velocity
             };
-            return cursorState;
         }
 
 
@@ -1482,25 +1471,23 @@ namespace Valvalix.HardwareAPI
             if(solved)
             {
                 kinematics.AngularVelocityCalculation(in angles, out _, out _, in cursorState.velocity, ref angularVelocities);
-                var jointStates = new DataModel.JointStates
+                return new DataModel.JointStates
                 {
                     type       = StateType.Solved,
                     angles     = (angles[0], angles[1], angles[2]),
                     angularVelocities = (angularVelocities[0], angularVelocities[1], angularVelocities[2])
                 };
-                return jointStates;
             }
             else
             {
                 // A failed solve is published as NaN with type FailedToSolve rather than keeping
                 // the last good angles.
-                var jointStates = new DataModel.JointStates
+                return new DataModel.JointStates
                 {
                     type       = StateType.FailedToSolve,
                     angles     = (float.NaN, float.NaN, float.NaN),
                     angularVelocities = (float.NaN, float.NaN, float.NaN)
                 };
-                return jointStates;
             }
         }
 
@@ -2123,7 +2110,6 @@ namespace Valvalix.HardwareAPI
 
                 try
                 {
-                    var messageBus = this.messageBus;
                     return OrientationQuery(messageBus);
                 }
                 catch(Exception exception)

@@ -27,7 +27,7 @@ namespace Valvalix.HardwareAPI.Devices
 
             // Convert.ToDouble accepts both integer and floating JSON numbers, so a value written
             // as 2 reads back as 2.0.
-            var parameters = new PantographOffsets
+            return new PantographOffsets
             {
                 ap = Convert.ToDouble(ap.Value),
                 l1 = Convert.ToDouble(l1.Value),
@@ -35,8 +35,6 @@ namespace Valvalix.HardwareAPI.Devices
                 l2 = Convert.ToDouble(l2.Value),
                 L2 = Convert.ToDouble(L2.Value)
             };
-
-            return parameters;
         }
 
         private FrameOffsets ReadFrameOffsets(JObject frameOffsetsObject)
@@ -46,15 +44,13 @@ namespace Valvalix.HardwareAPI.Devices
             var theta = (JValue)frameOffsetsObject["theta"];
             var alpha = (JValue)frameOffsetsObject["alpha"];
 
-            var parameters = new FrameOffsets
+            return new FrameOffsets
             {
                 d = Convert.ToDouble(d.Value),
                 a = Convert.ToDouble(a.Value),
                 theta = Convert.ToDouble(theta.Value),
                 alpha = Convert.ToDouble(alpha.Value)
             };
-
-            return parameters;
         }
 
         /// <summary>

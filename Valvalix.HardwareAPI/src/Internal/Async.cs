@@ -175,8 +175,7 @@ namespace Valvalix.HardwareAPI.Internal
 			TimeSpan toElapsed = (duration - stopwatch.Elapsed);
 			if ( toElapsed > margin )
 			{
-				var cancellationToken = token;
-				cancellationToken.WaitHandle.WaitOne( toElapsed - margin );
+				token.WaitHandle.WaitOne( toElapsed - margin );
 			}
 			while ( stopwatch.Elapsed < duration && !token.IsCancellationRequested );
 			TimeSpan elapsed = stopwatch.Elapsed;

@@ -147,8 +147,7 @@ namespace Valvalix.HardwareAPI.Internal.Caching
 			// counts as a miss.
 			using (var reader = new StreamReader(OpenReadWrite(key, CacheFileType.Text, flags)))
 			{
-				var text = reader.ReadToEnd();
-				return text;
+				return reader.ReadToEnd();
 			}
 		}
 
@@ -211,8 +210,7 @@ namespace Valvalix.HardwareAPI.Internal.Caching
 			using (var reader = new StreamReader(OpenReadWrite(key, CacheFileType.Json, flags)))
 			{
 				var json = reader.ReadToEnd();
-				var value = JsonConvert.DeserializeObject<T>(json);
-				return value;
+				return JsonConvert.DeserializeObject<T>(json);
 			}
 		}
 

@@ -36,9 +36,7 @@ namespace Valvalix.HardwareAPI.Internal.Remote
             {
                 string json = await responseMessage.Content.ReadAsStringAsync();
                 responseMessage.Dispose();
-                GetResponse<T> response = JsonConvert.DeserializeObject<GetResponse<T>>(json);
-
-                return response;
+                return JsonConvert.DeserializeObject<GetResponse<T>>(json);
             }
 
             throw new RestAPIResponseException(responseMessage);
@@ -53,9 +51,7 @@ namespace Valvalix.HardwareAPI.Internal.Remote
             {
                 string json = await responseMessage.Content.ReadAsStringAsync();
                 responseMessage.Dispose();
-                FindResponse<T> response = JsonConvert.DeserializeObject<FindResponse<T>>(json);
-
-                return response;
+                return JsonConvert.DeserializeObject<FindResponse<T>>(json);
             }
 
             throw new RestAPIResponseException(responseMessage);
