@@ -244,7 +244,7 @@ namespace Valvalix.HardwareAPI
                 // A TimeSpan tick is 100 ns, so 10,000,000 ticks make one second. At the default
                 // 50 Hz this gives 200,000 ticks (20 ms) per cycle, and removing one tick leaves
                 // 199,999.
-                TimeSpan idealCycle = TimeSpan.FromTicks(10000000 / control.wirelessIoRate);
+                TimeSpan idealCycle = TimeSpan.FromTicks(TimeSpan.TicksPerSecond / control.wirelessIoRate);
                 TimeSpan minimumCycle = TimeSpan.FromMilliseconds(1);
                 idealCycle -= TimeSpan.FromTicks(1);
 
@@ -266,7 +266,7 @@ namespace Valvalix.HardwareAPI
                     // last read. A rate change then takes effect on the next cycle without taking
                     // a lock on every pass.
                     if (SharedReadDiff(m_DataModel.control.mutex, ref m_DataModel.control.value, ref m_DataModel.control.timestamp, controlTimestamp, out control))
-                        idealCycle = TimeSpan.FromTicks(10000000 / control.wirelessIoRate);
+                        idealCycle = TimeSpan.FromTicks(TimeSpan.TicksPerSecond / control.wirelessIoRate);
 
                     // While paused, the loop sends and reads nothing. It wakes every 100 ms to
                     // check for cancellation and for a resume.
@@ -313,7 +313,7 @@ namespace Valvalix.HardwareAPI
                 
             Stopwatch stopwatch = new Stopwatch();
 
-            TimeSpan idealCycle = TimeSpan.FromTicks(10000000 / control.wiredIoRate);
+            TimeSpan idealCycle = TimeSpan.FromTicks(TimeSpan.TicksPerSecond / control.wiredIoRate);
             TimeSpan minimumCycle = TimeSpan.FromMilliseconds(1);
             idealCycle -= TimeSpan.FromTicks(1);
 
@@ -336,7 +336,7 @@ namespace Valvalix.HardwareAPI
                 }
 
                 if (SharedReadDiff(m_DataModel.control.mutex, ref m_DataModel.control.value, ref m_DataModel.control.timestamp, controlTimestamp, out control))
-                    idealCycle = TimeSpan.FromTicks(10000000 / control.wiredIoRate);
+                    idealCycle = TimeSpan.FromTicks(TimeSpan.TicksPerSecond / control.wiredIoRate);
             
                 if (control.paused)
                 {

@@ -78,7 +78,7 @@ namespace Valvalix.HardwareAPI
             /// <summary>
             /// 0x40 equals IDLE, so IdleHold = 0x40 | 0x80 = 192.
             /// </summary>
-            Idle            = 0x40,
+            Idle            = IDLE,
             IdleHold        = Idle | HOLD,
             Setup           = SETUP,
             CursorForce     = CURSOR_SPACE | THIRD_ORDER,
@@ -1511,7 +1511,7 @@ namespace Valvalix.HardwareAPI
                 }
 
                 if(SharedReadDiff(in m_DataModel.control.mutex, ref m_DataModel.control.value, ref m_DataModel.control.timestamp, in localControlTimestamp, out localControlData))
-                    loopTimeSpan = TimeSpan.FromTicks(10_000_000 / localControlData.solveRate);
+                    loopTimeSpan = TimeSpan.FromTicks(TimeSpan.TicksPerSecond / localControlData.solveRate);
 
                 if(localControlData.paused)
                     cancellationToken.WaitHandle.WaitOne(100);
@@ -1577,7 +1577,7 @@ namespace Valvalix.HardwareAPI
                 }
 
                 if(SharedReadDiff(in m_DataModel.control.mutex, ref m_DataModel.control.value, ref m_DataModel.control.timestamp, in localControlTimestamp, out localControlData))
-                    loopTimeSpan = TimeSpan.FromTicks(10_000_000 / localControlData.storeRate);
+                    loopTimeSpan = TimeSpan.FromTicks(TimeSpan.TicksPerSecond / localControlData.storeRate);
 
                 if(localControlData.paused)
                     cancellationToken.WaitHandle.WaitOne(100);
@@ -1728,7 +1728,7 @@ namespace Valvalix.HardwareAPI
 
             var loopStopwatch = new Stopwatch();
 
-            var loopTimeSpan = TimeSpan.FromTicks(10_000_000 / localConfigData.ioRate);
+            var loopTimeSpan = TimeSpan.FromTicks(TimeSpan.TicksPerSecond / localConfigData.ioRate);
             // Period in 100 ns ticks: at 8000 Hz, 10_000_000 / 8000 = 1250 ticks, trimmed here to
             // 1249. Only this starting period is trimmed. The recomputed period below is not, so
             // any control change drops the one-tick trim.
@@ -1752,7 +1752,7 @@ namespace Valvalix.HardwareAPI
                 }
 
                 if(SharedReadDiff(in m_DataModel.control.mutex, ref m_DataModel.control.value, ref m_DataModel.control.timestamp, in localConfigTimestamp, out localConfigData))
-                    loopTimeSpan = TimeSpan.FromTicks( 10_000_000 / ( localConfigData.adaptiveIoRate.enabled ? localConfigData.adaptiveIoRate.adjustedTarget : localConfigData.ioRate ) );
+                    loopTimeSpan = TimeSpan.FromTicks( TimeSpan.TicksPerSecond / ( localConfigData.adaptiveIoRate.enabled ? localConfigData.adaptiveIoRate.adjustedTarget : localConfigData.ioRate ) );
 
                 if(localConfigData.paused)
                     cancellationToken.WaitHandle.WaitOne(100);
