@@ -40,13 +40,13 @@ namespace Valvalix.HardwareAPI.Internal
 		}
 
 		[MethodImpl( MethodImplOptions.AggressiveInlining )]
-		public static void SharedWrite<T>( in ReaderWriterLockSlim mutex, ref T s, in T v, ref DateTime ts, in long tsv )
+		public static void SharedWrite<T>( in ReaderWriterLockSlim mutex, ref T field, in T value, ref DateTime timestamp, in long ticks )
 		{
 			mutex.EnterWriteLock();
 			try
 			{
-				s = v;
-				ts = new DateTime( tsv );
+				field = value;
+				timestamp = new DateTime( ticks );
 			}
 			finally
 			{
@@ -55,12 +55,12 @@ namespace Valvalix.HardwareAPI.Internal
 		}
 
 		[MethodImpl( MethodImplOptions.AggressiveInlining )]
-		public static void SharedWrite<T>( in ReaderWriterLockSlim mutex, ref T s, in T v )
+		public static void SharedWrite<T>( in ReaderWriterLockSlim mutex, ref T field, in T value )
 		{
 			mutex.EnterWriteLock();
 			try
 			{
-				s = v;
+				field = value;
 			}
 			finally
 			{
@@ -69,13 +69,13 @@ namespace Valvalix.HardwareAPI.Internal
 		}
 
 		[MethodImpl( MethodImplOptions.AggressiveInlining )]
-		public static void SharedWrite<T>( in ReaderWriterLockSlim mutex, ref T s, in T v, ref DateTime sts, in DateTime vts )
+		public static void SharedWrite<T>( in ReaderWriterLockSlim mutex, ref T field, in T value, ref DateTime timestamp, in DateTime valueTimestamp )
 		{
 			mutex.EnterWriteLock();
 			try
 			{
-				s = v;
-				sts = vts;
+				field = value;
+				timestamp = valueTimestamp;
 			}
 			finally
 			{
@@ -84,7 +84,7 @@ namespace Valvalix.HardwareAPI.Internal
 		}
 
 		[MethodImpl( MethodImplOptions.AggressiveInlining )]
-		public static void SharedSimultaneousWrite<T1, T2>( in ReaderWriterLockSlim mutex1, ref T1 s1, in T1 v1, ref DateTime ts1, in long tsv1, in ReaderWriterLockSlim mutex2, ref T2 s2, in T2 v2, ref DateTime ts2, in long tsv2 )
+		public static void SharedSimultaneousWrite<T1, T2>( in ReaderWriterLockSlim mutex1, ref T1 field1, in T1 value1, ref DateTime timestamp1, in long ticks1, in ReaderWriterLockSlim mutex2, ref T2 field2, in T2 value2, ref DateTime timestamp2, in long ticks2 )
 		{
 			mutex1.EnterWriteLock();
 			try
@@ -92,10 +92,10 @@ namespace Valvalix.HardwareAPI.Internal
 				mutex2.EnterWriteLock();
 				try
 				{
-					s1 = v1;
-					ts1 = new DateTime( tsv1 );
-					s2 = v2;
-					ts2 = new DateTime( tsv2 );
+					field1 = value1;
+					timestamp1 = new DateTime( ticks1 );
+					field2 = value2;
+					timestamp2 = new DateTime( ticks2 );
 				}
 				finally
 				{
@@ -109,12 +109,12 @@ namespace Valvalix.HardwareAPI.Internal
 		}
 
 		[MethodImpl( MethodImplOptions.AggressiveInlining )]
-		public static T SharedRead<T>( in ReaderWriterLockSlim mutex, ref T s )
+		public static T SharedRead<T>( in ReaderWriterLockSlim mutex, ref T field )
 		{
 			mutex.EnterReadLock();
 			try
 			{
-				return s;
+				return field;
 			}
 			finally
 			{
@@ -123,14 +123,14 @@ namespace Valvalix.HardwareAPI.Internal
 		}
 
 		[MethodImpl( MethodImplOptions.AggressiveInlining )]
-		public static bool SharedReadDiff<T>( in ReaderWriterLockSlim mutex, ref T s, ref DateTime ts, in DateTime tx, out T x )
+		public static bool SharedReadDiff<T>( in ReaderWriterLockSlim mutex, ref T field, ref DateTime timestamp, in DateTime lastTimestamp, out T value )
 		{
 			mutex.EnterReadLock();
 			try
 			{
-				x = s;
-				bool result = ts > tx;
-				ts = tx;
+				value = field;
+				bool result = timestamp > lastTimestamp;
+				timestamp = lastTimestamp;
 				return result;
 			}
 			finally
@@ -140,12 +140,12 @@ namespace Valvalix.HardwareAPI.Internal
 		}
 
 		[MethodImpl( MethodImplOptions.AggressiveInlining )]
-		public static (T value, DateTime ts) SharedRead<T>( in ReaderWriterLockSlim mutex, ref T s, ref DateTime ts )
+		public static (T value, DateTime ts) SharedRead<T>( in ReaderWriterLockSlim mutex, ref T field, ref DateTime timestamp )
 		{
 			mutex.EnterReadLock();
 			try
 			{
-				return (s, ts);
+				return (field, timestamp);
 			}
 			finally
 			{
@@ -154,13 +154,13 @@ namespace Valvalix.HardwareAPI.Internal
 		}
 
 		[MethodImpl( MethodImplOptions.AggressiveInlining )]
-		public static ((T1 value, DateTime ts) a, (T2 value, DateTime ts) b) SharedSimultaneousRead<T1, T2>( in ReaderWriterLockSlim mutex1, ref T1 s1, ref DateTime ts1, in ReaderWriterLockSlim mutex2, ref T2 s2, ref DateTime ts2 )
+		public static ((T1 value, DateTime ts) a, (T2 value, DateTime ts) b) SharedSimultaneousRead<T1, T2>( in ReaderWriterLockSlim mutex1, ref T1 field1, ref DateTime timestamp1, in ReaderWriterLockSlim mutex2, ref T2 field2, ref DateTime timestamp2 )
 		{
 			mutex1.EnterReadLock();
 			mutex2.EnterReadLock();
 			try
 			{
-				return ((s1, ts1), (s2, ts2));
+				return ((field1, timestamp1), (field2, timestamp2));
 			}
 			finally
 			{
@@ -204,11 +204,11 @@ namespace Valvalix.HardwareAPI.Internal
 		}
 
 		[MethodImpl( MethodImplOptions.AggressiveInlining )]
-		public static void ConsumeAndWriteLatest<T>( in ConcurrentQueue<(T Value, long ticks)> q, ReaderWriterLockSlim m, ref T s, ref DateTime ts )
+		public static void ConsumeAndWriteLatest<T>( in ConcurrentQueue<(T Value, long ticks)> queue, ReaderWriterLockSlim mutex, ref T field, ref DateTime timestamp )
 		{
-			if ( TryConsumeAll( in q, out (T Value, long ticks) latest ) )
+			if ( TryConsumeAll( in queue, out (T Value, long ticks) latest ) )
 			{
-				SharedWrite( in m, ref s, latest.Value, ref ts, latest.ticks );
+				SharedWrite( in mutex, ref field, latest.Value, ref timestamp, latest.ticks );
 			}
 		}
 
@@ -253,13 +253,13 @@ namespace Valvalix.HardwareAPI.Internal
 		}
 
 		[MethodImpl( MethodImplOptions.AggressiveInlining )]
-		public static void WithWriteLock( in ReaderWriterLockSlim mutex, in Action action, ref DateTime ts )
+		public static void WithWriteLock( in ReaderWriterLockSlim mutex, in Action action, ref DateTime timestamp )
 		{
 			mutex.EnterWriteLock();
 			try
 			{
 				action();
-				ts = DateTime.Now;
+				timestamp = DateTime.Now;
 			}
 			finally
 			{
