@@ -1303,12 +1303,12 @@ namespace Valvalix.HardwareAPI
         /// </summary>
         private static void EnsureActive(in Inverse3MessageBus messageBus, ref DateTime timestamp, in TimeSpan deviceTimeout)
         {
-            var utcNow = DateTime.Now;
+            var now = DateTime.Now;
 
-            if(utcNow - timestamp > deviceTimeout)
+            if(now - timestamp > deviceTimeout)
                 messageBus.DeviceWakeupRequest();
 
-            timestamp = utcNow;
+            timestamp = now;
         }
 
 

@@ -90,9 +90,9 @@ namespace Valvalix.HardwareAPI.Internal
 
         public override bool TryGetEndpoint(string address, out IEndpoint endpoint)
         {
-            if (TryGetEndpoint(address, out SerialEndpoint seep))
+            if (TryGetEndpoint(address, out SerialEndpoint serialEndpoint))
             {
-                endpoint = seep;
+                endpoint = serialEndpoint;
                 return true;
             }
 

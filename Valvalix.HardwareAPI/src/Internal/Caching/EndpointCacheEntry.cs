@@ -21,10 +21,10 @@ namespace Valvalix.HardwareAPI.Internal.Caching
 		/// Returns a copy with processInfo set to the current process; the argument is a struct
 		/// passed by value and is left unchanged.
 		/// </summary>
-		public static EndpointCacheEntry UpdateProcessInfo(EndpointCacheEntry h)
+		public static EndpointCacheEntry UpdateProcessInfo(EndpointCacheEntry entry)
 		{
-			h.processInfo = ProcessInfoCacheEntry.ForCurrentProcess();
-			return h;
+			entry.processInfo = ProcessInfoCacheEntry.ForCurrentProcess();
+			return entry;
 		}
 
 		string ICacheEntry.GetFileVersion()
