@@ -7,8 +7,7 @@ namespace Valvalix.HardwareAPI
 	{
 		public static void ElevateThreadPriority()
 		{
-			Thread thisThread = Thread.CurrentThread;
-			thisThread.Priority = ThreadPriority.Highest;
+			Thread.CurrentThread.Priority = ThreadPriority.Highest;
 		}
 
 		/// <summary>

@@ -40,8 +40,7 @@ namespace Valvalix.HardwareAPI.Internal.Caching
 		{
 			m_Mutex = new object();
 			m_CancellationTokenSource = new CancellationTokenSource();
-			var cancellationToken = m_CancellationTokenSource.Token;
-			m_StartupTimeTask = StartupUtility.GetStartupTimeAsync(cancellationToken);
+			m_StartupTimeTask = StartupUtility.GetStartupTimeAsync(m_CancellationTokenSource.Token);
 			// Runs once per reader. Only files directly under the root are pruned; table files
 			// live in subdirectories and are checked one at a time on read instead.
 			m_StartupTimeTask.ContinueWith(t =>
