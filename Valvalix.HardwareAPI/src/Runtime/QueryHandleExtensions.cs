@@ -6,8 +6,8 @@ namespace Valvalix.HardwareAPI.Runtime
     /// Turns the try-style lookup into a nullable value, which is null when Select reports no
     /// match.
     /// </summary>
-    public static TValue? Select<TKey, TValue>(this Database.Table<TKey, TValue>.QueryHandle t, TKey key)
+    public static TValue? Select<TKey, TValue>(this Database.Table<TKey, TValue>.QueryHandle queryHandle, TKey key)
       where TValue : struct
-    => t.Select(key, out TValue value) ? value : default(TValue?);
+    => queryHandle.Select(key, out TValue value) ? value : default(TValue?);
   }
 }

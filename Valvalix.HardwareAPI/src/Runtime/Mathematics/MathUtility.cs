@@ -92,17 +92,17 @@ namespace Valvalix.HardwareAPI.Runtime.Mathematics
         /// Inverse through the adjugate over the determinant; the products a–f are shared by the
         /// determinant and three of the cofactors.
         /// </summary>
-        public static Matrix3x3<double> InvertMatrix(in Matrix3x3<double> AAA)
+        public static Matrix3x3<double> InvertMatrix(in Matrix3x3<double> A)
         {
-            double a = AAA[0, 1] * AAA[1, 2];
-            double b = AAA[0, 2] * AAA[1, 1];
-            double c = AAA[0, 0] * AAA[1, 2];
-            double d = AAA[0, 2] * AAA[1, 0];
-            double e = AAA[0, 0] * AAA[1, 1];
-            double f = AAA[0, 1] * AAA[1, 0];
+            double a = A[0, 1] * A[1, 2];
+            double b = A[0, 2] * A[1, 1];
+            double c = A[0, 0] * A[1, 2];
+            double d = A[0, 2] * A[1, 0];
+            double e = A[0, 0] * A[1, 1];
+            double f = A[0, 1] * A[1, 0];
             // Exact comparison with zero only catches a truly singular matrix; a nearly singular
             // one still divides and can yield very large entries.
-            double determinant = e * AAA[2, 2] - c * AAA[2, 1] - f * AAA[2, 2] + a * AAA[2, 0] + d * AAA[2, 1] - b * AAA[2, 0];
+            double determinant = e * A[2, 2] - c * A[2, 1] - f * A[2, 2] + a * A[2, 0] + d * A[2, 1] - b * A[2, 0];
             Matrix3x3<double> result = new();
             // A singular input gives an all-NaN matrix rather than an exception, so callers must
             // check for NaN.
@@ -120,15 +120,15 @@ namespace Valvalix.HardwareAPI.Runtime.Mathematics
             }
             else
             {
-                result[0, 0] = (AAA[1, 1] * AAA[2, 2] - AAA[1, 2] * AAA[2, 1]) / determinant;
+                result[0, 0] = (A[1, 1] * A[2, 2] - A[1, 2] * A[2, 1]) / determinant;
                 result[0, 2] = (a - b) / determinant;
-                result[0, 1] = -(AAA[0, 1] * AAA[2, 2] - AAA[0, 2] * AAA[2, 1]) / determinant;
-                result[1, 0] = -(AAA[1, 0] * AAA[2, 2] - AAA[1, 2] * AAA[2, 0]) / determinant;
-                result[1, 1] = (AAA[0, 0] * AAA[2, 2] - AAA[0, 2] * AAA[2, 0]) / determinant;
+                result[0, 1] = -(A[0, 1] * A[2, 2] - A[0, 2] * A[2, 1]) / determinant;
+                result[1, 0] = -(A[1, 0] * A[2, 2] - A[1, 2] * A[2, 0]) / determinant;
+                result[1, 1] = (A[0, 0] * A[2, 2] - A[0, 2] * A[2, 0]) / determinant;
                 result[1, 2] = -(c - d) / determinant;
-                result[2, 0] = (AAA[1, 0] * AAA[2, 1] - AAA[1, 1] * AAA[2, 0]) / determinant;
+                result[2, 0] = (A[1, 0] * A[2, 1] - A[1, 1] * A[2, 0]) / determinant;
                 result[2, 2] = (e - f) / determinant;
-                result[2, 1] = -(AAA[0, 0] * AAA[2, 1] - AAA[0, 1] * AAA[2, 0]) / determinant;
+                result[2, 1] = -(A[0, 0] * A[2, 1] - A[0, 1] * A[2, 0]) / determinant;
             }
             return result;
         }
