@@ -316,9 +316,8 @@ namespace Valvalix.HardwareAPI.Runtime
                 {
                     if (nullablePayload.HasValue)
                     {
-                        var payload = nullablePayload.Value;
+                        result = nullablePayload.Value;
                         nullablePayload = null;
-                        result = payload;
                         break;
                     }
                 }

@@ -245,7 +245,7 @@ namespace Valvalix.HardwareAPI.Transport
             public object data { get; }
             public ReadLengthException(byte[] sendBuffer, int bytesSent, byte[] receiveBuffer, int bytesReceived, int bytesRead, object data) : base()
             {
-                this.bytesSent = CopyBuffer(sendBuffer, (int)bytesSent);
+                this.bytesSent = CopyBuffer(sendBuffer, bytesSent);
                 this.bytesReceived = CopyBuffer(receiveBuffer, bytesReceived);
                 this.bytesRead = bytesRead;
                 this.data = data;
@@ -272,7 +272,7 @@ namespace Valvalix.HardwareAPI.Transport
             public int expectedDataLength { get; }
             public ReceiveLengthException(byte[] sendBuffer, int bytesSent, byte[] receiveBuffer, int bytesReceived, int expectedDataLength) : base()
             {
-                this.bytesSent = CopyBuffer(sendBuffer, (int)bytesSent);
+                this.bytesSent = CopyBuffer(sendBuffer, bytesSent);
                 this.bytesReceived = CopyBuffer(receiveBuffer, bytesReceived);
                 this.expectedDataLength = expectedDataLength;
             }
