@@ -34,12 +34,12 @@ namespace Valvalix.HardwareAPI.Runtime
       requestWriter.Write(sendStreamWriter, requestData);
       Send();
 
-      int responseHeader = 0;
+      int bufferIndex = 0;
       // The response header fills buffer index 0, so data reading starts at offset 1.
-      headerCode         = ReceiveHeaderByte(responseHeader);
-      responseHeader     = 1;
+      headerCode      = ReceiveHeaderByte(bufferIndex);
+      bufferIndex     = 1;
 
-      ReceiveDataBytes(responseHeader);
+      ReceiveDataBytes(bufferIndex);
 
       // The reader is chosen by the response's header code, not the request's.
       var responseReader = m_MessageReaderTable[headerCode] as IMessageReader<TResponseData>;
