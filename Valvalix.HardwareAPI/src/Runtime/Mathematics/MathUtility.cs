@@ -224,8 +224,8 @@ namespace Valvalix.HardwareAPI.Runtime.Mathematics
             public static string Format(double n, int precision)
             {
                 // With precision 3 the format is "0.000" and the minimum width is 5, padded to 6,
-                // so 1.5 prints as " 1.500". Values of -10 and below or of 10 and up are wider and
-                // lose alignment.
+                // so 1.5 prints as " 1.500". Negative values and values of 10 and up fill the width
+                // with no gap; those of -10 and below or of 100 and up are wider and lose alignment.
                 string format = "0." + new string('0', precision);
                 // There is no separating space: column gaps come only from PadLeft, so wide values
                 // run into each other.
