@@ -17,10 +17,10 @@ namespace Valvalix.HardwareAPI.Interop
         /// Sets processInfo to the current process and returns the changed copy. The argument is a
         /// struct, so the caller's own value stays unchanged.
         /// </summary>
-        public static CacheEntry UpdateProcessInfo(CacheEntry h)
+        public static CacheEntry UpdateProcessInfo(CacheEntry entry)
         {
-            h.processInfo = ProcessInfo.ForCurrentProcess();
-            return h;
+            entry.processInfo = ProcessInfo.ForCurrentProcess();
+            return entry;
         }
     }
 }

@@ -22,11 +22,11 @@ namespace Valvalix.HardwareAPI.Interop
             return Enumerable.Empty<string>();
         }
 
-        public static bool CheckCacheFileVersion(CacheEntry h)
+        public static bool CheckCacheFileVersion(CacheEntry entry)
         {
             // An exact, ordinal match is required, so entries written under any other FILE_VERSION
             // are ignored.
-            return string.Compare(h.fileVersion, CacheEntry.FILE_VERSION) == 0;
+            return string.Compare(entry.fileVersion, CacheEntry.FILE_VERSION) == 0;
         }
 
         public static string GetQualifiedCacheRootForNamespace(string addressNamespace)

@@ -27,9 +27,9 @@ namespace Valvalix.HardwareAPI.Interop
             // process it is expected to work.
             this.mainModuleFile = process.MainModule.FileName;
             this.machineName = process.MachineName;
-            // Uses the same pattern as SystemInformation.DATETIME_FORMAT, with K adding the time
+            // The pattern is SystemInformation.DATETIME_FORMAT, with K adding the time
             // zone offset.
-            this.startTime = process.StartTime.ToString("yyyy/MM/dd HH:mm:ss K");
+            this.startTime = process.StartTime.ToString(SystemInformation.DATETIME_FORMAT);
         }
     }
 }

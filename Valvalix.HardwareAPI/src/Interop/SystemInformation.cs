@@ -26,9 +26,9 @@ namespace Valvalix.HardwareAPI.Interop
         public static void WriteJson<T>(String key, T value)
         {
             var json = JsonConvert.SerializeObject(value, Formatting.Indented);
-            using (var stream = new StreamWriter(OpenWrite(key)))
+            using (var writer = new StreamWriter(OpenWrite(key)))
             {
-                stream.Write(json);
+                writer.Write(json);
             }
         }
 

@@ -90,7 +90,7 @@ namespace Valvalix.HardwareAPI.Interop.Remote
 					m_JsonTextWriter = new JsonTextWriter(m_StreamWriter);
 					throw;
 				}
-				var content = new StringContent(Encoding.UTF8.GetString(m_Buffer, 0, (int)m_Stream.Position), m_Encoding, "application/json");
+				var content = new StringContent(Encoding.UTF8.GetString(m_Buffer, 0, (int)m_Stream.Position), m_Encoding, ContentType.APPLICATION_JSON);
 				// Fire-and-forget. The body is copied into a string first, so the shared buffer
 				// can be reused once the lock is released.
 				m_HttpClient.PostAsync(url, content).ContinueWith(HandleResponse);
