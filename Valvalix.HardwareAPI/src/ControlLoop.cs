@@ -182,10 +182,10 @@ namespace Valvalix.HardwareAPI
         /// </summary>
         public bool Diff(ref long loops)
         {
-            var loops_ = Interlocked.Read(ref m_Loops);
-            if (loops != loops_)
+            var currentLoops = Interlocked.Read(ref m_Loops);
+            if (loops != currentLoops)
             {
-                loops = loops_;
+                loops = currentLoops;
                 return true;
             }
             return false;

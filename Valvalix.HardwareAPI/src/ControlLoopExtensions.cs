@@ -16,7 +16,7 @@ namespace Valvalix.HardwareAPI
         {
             bool complete = false;
             System.Exception exception = null;
-            controlLoop.BreakFor((CancellationToken a, TMessageBus messageBus, ref TState state) =>
+            controlLoop.BreakFor((CancellationToken _, TMessageBus messageBus, ref TState state) =>
             {
                 try
                 {
@@ -50,7 +50,7 @@ namespace Valvalix.HardwareAPI
             T result = default;
             bool complete = false;
             System.Exception exception = null;
-            controlLoop.BreakFor((CancellationToken a, TMessageBus messageBus, ref TState state) =>
+            controlLoop.BreakFor((CancellationToken _, TMessageBus messageBus, ref TState state) =>
             {
                 try
                 {
@@ -85,7 +85,7 @@ namespace Valvalix.HardwareAPI
         {
             bool complete = false;
             System.Exception exception = null;
-            controlLoop.BreakFor((CancellationToken a, TMessageBus messageBus, ref TState state) =>
+            controlLoop.BreakFor((CancellationToken _, TMessageBus messageBus, ref TState state) =>
             {
                 try
                 {

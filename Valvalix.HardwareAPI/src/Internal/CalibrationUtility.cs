@@ -57,7 +57,7 @@ namespace Valvalix.HardwareAPI.Internal
     /// <summary>
     /// Returns the supplied default when the file is missing or cannot be read as T.
     /// </summary>
-    static T Load<T>(Device device, T _default)
+    static T Load<T>(Device device, T defaultValue)
     {
       var key = GetKey(device);
 
@@ -67,7 +67,7 @@ namespace Valvalix.HardwareAPI.Internal
       }
       else
       {
-        return _default;
+        return defaultValue;
       }
     }
 
@@ -94,7 +94,7 @@ namespace Valvalix.HardwareAPI.Internal
     /// </summary>
     internal static void SaveOrientationAsync(Device device, OrientationCalibration calibration)
     {
-      var task = Task.Run(() =>
+      Task.Run(() =>
       {
         Save(device, calibration);
       });
@@ -103,9 +103,9 @@ namespace Valvalix.HardwareAPI.Internal
     internal static OrientationCalibration LoadOrientation(Device device)
     {
       // (0, 0, 0, 1) is the identity quaternion, meaning no correction.
-      var _default = new OrientationCalibration(0, 0, 0, 1);
+      var defaultValue = new OrientationCalibration(0, 0, 0, 1);
 
-      return Load(device, _default);
+      return Load(device, defaultValue);
     }
 
     /// <summary>
@@ -115,9 +115,7 @@ namespace Valvalix.HardwareAPI.Internal
     /// </summary>
     internal static OrientationCalibration CalibrateOrientation(in (float x, float y, float z, float w) orientation, out OrientationCalibration calibration)
     {
-      var inverse = OrientationUtility.InverseQuaternion(orientation);
-
-      return calibration = inverse;
+      return calibration = OrientationUtility.InverseQuaternion(orientation);
     }
   }
 }
