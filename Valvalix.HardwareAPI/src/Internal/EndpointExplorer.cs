@@ -632,9 +632,9 @@ namespace Valvalix.HardwareAPI.Internal
 						// Decode flags
 						var readForce =     (flags & DeviceQueryFlags.Force)           == DeviceQueryFlags.Force;
 						var readSkipExt =   (flags & DeviceQueryFlags.SkipExtended)    == DeviceQueryFlags.SkipExtended;
-						// The name reads inverted: this is true when DontUpdateCache is absent, so
+						// True when DontUpdateCache is absent, so
 						// it is passed straight through as the writeToCache argument.
-						var readDontCache = (flags & DeviceQueryFlags.DontUpdateCache) != DeviceQueryFlags.DontUpdateCache;
+						var writeToCache =  (flags & DeviceQueryFlags.DontUpdateCache) != DeviceQueryFlags.DontUpdateCache;
 						var readForceExt =  (flags & DeviceQueryFlags.ForceExtended)   == DeviceQueryFlags.ForceExtended;
 
 						// Checked before the switch so the conflict is rejected for every poll
@@ -678,7 +678,7 @@ namespace Valvalix.HardwareAPI.Internal
 					            			out _,
 					            			out cachedExtendedDeviceInfo,
 					            			true, // Force query - we've already checked the cache
-					            			readDontCache,
+					            			writeToCache,
 					            			true, // Skip standard - We already have this info from cache
 					            			readSkipExt,
 					            			out didUpdateCache,
@@ -722,7 +722,7 @@ namespace Valvalix.HardwareAPI.Internal
 			            			out var endpointDeviceInfo,
 			            			out cachedExtendedDeviceInfo,
 			            			readForce,
-			            			readDontCache,
+			            			writeToCache,
 			            			false,
 			            			readSkipExt,
 			            			out didUpdateCache,
@@ -760,7 +760,7 @@ namespace Valvalix.HardwareAPI.Internal
 			            			out var endpointDeviceInfo,
 			            			out var extendedDeviceInfo,
 			            			readForce,
-			            			readDontCache,
+			            			writeToCache,
 			            			false,
 			            			readSkipExt,
 			            			out var didUpdateCache,
@@ -1160,7 +1160,7 @@ namespace Valvalix.HardwareAPI.Internal
             CancellationToken cancellationToken = default,
             DeviceQueryFlags flags = DeviceQueryFlags.Any,
             DeviceQueryEventHandler callback = null,
-         	int millisecondstimeoutPerAgent = Agent.DEFAULT_TIMEOUT_MS)
+         	int millisecondsTimeoutPerAgent = Agent.DEFAULT_TIMEOUT_MS)
         {
         	lock (disposedMutex)
         	{
@@ -1170,7 +1170,7 @@ namespace Valvalix.HardwareAPI.Internal
 	                flags,
 	                cancellationToken,
 	                callback,
-	                millisecondstimeoutPerAgent);
+	                millisecondsTimeoutPerAgent);
 	        }
         }
 
