@@ -1063,8 +1063,8 @@ namespace Valvalix.HardwareAPI.Devices
                 var vector_length = Math.Sqrt((vector.x * vector.x) + (vector.y * vector.y));
                 // Compensates for the frame P offset fP.d. If the radius is smaller than |fP.d|
                 // (default 0.0223), Asin gives NaN and the call returns false.
-                var _beta = Math.Asin(fP.d / vector_length);
-                var theta4 = f0.theta + Math.Atan2(vector.y, vector.x) + _beta;
+                var beta = Math.Asin(fP.d / vector_length);
+                var theta4 = f0.theta + Math.Atan2(vector.y, vector.x) + beta;
 
                 // Rotation built from the solved base angle theta4. Its transpose maps the base
                 // frame into the pantograph frame.
@@ -1105,16 +1105,16 @@ namespace Valvalix.HardwareAPI.Devices
                 var x12 = x1 * x1;
                 var x22 = x2 * x2;
                 var x32 = x3 * x3;
-                var x1PlusX_22PlusX_32 = x12 + x22 + x32;
-                var x1_22PlusX_22PlusX_32 = Math.Sqrt(x1PlusX_22PlusX_32);
+                var r_2 = x12 + x22 + x32;
+                var r = Math.Sqrt(r_2);
                 var l1_2 = p.l1 * p.l1;
                 // Law of cosines numerator r² + l1² − L1². With the defaults l1 = 0.14 and L1 =
                 // 0.165, r = 0.2 gives 0.04 + 0.0196 − 0.027225 = 0.032375.
-                var x1_2PlusX_22PlusX_32PlusL1_2 = -((p.L1 * p.L1) - x1PlusX_22PlusX_32 - l1_2);
+                var cosGammaNumerator = -((p.L1 * p.L1) - r_2 - l1_2);
                 // Angle between the proximal link and the line to the target, using cos γ =
                 // 0.032375 / (2·0.2·0.14) ≈ 0.578 in the example above. When the ratio falls
                 // outside [-1, 1], the result is NaN.
-                var gamma = Math.Acos(x1_2PlusX_22PlusX_32PlusL1_2 / (2 * x1_22PlusX_22PlusX_32 * p.l1));
+                var gamma = Math.Acos(cosGammaNumerator / (2 * r * p.l1));
 
                 MathUtility.Debug.Format("GAMMA", gamma);
 
