@@ -78,7 +78,7 @@ namespace Valvalix.HardwareAPI
             {
                 // 1 / value seconds becomes ticks at 10,000,000 per second, so 500 Hz gives 20,000
                 // ticks (2 ms). The duration setter then clamps the result.
-                duration = TimeSpan.FromTicks((long)(1 / value * 10000000));
+                duration = TimeSpan.FromTicks((long)(1 / value * TimeSpan.TicksPerSecond));
             }
         }
 
