@@ -91,7 +91,7 @@ namespace Valvalix.HardwareAPI
                     // Releases the connection and bus after every attempt, success or failure, so
                     // the next attempt starts fresh.
                     connection?.Dispose();
-                    ((IMessageBus)messageBus)?.Dispose();
+                    messageBus?.Dispose();
                     connection = null;
                     messageBus = default;
                 }
@@ -112,7 +112,7 @@ namespace Valvalix.HardwareAPI
                 }
                 finally
                 {
-                    ((IMessageBus)m_MessageBus)?.Dispose();
+                    m_MessageBus?.Dispose();
                     messageBus = null;
                 }
             }

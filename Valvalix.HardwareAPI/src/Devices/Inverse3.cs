@@ -369,7 +369,7 @@ namespace Valvalix.HardwareAPI.Devices
             {
                 lock (m_ControlLoop.stateMutex)
                 {
-                    (float, float, float, float) offset = ((float, float, float, float))m_ControlLoop.state.calibration.orientation;
+                    (float, float, float, float) offset = m_ControlLoop.state.calibration.orientation;
                     var absolute = m_ControlLoop.state.status.orientation;
                     return OrientationUtility.MultiplyQuaternions(in offset, in absolute);
                 }
