@@ -57,12 +57,12 @@ namespace Valvalix.Inverse
 
         private const string C_SHARP_API_VERSION = "2.0.0";
 
-        private nint _cl;
+        private nint _handle;
         private readonly CoordinateSystem _coordinateSystem;
 
-        // note that _rids starts from 1, since zero is reserved for no callback
+        // note that _requestIdCounter starts from 1, since zero is reserved for no callback
         private readonly object _requestIdLock = new object();
-        private int _rids = 1;
+        private int _requestIdCounter = 1;
 
         public static Ret RuntimeInit()
         {
@@ -74,7 +74,7 @@ namespace Valvalix.Inverse
         /// </summary>
         public Client(CoordinateSystem coordinateSystem)
         {
-            _cl = Runtime.Alloc();
+            _handle = Runtime.Alloc();
             _coordinateSystem = coordinateSystem;
         }
 
@@ -83,8 +83,8 @@ namespace Valvalix.Inverse
         /// </summary>
         ~Client()
         {
-            Runtime.Free(_cl);
-            _cl = IntPtr.Zero;
+            Runtime.Free(_handle);
+            _handle = IntPtr.Zero;
         }
 
         /// <summary>
@@ -94,12 +94,12 @@ namespace Valvalix.Inverse
         /// </summary>
         public Ret Connect(string desc = "csharpAPI", ushort flags = 0, ulong clientTimeoutNs = 5000000000, ulong socketTimeoutNs = 1000000000)
         {
-            return Runtime.Connect(_cl, desc, 0, flags, clientTimeoutNs, socketTimeoutNs);
+            return Runtime.Connect(_handle, desc, 0, flags, clientTimeoutNs, socketTimeoutNs);
         }
 
         public Ret Connect(in string clientPort, in string servicePort, in string desc = "csharpAPI", ushort flags = 0, ulong clientTimeoutNs = 5000000000, ulong socketTimeoutNs = 1000000000)
         {
-            return Runtime.ConnectPorts(_cl, clientPort, servicePort, desc, 0, flags, clientTimeoutNs, socketTimeoutNs);
+            return Runtime.ConnectPorts(_handle, clientPort, servicePort, desc, 0, flags, clientTimeoutNs, socketTimeoutNs);
         }
 
         /// <summary>
@@ -118,7 +118,7 @@ namespace Valvalix.Inverse
         {
             return Request(_onPong, fn, (byte requestId) =>
             {
-                return Runtime.PingAsync(_cl, requestId);
+                return Runtime.PingAsync(_handle, requestId);
             });
         }
 
@@ -129,7 +129,7 @@ namespace Valvalix.Inverse
         public Ret Ping()
         {
             var requestId = NextRequestId();
-            return Runtime.PingAsync(_cl, requestId);
+            return Runtime.PingAsync(_handle, requestId);
         }
 
         public string Version(DllType dllType)
@@ -144,22 +144,22 @@ namespace Valvalix.Inverse
 
         public Ret Disconnect()
         {
-            return Runtime.Disconnect(_cl);
+            return Runtime.Disconnect(_handle);
         }
 
         public string GetSocketAddrStr()
         {
-            return Runtime.GetSocketAddrStr(_cl);
+            return Runtime.GetSocketAddrStr(_handle);
         }
 
         public ulong GetClientId()
         {
-            return Runtime.GetClientId(_cl);
+            return Runtime.GetClientId(_handle);
         }
 
         public uint GetProcessId()
         {
-            return Runtime.GetProcessId(_cl);
+            return Runtime.GetProcessId(_handle);
         }
 
         /// <summary>
@@ -168,7 +168,7 @@ namespace Valvalix.Inverse
         /// </summary>
         public Ret? Poll()
         {
-            var (ret, poll, data) = Runtime.Poll(_cl);
+            var (ret, poll, data) = Runtime.Poll(_handle);
             return ret != Ret.Ok ? ret : PollDispatch(ref poll, ref data);
         }
 
@@ -283,7 +283,7 @@ namespace Valvalix.Inverse
         /// </summary>
         public Tuple<Latest, object, object> Latest(uint deviceId)
         {
-            var (ret, latest, device, event_) = Runtime.Latest(_cl, deviceId);
+            var (ret, latest, device, event_) = Runtime.Latest(_handle, deviceId);
             if (ret != Ret.Ok) throw new Exception($"{this}: Cannot get latest, error = {ret}");
 
             switch (latest.device.type)
@@ -332,7 +332,7 @@ namespace Valvalix.Inverse
         {
             var tmp = new uint[16];
             var len = (ulong)tmp.Length;
-            var ret = Runtime.DeviceList(_cl, tmp, ref len);
+            var ret = Runtime.DeviceList(_handle, tmp, ref len);
             if (ret != 0) throw new Exception($"{this}: Cannot DeviceList, error = {ret}");
             
             // len is read back from the runtime after the call, so only the filled part of tmp is
@@ -373,14 +373,14 @@ namespace Valvalix.Inverse
 
         public Ret DeviceOpen(uint deviceId, ushort pollRate = 0)
         {
-            return Runtime.OpenDevice(_cl, deviceId, 0, pollRate);
+            return Runtime.OpenDevice(_handle, deviceId, 0, pollRate);
         }
 
         public Ret DeviceOpen(uint deviceId, DeviceIdDelegate fn, ushort pollRate = 0)
         {
             return Request(_onDeviceOpened, fn, requestId =>
             {
-                return Runtime.OpenDevice(_cl, deviceId, requestId, pollRate);
+                return Runtime.OpenDevice(_handle, deviceId, requestId, pollRate);
             });
         }
 
@@ -388,7 +388,7 @@ namespace Valvalix.Inverse
         {
             return Sync<DeviceIdDelegate, uint>(_onDeviceOpened, requestId =>
             {
-                return Runtime.OpenDevice(_cl, deviceId, requestId, pollRate);
+                return Runtime.OpenDevice(_handle, deviceId, requestId, pollRate);
             });
         }
 
@@ -439,14 +439,14 @@ namespace Valvalix.Inverse
 
         public Ret DeviceClose(uint deviceId)
         {
-            return Runtime.CloseDevice(_cl, deviceId, 0);
+            return Runtime.CloseDevice(_handle, deviceId, 0);
         }
 
         public Ret DeviceClose(uint deviceId, DeviceIdDelegate fn)
         {
             return Request(_onDeviceClosed, fn, requestId =>
             {
-                return Runtime.CloseDevice(_cl, deviceId, requestId);
+                return Runtime.CloseDevice(_handle, deviceId, requestId);
             });
         }
 
@@ -454,7 +454,7 @@ namespace Valvalix.Inverse
         {
             return Sync<DeviceIdDelegate, uint>(_onDeviceClosed, requestId =>
             {
-                return Runtime.CloseDevice(_cl, deviceId, requestId);
+                return Runtime.CloseDevice(_handle, deviceId, requestId);
             });
         }
 
@@ -468,14 +468,14 @@ namespace Valvalix.Inverse
 
         public Ret DeviceGetExtendedFirmwareVersion(uint deviceId)
         {
-            return Runtime.ExtendedFirmwareVersion(_cl, deviceId, 0);
+            return Runtime.ExtendedFirmwareVersion(_handle, deviceId, 0);
         }
 
         public Ret DeviceGetExtendedFirmwareVersion(uint deviceId, ExtendedFirmwareVersionDelegate fn)
         {
             return Request(_onExtendedFirmwareVersion, fn, requestId =>
             {
-                return Runtime.ExtendedFirmwareVersion(_cl, deviceId, requestId);
+                return Runtime.ExtendedFirmwareVersion(_handle, deviceId, requestId);
             });
         }
 
@@ -483,7 +483,7 @@ namespace Valvalix.Inverse
         {
             return Sync<ExtendedFirmwareVersionDelegate, ExtendedFirmwareVersion>(_onExtendedFirmwareVersion, requestId =>
             {
-                return Runtime.ExtendedFirmwareVersion(_cl, deviceId, requestId);
+                return Runtime.ExtendedFirmwareVersion(_handle, deviceId, requestId);
             });
         }
 
@@ -504,37 +504,37 @@ namespace Valvalix.Inverse
         public Ret CursorSetForce(uint deviceId, CursorForce force)
         {
             Convert.AxisAppToDevice(_coordinateSystem, ref force.force);
-            return Runtime.CursorSetForce(_cl, deviceId, force);
+            return Runtime.CursorSetForce(_handle, deviceId, force);
         }
 
         public Ret CursorSetPosition(uint deviceId, CursorPosition position)
         {
             Convert.AxisAppToDevice(_coordinateSystem, ref position.position);
-            return Runtime.CursorSetPosition(_cl, deviceId, position);
+            return Runtime.CursorSetPosition(_handle, deviceId, position);
         }
 
         public Ret JointsSetTorque(uint deviceId, JointsTorque torque)
         {
             Convert.AxisAppToDevice(_coordinateSystem, ref torque.torque);
-            return Runtime.JointsSetTorque(_cl, deviceId, torque);
+            return Runtime.JointsSetTorque(_handle, deviceId, torque);
         }
 
         public Ret JointsSetAngles(uint deviceId, JointsAngles angles)
         {
             Convert.AxisAppToDevice(_coordinateSystem, ref angles.angles);
-            return Runtime.JointsSetAngles(_cl, deviceId, angles);
+            return Runtime.JointsSetAngles(_handle, deviceId, angles);
         }
 
         public Ret GetOrientation(uint deviceId)
         {
-            return Runtime.GetOrientation(_cl, deviceId, 0);
+            return Runtime.GetOrientation(_handle, deviceId, 0);
         }
 
         public Ret GetOrientation(uint deviceId, OrientationDelegate fn)
         {
             return Request(_onOrientation, fn, requestId =>
             {
-                return Runtime.GetOrientation(_cl, deviceId, requestId);
+                return Runtime.GetOrientation(_handle, deviceId, requestId);
             });
         }
 
@@ -542,7 +542,7 @@ namespace Valvalix.Inverse
         {
             return Sync<OrientationDelegate, Orientation>(_onOrientation, requestId =>
             {
-                return Runtime.GetOrientation(_cl, deviceId, requestId);
+                return Runtime.GetOrientation(_handle, deviceId, requestId);
             });
         }
 
@@ -557,14 +557,14 @@ namespace Valvalix.Inverse
 
         public Ret ConfigSave(uint deviceId)
         {
-            return Runtime.ConfigSave(_cl, deviceId, 0);
+            return Runtime.ConfigSave(_handle, deviceId, 0);
         }
 
         public Ret ConfigSave(uint deviceId, ConfigSaveDelegate fn)
         {
             return Request(_onConfigSaved, fn, requestId =>
             {
-                return Runtime.ConfigSave(_cl, deviceId, requestId);
+                return Runtime.ConfigSave(_handle, deviceId, requestId);
             });
         }
 
@@ -572,7 +572,7 @@ namespace Valvalix.Inverse
         {
             return Sync<ConfigSaveDelegate, ConfigSave>(_onConfigSaved, requestId =>
             {
-                return Runtime.ConfigSave(_cl, deviceId, requestId);
+                return Runtime.ConfigSave(_handle, deviceId, requestId);
             });
         }
 
@@ -587,14 +587,14 @@ namespace Valvalix.Inverse
 
         public Ret ConfigGetGravityCompensation(uint deviceId)
         {
-            return Runtime.ConfigGetGravityCompensation(_cl, deviceId, 0);
+            return Runtime.ConfigGetGravityCompensation(_handle, deviceId, 0);
         }
 
         public Ret ConfigGetGravityCompensation(uint deviceId, ConfigGravityCompensationDelegate fn)
         {
             return Request(_onConfigGravityCompensation, fn, requestId =>
             {
-                return Runtime.ConfigGetGravityCompensation(_cl, deviceId, requestId);
+                return Runtime.ConfigGetGravityCompensation(_handle, deviceId, requestId);
             });
         }
 
@@ -602,7 +602,7 @@ namespace Valvalix.Inverse
         {
             return Sync<ConfigGravityCompensationDelegate, ConfigGravityCompensation>(_onConfigGravityCompensation, requestId =>
             {
-                return Runtime.ConfigGetGravityCompensation(_cl, deviceId, requestId);
+                return Runtime.ConfigGetGravityCompensation(_handle, deviceId, requestId);
             });
         }
 
@@ -617,7 +617,7 @@ namespace Valvalix.Inverse
 
         public Ret ConfigSetGravityCompensation(uint deviceId, in ConfigGravityCompensation config)
         {
-            return Runtime.ConfigSetGravityCompensation(_cl, deviceId, 0, config);
+            return Runtime.ConfigSetGravityCompensation(_handle, deviceId, 0, config);
         }
 
         public Ret ConfigSetGravityCompensation(
@@ -627,7 +627,7 @@ namespace Valvalix.Inverse
         {
             return Request(_onConfigGravityCompensation, fn, requestId =>
             {
-                return Runtime.ConfigSetGravityCompensation(_cl, deviceId, requestId, config);
+                return Runtime.ConfigSetGravityCompensation(_handle, deviceId, requestId, config);
             });
         }
 
@@ -637,20 +637,20 @@ namespace Valvalix.Inverse
         {
             return Sync<ConfigGravityCompensationDelegate, ConfigGravityCompensation>(_onConfigGravityCompensation, requestId =>
             {
-                return Runtime.ConfigSetGravityCompensation(_cl, deviceId, requestId, config);
+                return Runtime.ConfigSetGravityCompensation(_handle, deviceId, requestId, config);
             });
         }
 
         public Ret ConfigGetTorqueScaling(uint deviceId)
         {
-            return Runtime.ConfigGetTorqueScaling(_cl, deviceId, 0);
+            return Runtime.ConfigGetTorqueScaling(_handle, deviceId, 0);
         }
 
         public Ret ConfigGetTorqueScaling(uint deviceId, ConfigTorqueScalingDelegate fn)
         {
             return Request(_onConfigTorqueScaling, fn, requestId =>
             {
-                return Runtime.ConfigGetTorqueScaling(_cl, deviceId, requestId);
+                return Runtime.ConfigGetTorqueScaling(_handle, deviceId, requestId);
             });
         }
 
@@ -658,7 +658,7 @@ namespace Valvalix.Inverse
         {
             return Sync<ConfigTorqueScalingDelegate, ConfigTorqueScaling>(_onConfigTorqueScaling, requestId =>
             {
-                return Runtime.ConfigGetTorqueScaling(_cl, deviceId, requestId);
+                return Runtime.ConfigGetTorqueScaling(_handle, deviceId, requestId);
             });
         }
 
@@ -673,14 +673,14 @@ namespace Valvalix.Inverse
 
         public Ret ConfigSetTorqueScaling(uint deviceId, in ConfigTorqueScaling config)
         {
-            return Runtime.ConfigSetTorqueScaling(_cl, deviceId, 0, config);
+            return Runtime.ConfigSetTorqueScaling(_handle, deviceId, 0, config);
         }
 
         public Ret ConfigSetTorqueScaling(uint deviceId, ConfigTorqueScaling config, ConfigTorqueScalingDelegate fn)
         {
             return Request(_onConfigTorqueScaling, fn, requestId =>
             {
-                return Runtime.ConfigSetTorqueScaling(_cl, deviceId, requestId, config);
+                return Runtime.ConfigSetTorqueScaling(_handle, deviceId, requestId, config);
             });
         }
 
@@ -688,20 +688,20 @@ namespace Valvalix.Inverse
         {
             return Sync<ConfigTorqueScalingDelegate, ConfigTorqueScaling>(_onConfigTorqueScaling, requestId =>
             {
-                return Runtime.ConfigSetTorqueScaling(_cl, deviceId, requestId, config);
+                return Runtime.ConfigSetTorqueScaling(_handle, deviceId, requestId, config);
             });
         }
 
         public Ret ConfigGetHandedness(uint deviceId)
         {
-            return Runtime.ConfigGetHandedness(_cl, deviceId, 0);
+            return Runtime.ConfigGetHandedness(_handle, deviceId, 0);
         }
 
         public Ret ConfigGetHandedness(uint deviceId, ConfigHandednessDelegate fn)
         {
             return Request(_onConfigHandedness, fn, requestId =>
             {
-                return Runtime.ConfigGetHandedness(_cl, deviceId, requestId);
+                return Runtime.ConfigGetHandedness(_handle, deviceId, requestId);
             });
         }
 
@@ -709,7 +709,7 @@ namespace Valvalix.Inverse
         {
             return Sync<ConfigHandednessDelegate, ConfigHandedness>(_onConfigHandedness, requestId =>
             {
-                return Runtime.ConfigGetHandedness(_cl, deviceId, requestId);
+                return Runtime.ConfigGetHandedness(_handle, deviceId, requestId);
             });
         }
 
@@ -724,14 +724,14 @@ namespace Valvalix.Inverse
 
         public Ret ConfigSetHandedness(uint deviceId, in ConfigHandedness config)
         {
-            return Runtime.ConfigSetHandedness(_cl, deviceId, 0, config);
+            return Runtime.ConfigSetHandedness(_handle, deviceId, 0, config);
         }
 
         public Ret ConfigSetHandedness(uint deviceId, ConfigHandedness config, ConfigHandednessDelegate fn)
         {
             return Request(_onConfigHandedness, fn, requestId =>
             {
-                return Runtime.ConfigSetHandedness(_cl, deviceId, requestId, config);
+                return Runtime.ConfigSetHandedness(_handle, deviceId, requestId, config);
             });
         }
 
@@ -739,20 +739,20 @@ namespace Valvalix.Inverse
         {
             return Sync<ConfigHandednessDelegate, ConfigHandedness>(_onConfigHandedness, requestId =>
             {
-                return Runtime.ConfigSetHandedness(_cl, deviceId, requestId, config);
+                return Runtime.ConfigSetHandedness(_handle, deviceId, requestId, config);
             });
         }
 
         public Ret StatusGetMotorCurrent(uint deviceId)
         {
-            return Runtime.StatusGetMotorCurrent(_cl, deviceId, 0);
+            return Runtime.StatusGetMotorCurrent(_handle, deviceId, 0);
         }
 
         public Ret StatusGetMotorCurrent(uint deviceId, StatusMotorCurrentDelegate fn)
         {
             return Request(_onStatusMotorCurrent, fn, requestId =>
             {
-                return Runtime.StatusGetMotorCurrent(_cl, deviceId, requestId);
+                return Runtime.StatusGetMotorCurrent(_handle, deviceId, requestId);
             });
         }
 
@@ -760,7 +760,7 @@ namespace Valvalix.Inverse
         {
             return Sync<StatusMotorCurrentDelegate, StatusMotorCurrent>(_onStatusMotorCurrent, requestId =>
             {
-                return Runtime.StatusGetMotorCurrent(_cl, deviceId, requestId);
+                return Runtime.StatusGetMotorCurrent(_handle, deviceId, requestId);
             });
         }
 
@@ -775,14 +775,14 @@ namespace Valvalix.Inverse
 
         public Ret StatusGetPowerSupply(uint deviceId)
         {
-            return Runtime.StatusGetPowerSupply(_cl, deviceId, 0);
+            return Runtime.StatusGetPowerSupply(_handle, deviceId, 0);
         }
 
         public Ret StatusGetPowerSupply(uint deviceId, StatusPowerSupplyDelegate fn)
         {
             return Request(_onStatusPowerSupply, fn, requestId =>
             {
-                return Runtime.StatusGetPowerSupply(_cl, deviceId, requestId);
+                return Runtime.StatusGetPowerSupply(_handle, deviceId, requestId);
             });
         }
 
@@ -790,7 +790,7 @@ namespace Valvalix.Inverse
         {
             return Sync<StatusPowerSupplyDelegate, StatusPowerSupply>(_onStatusPowerSupply, requestId =>
             {
-                return Runtime.StatusGetPowerSupply(_cl, deviceId, requestId);
+                return Runtime.StatusGetPowerSupply(_handle, deviceId, requestId);
             });
         }
 
@@ -808,27 +808,27 @@ namespace Valvalix.Inverse
         /// </summary>
         public Ret ServiceGetListClients(uint deviceId)
         {
-            return Runtime.ServiceGetListClients(_cl, 0);
+            return Runtime.ServiceGetListClients(_handle, 0);
         }
 
         public Ret ServiceGetListClients(ServiceListClientsDelegate fn)
         {
             return Request(_onServiceListClients, fn, requestId =>
             {
-                return Runtime.ServiceGetListClients(_cl, requestId);
+                return Runtime.ServiceGetListClients(_handle, requestId);
             });
         }
 
         public Ret ServiceGetClientInfo(ulong clientId)
         {
-            return Runtime.ServiceGetClientInfo(_cl, clientId, 0);
+            return Runtime.ServiceGetClientInfo(_handle, clientId, 0);
         }
 
         public Ret ServiceGetClientInfo(ulong clientId, ServiceGetClientDelegate fn)
         {
             return Request(_onServiceGetClient, fn, requestId =>
             {
-                return Runtime.ServiceGetClientInfo(_cl, clientId, requestId);
+                return Runtime.ServiceGetClientInfo(_handle, clientId, requestId);
             });
         }
 
@@ -872,7 +872,7 @@ namespace Valvalix.Inverse
                 {
                     // The lock keeps the increment and the zero skip together, so two threads
                     // never receive the same id from one wrap.
-                    requestId = Interlocked.Increment(ref _rids) % 256;
+                    requestId = Interlocked.Increment(ref _requestIdCounter) % 256;
                 } while (requestId == 0);
             }
 
