@@ -15,45 +15,45 @@ namespace Valvalix.Inverse
 
         public delegate void ClientDelegate();
 
-        public delegate void DeviceDelegate(uint deviceId, Device p1);
+        public delegate void DeviceDelegate(uint deviceId, Device device);
 
         public delegate void DeviceIdDelegate(uint deviceId);
 
-        public delegate void CursorStateDelegate(uint deviceId, CursorState p1);
+        public delegate void CursorStateDelegate(uint deviceId, CursorState state);
 
-        public delegate void JointsStateDelegate(uint deviceId, JointsState p1);
+        public delegate void JointsStateDelegate(uint deviceId, JointsState state);
 
-        public delegate void VerseGripStateDelegate(uint deviceId, VerseGripState p1);
+        public delegate void VerseGripStateDelegate(uint deviceId, VerseGripState state);
 
-        public delegate void DeviceStatusUpdateInverseDelegate(uint deviceId, DeviceStatusUpdateInverse p1);
+        public delegate void DeviceStatusUpdateInverseDelegate(uint deviceId, DeviceStatusUpdateInverse status);
 
-        public delegate void DeviceStatusUpdateVerseGripDelegate(uint deviceId, DeviceStatusUpdateVerseGrip p1);
+        public delegate void DeviceStatusUpdateVerseGripDelegate(uint deviceId, DeviceStatusUpdateVerseGrip status);
 
-        public delegate void ExtendedFirmwareVersionDelegate(uint deviceId, ExtendedFirmwareVersion p1);
+        public delegate void ExtendedFirmwareVersionDelegate(uint deviceId, ExtendedFirmwareVersion version);
 
-        public delegate void OrientationDelegate(uint deviceId, Orientation p1);
+        public delegate void OrientationDelegate(uint deviceId, Orientation orientation);
 
-        public delegate void ConfigSaveDelegate(uint deviceId, ConfigSave p1);
+        public delegate void ConfigSaveDelegate(uint deviceId, ConfigSave config);
 
-        public delegate void ConfigGravityCompensationDelegate(uint deviceId, ConfigGravityCompensation p1);
+        public delegate void ConfigGravityCompensationDelegate(uint deviceId, ConfigGravityCompensation config);
 
-        public delegate void ConfigTorqueScalingDelegate(uint deviceId, ConfigTorqueScaling p1);
+        public delegate void ConfigTorqueScalingDelegate(uint deviceId, ConfigTorqueScaling config);
 
-        public delegate void ConfigHandednessDelegate(uint deviceId, ConfigHandedness p1);
+        public delegate void ConfigHandednessDelegate(uint deviceId, ConfigHandedness config);
 
-        public delegate void StatusMotorCurrentDelegate(uint deviceId, StatusMotorCurrent p1);
+        public delegate void StatusMotorCurrentDelegate(uint deviceId, StatusMotorCurrent status);
 
-        public delegate void StatusPowerSupplyDelegate(uint deviceId, StatusPowerSupply p1);
+        public delegate void StatusPowerSupplyDelegate(uint deviceId, StatusPowerSupply status);
 
-        public delegate void StatsServiceDelegate(uint deviceId, StatsService p1);
+        public delegate void StatsServiceDelegate(uint deviceId, StatsService stats);
 
-        public delegate void StatsDeviceDelegate(uint deviceId, StatsDevice p1);
+        public delegate void StatsDeviceDelegate(uint deviceId, StatsDevice stats);
 
-        public delegate void ServiceListClientsDelegate(ServiceListClients p0);
+        public delegate void ServiceListClientsDelegate(ServiceListClients clients);
 
-        public delegate void ServiceGetClientDelegate(ulong clientId, ServiceGetClient p1);
+        public delegate void ServiceGetClientDelegate(ulong clientId, ServiceGetClient client);
 
-        public delegate void ErrorDelegate(uint deviceId, Error p1);
+        public delegate void ErrorDelegate(uint deviceId, Error error);
 
         private const string C_SHARP_API_VERSION = "2.0.0";
 
