@@ -429,7 +429,7 @@ namespace Valvalix.Inverse
             return DeviceOpenFirst(type, pollRate, handedness);
         }
 
-        private readonly Callback<DeviceIdDelegate> _onDeviceOpened = new Callback<DeviceIdDelegate>(n => { });
+        private readonly Callback<DeviceIdDelegate> _onDeviceOpened = new Callback<DeviceIdDelegate>(_ => { });
 
         public event DeviceIdDelegate DeviceOpened
         {
@@ -458,7 +458,7 @@ namespace Valvalix.Inverse
             });
         }
 
-        private readonly Callback<DeviceIdDelegate> _onDeviceClosed = new Callback<DeviceIdDelegate>(n => { });
+        private readonly Callback<DeviceIdDelegate> _onDeviceClosed = new Callback<DeviceIdDelegate>(_ => { });
 
         public event DeviceIdDelegate DeviceClosed
         {
@@ -488,7 +488,7 @@ namespace Valvalix.Inverse
         }
 
         private readonly Callback<ExtendedFirmwareVersionDelegate> _onExtendedFirmwareVersion =
-            new Callback<ExtendedFirmwareVersionDelegate>((n, @as) => { });
+            new Callback<ExtendedFirmwareVersionDelegate>((_, _) => { });
 
         public event ExtendedFirmwareVersionDelegate ExtendedFirmwareVersion
         {
@@ -547,7 +547,7 @@ namespace Valvalix.Inverse
         }
 
         private readonly Callback<OrientationDelegate> _onOrientation =
-            new Callback<OrientationDelegate>((n, @as) => { });
+            new Callback<OrientationDelegate>((_, _) => { });
 
         public event OrientationDelegate OrientationChanged
         {
@@ -577,7 +577,7 @@ namespace Valvalix.Inverse
         }
 
         private readonly Callback<ConfigSaveDelegate> _onConfigSaved =
-            new Callback<ConfigSaveDelegate>((n, @as) => { });
+            new Callback<ConfigSaveDelegate>((_, _) => { });
 
         public event ConfigSaveDelegate ConfigSaved
         {
@@ -607,7 +607,7 @@ namespace Valvalix.Inverse
         }
 
         private readonly Callback<ConfigGravityCompensationDelegate> _onConfigGravityCompensation =
-            new Callback<ConfigGravityCompensationDelegate>((n, @as) => { });
+            new Callback<ConfigGravityCompensationDelegate>((_, _) => { });
 
         public event ConfigGravityCompensationDelegate GravityCompensationConfigChanged
         {
@@ -663,7 +663,7 @@ namespace Valvalix.Inverse
         }
 
         private readonly Callback<ConfigTorqueScalingDelegate> _onConfigTorqueScaling =
-            new Callback<ConfigTorqueScalingDelegate>((n, @as) => { });
+            new Callback<ConfigTorqueScalingDelegate>((_, _) => { });
 
         public event ConfigTorqueScalingDelegate TorqueScalingConfigChanged
         {
@@ -714,7 +714,7 @@ namespace Valvalix.Inverse
         }
 
         private readonly Callback<ConfigHandednessDelegate> _onConfigHandedness =
-            new Callback<ConfigHandednessDelegate>((n, @as) => { });
+            new Callback<ConfigHandednessDelegate>((_, _) => { });
 
         public event ConfigHandednessDelegate HandednessConfigChanged
         {
@@ -765,7 +765,7 @@ namespace Valvalix.Inverse
         }
 
         private readonly Callback<StatusMotorCurrentDelegate> _onStatusMotorCurrent =
-            new Callback<StatusMotorCurrentDelegate>((n, @as) => { });
+            new Callback<StatusMotorCurrentDelegate>((_, _) => { });
 
         public event StatusMotorCurrentDelegate MotorCurrentStatusChanged
         {
@@ -795,7 +795,7 @@ namespace Valvalix.Inverse
         }
 
         private readonly Callback<StatusPowerSupplyDelegate> _onStatusPowerSupply =
-            new Callback<StatusPowerSupplyDelegate>((n, @as) => { });
+            new Callback<StatusPowerSupplyDelegate>((_, _) => { });
 
         public event StatusPowerSupplyDelegate PowerSupplyStatusChanged
         {
@@ -833,7 +833,7 @@ namespace Valvalix.Inverse
         }
 
         private readonly Callback<ServiceListClientsDelegate> _onServiceListClients =
-            new Callback<ServiceListClientsDelegate>(n => { });
+            new Callback<ServiceListClientsDelegate>(_ => { });
 
         public event ServiceListClientsDelegate ServiceClientsListed
         {
@@ -842,7 +842,7 @@ namespace Valvalix.Inverse
         }
 
         private readonly Callback<ServiceGetClientDelegate> _onServiceGetClient =
-            new Callback<ServiceGetClientDelegate>((n, @as) => { });
+            new Callback<ServiceGetClientDelegate>((_, _) => { });
 
         public event ServiceGetClientDelegate ServiceClientGot
         {
@@ -850,7 +850,7 @@ namespace Valvalix.Inverse
             remove { _onServiceGetClient.fn -= value; }
         }
 
-        private readonly Callback<ErrorDelegate> _onError = new Callback<ErrorDelegate>((n, @as) => { });
+        private readonly Callback<ErrorDelegate> _onError = new Callback<ErrorDelegate>((_, _) => { });
 
         public event ErrorDelegate ErrorEvent
         {
@@ -884,15 +884,15 @@ namespace Valvalix.Inverse
         /// routed to per-request handlers.
         /// </summary>
         public event ClientDelegate Disconnected = () => { };
-        public event DeviceDelegate DeviceAvailable = (n, @as) => { };
-        public event DeviceIdDelegate DeviceRemoved = n => { };
-        public event CursorStateDelegate CursorStateChanged = (n, @as) => { };
-        public event JointsStateDelegate JointsStateChanged = (n, @as) => { };
-        public event VerseGripStateDelegate VerseGripStateChanged = (n, @as) => { };
-        public event DeviceStatusUpdateInverseDelegate DeviceStatusUpdateInverseChanged = (n, @as) => { };
-        public event DeviceStatusUpdateVerseGripDelegate DeviceStatusUpdateVerseGripChanged = (n, @as) => { };
-        public event StatsServiceDelegate ServiceStatsChanged = (n, @as) => { };
-        public event StatsDeviceDelegate DeviceStatsChanged = (n, @as) => { };
+        public event DeviceDelegate DeviceAvailable = (_, _) => { };
+        public event DeviceIdDelegate DeviceRemoved = _ => { };
+        public event CursorStateDelegate CursorStateChanged = (_, _) => { };
+        public event JointsStateDelegate JointsStateChanged = (_, _) => { };
+        public event VerseGripStateDelegate VerseGripStateChanged = (_, _) => { };
+        public event DeviceStatusUpdateInverseDelegate DeviceStatusUpdateInverseChanged = (_, _) => { };
+        public event DeviceStatusUpdateVerseGripDelegate DeviceStatusUpdateVerseGripChanged = (_, _) => { };
+        public event StatsServiceDelegate ServiceStatsChanged = (_, _) => { };
+        public event StatsDeviceDelegate DeviceStatsChanged = (_, _) => { };
 
         /// <summary>
         /// Blocks the caller by driving Poll itself until the reply or an error for this request
