@@ -213,24 +213,24 @@ namespace Valvalix.Inverse
                 // coordinate system before any handler sees them.
                 case PollType.Cursor:
                     var cursorState = (CursorState) data;
-                    Convert.AxisDeviceToApp(_coordinateSystem, ref cursorState.position);
-                    Convert.AxisDeviceToApp(_coordinateSystem, ref cursorState.velocity);
+                    CoordinateConversion.AxisDeviceToApp(_coordinateSystem, ref cursorState.position);
+                    CoordinateConversion.AxisDeviceToApp(_coordinateSystem, ref cursorState.velocity);
                     CursorStateChanged(poll.did, cursorState);
                     break;
                 case PollType.Joints:
                     var jointsState = (JointsState) data;
-                    Convert.AxisDeviceToApp(_coordinateSystem, ref jointsState.angles);
-                    Convert.AxisDeviceToApp(_coordinateSystem, ref jointsState.angularVelocity);
+                    CoordinateConversion.AxisDeviceToApp(_coordinateSystem, ref jointsState.angles);
+                    CoordinateConversion.AxisDeviceToApp(_coordinateSystem, ref jointsState.angularVelocity);
                     JointsStateChanged(poll.did, jointsState);
                     break;
                 case PollType.VerseGrip:
                     var state = (VerseGripState) data;
-                    Convert.QuaternionDeviceToApp(_coordinateSystem, ref state.quaternion);
+                    CoordinateConversion.QuaternionDeviceToApp(_coordinateSystem, ref state.quaternion);
                     VerseGripStateChanged(poll.did, state);
                     break;
                 case PollType.Orientation:
                     var orientation = (Orientation) data;
-                    Convert.QuaternionDeviceToApp(_coordinateSystem, ref orientation.quaternion);
+                    CoordinateConversion.QuaternionDeviceToApp(_coordinateSystem, ref orientation.quaternion);
                     CallClear(_onOrientation, poll.rid, poll.did, orientation);
                     break;
                 case PollType.ConfigSave:
@@ -296,15 +296,15 @@ namespace Valvalix.Inverse
                         case OperatingMode.Cursor:
                         {
                             var cursorState = (CursorState) event_;
-                            Convert.AxisDeviceToApp(_coordinateSystem, ref cursorState.position);
-                            Convert.AxisDeviceToApp(_coordinateSystem, ref cursorState.velocity);
+                            CoordinateConversion.AxisDeviceToApp(_coordinateSystem, ref cursorState.position);
+                            CoordinateConversion.AxisDeviceToApp(_coordinateSystem, ref cursorState.velocity);
                             return new Tuple<Latest, object, object>(latest, state, cursorState);
                         }
                         case OperatingMode.Joints:
                         {
                             var state1 = (JointsState) event_;
-                            Convert.AxisDeviceToApp(_coordinateSystem, ref state1.angles);
-                            Convert.AxisDeviceToApp(_coordinateSystem, ref state1.angularVelocity);
+                            CoordinateConversion.AxisDeviceToApp(_coordinateSystem, ref state1.angles);
+                            CoordinateConversion.AxisDeviceToApp(_coordinateSystem, ref state1.angularVelocity);
                             return new Tuple<Latest, object, object>(latest, state, state1);
                         }
                         // The third element is false rather than null, so callers cannot cast it
@@ -316,7 +316,7 @@ namespace Valvalix.Inverse
                 case DeviceType.VerseGrip:
                 {
                     var state = (VerseGripState) device;
-                    Convert.QuaternionDeviceToApp(_coordinateSystem, ref state.quaternion);
+                    CoordinateConversion.QuaternionDeviceToApp(_coordinateSystem, ref state.quaternion);
                     return new Tuple<Latest, object, object>(latest, state, false);
                 }
                 default:
@@ -503,25 +503,25 @@ namespace Valvalix.Inverse
         /// </summary>
         public Ret CursorSetForce(uint deviceId, CursorForce force)
         {
-            Convert.AxisAppToDevice(_coordinateSystem, ref force.force);
+            CoordinateConversion.AxisAppToDevice(_coordinateSystem, ref force.force);
             return Runtime.CursorSetForce(_handle, deviceId, force);
         }
 
         public Ret CursorSetPosition(uint deviceId, CursorPosition position)
         {
-            Convert.AxisAppToDevice(_coordinateSystem, ref position.position);
+            CoordinateConversion.AxisAppToDevice(_coordinateSystem, ref position.position);
             return Runtime.CursorSetPosition(_handle, deviceId, position);
         }
 
         public Ret JointsSetTorque(uint deviceId, JointsTorque torque)
         {
-            Convert.AxisAppToDevice(_coordinateSystem, ref torque.torque);
+            CoordinateConversion.AxisAppToDevice(_coordinateSystem, ref torque.torque);
             return Runtime.JointsSetTorque(_handle, deviceId, torque);
         }
 
         public Ret JointsSetAngles(uint deviceId, JointsAngles angles)
         {
-            Convert.AxisAppToDevice(_coordinateSystem, ref angles.angles);
+            CoordinateConversion.AxisAppToDevice(_coordinateSystem, ref angles.angles);
             return Runtime.JointsSetAngles(_handle, deviceId, angles);
         }
 

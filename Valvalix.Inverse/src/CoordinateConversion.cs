@@ -5,7 +5,7 @@ namespace Valvalix.Inverse
     /// <summary>
     /// Converts vectors and rotations between the device axes and those of a CoordinateSystem.
     /// </summary>
-    internal static class Convert
+    internal static class CoordinateConversion
     {
         public static void AxisDeviceToApp(CoordinateSystem coordinateSystem, ref Vector3 v)
         {
