@@ -291,8 +291,8 @@ namespace Valvalix.Inverse
                 {
                     // Decode only on success, because on failure the buffer contents are
                     // undefined.
-                    var (a, b) = Type.ReadPoll(dst);
-                    return new Tuple<Ret, Poll, object>(ret, a, b);
+                    var (poll, payload) = BufferReader.ReadPoll(dst);
+                    return new Tuple<Ret, Poll, object>(ret, poll, payload);
                 }
             }
             finally
@@ -319,8 +319,8 @@ namespace Valvalix.Inverse
                 {
                     // Only a successful read is decoded. On any other Ret, the contents of dst are
                     // ignored.
-                    var (a, b, c) = Type.ReadLatest(dst);
-                    return new Tuple<Ret, Latest, object, object>(ret, a, b, c);
+                    var (latest, state, event_) = BufferReader.ReadLatest(dst);
+                    return new Tuple<Ret, Latest, object, object>(ret, latest, state, event_);
                 }
             }
             finally

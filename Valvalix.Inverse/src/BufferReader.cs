@@ -6,7 +6,7 @@ namespace Valvalix.Inverse
     /// <summary>
     /// Decodes the buffers the native poll and latest calls fill.
     /// </summary>
-    internal static class Type
+    internal static class BufferReader
     {
         /// <summary>
         /// The native latest buffer: every state is there, and the device type and operating mode
