@@ -14,7 +14,7 @@ namespace Valvalix.Inverse
         public const ulong DEFAULT_POLL_DELAY_NS = 100000;
 
         private readonly Client _client;
-        private readonly Thread _thr;
+        private readonly Thread _thread;
         private volatile bool _stop;
 
         public ulong pollDelayNs;
@@ -26,14 +26,14 @@ namespace Valvalix.Inverse
         /// This event is static, so Pause and Unpause act on every ClientPoller in the process. It
         /// starts set, so new pollers begin running.
         /// </summary>
-        private static readonly ManualResetEventSlim s_mre = new ManualResetEventSlim(true);
+        private static readonly ManualResetEventSlim s_unpaused = new ManualResetEventSlim(true);
 
         public ClientPoller(Client client_in, ulong pollDelayNs_in = DEFAULT_POLL_DELAY_NS)
         {
             _client = client_in;
             pollDelayNs = pollDelayNs_in;
-            _thr = new Thread(() => { Run(); }) { IsBackground = true };
-            _thr.Start();
+            _thread = new Thread(() => { Run(); }) { IsBackground = true };
+            _thread.Start();
         }
 
         ~ClientPoller()
@@ -41,17 +41,17 @@ namespace Valvalix.Inverse
             // This only raises the flag. Join then waits for the loop to finish its current wait
             // and poll.
             Stop();
-            _thr?.Join();
+            _thread?.Join();
         }
 
         public void Unpause()
         {
-            s_mre.Set();
+            s_unpaused.Set();
         }
 
         public void Pause()
         {
-            s_mre.Reset();
+            s_unpaused.Reset();
         }
 
         public void Stop()
@@ -65,7 +65,7 @@ namespace Valvalix.Inverse
             {
                 // Blocks here while paused. A stop requested during a pause takes effect only
                 // after Unpause.
-                s_mre.Wait();
+                s_unpaused.Wait();
                 var retPoll = _client?.Poll();
                 if (retPoll == Ret.Ok)
                 {
@@ -82,8 +82,7 @@ namespace Valvalix.Inverse
 
                     // The deadline is an absolute native timestamp. For example, Now() = 5,000,000
                     // with the default 100,000 gives a wake at 5,100,000.
-                    ulong ab = Runtime.Now() + pollDelayNs;
-                    Runtime.WaitUntil(ab);
+                    Runtime.WaitUntil(Runtime.Now() + pollDelayNs);
                 }
             }
         }
