@@ -302,10 +302,10 @@ namespace Valvalix.Inverse
                         }
                         case OperatingMode.Joints:
                         {
-                            var state1 = (JointsState) event_;
-                            CoordinateConversion.AxisDeviceToApp(_coordinateSystem, ref state1.angles);
-                            CoordinateConversion.AxisDeviceToApp(_coordinateSystem, ref state1.angularVelocity);
-                            return new Tuple<Latest, object, object>(latest, state, state1);
+                            var jointsState = (JointsState) event_;
+                            CoordinateConversion.AxisDeviceToApp(_coordinateSystem, ref jointsState.angles);
+                            CoordinateConversion.AxisDeviceToApp(_coordinateSystem, ref jointsState.angularVelocity);
+                            return new Tuple<Latest, object, object>(latest, state, jointsState);
                         }
                         // The third element is false rather than null, so callers cannot cast it
                         // to a state type without checking first.
@@ -333,7 +333,7 @@ namespace Valvalix.Inverse
             var tmp = new uint[16];
             var len = (ulong)tmp.Length;
             var ret = Runtime.DeviceList(_handle, tmp, ref len);
-            if (ret != 0) throw new Exception($"{this}: Cannot DeviceList, error = {ret}");
+            if (ret != Ret.Ok) throw new Exception($"{this}: Cannot DeviceList, error = {ret}");
             
             // len is read back from the runtime after the call, so only the filled part of tmp is
             // scanned.
@@ -993,17 +993,17 @@ namespace Valvalix.Inverse
         }
 
         /// <summary>
-        /// The callback is stored only after the send succeeds, so a failed send leaves no entry
+        /// The handler is stored only after the send succeeds, so a failed send leaves no entry
         /// behind. A reply that arrives before AddOrUpdate runs would go to the shared event
-        /// handler instead of fn.
+        /// handler instead of this one.
         /// </summary>
-        private Ret Request<TDelegate>(Callback<TDelegate> dst, TDelegate src, Func<byte, Ret> fn)
+        private Ret Request<TDelegate>(Callback<TDelegate> callback, TDelegate handler, Func<byte, Ret> request)
             where TDelegate : Delegate
         {
             var requestId = NextRequestId();
-            var ret = fn(requestId);
+            var ret = request(requestId);
             if (ret != Ret.Ok) return ret;
-            dst.requests.AddOrUpdate(requestId, src, (_, _) => src);
+            callback.requests.AddOrUpdate(requestId, handler, (_, _) => handler);
             return Ret.Ok;
         }
 
@@ -1016,7 +1016,7 @@ namespace Valvalix.Inverse
             where TDelegate : Delegate
         {
             Delegate fn;
-            if (cb.requests.TryGetValue(requestId, out var ret))
+            if (cb.requests.TryGetValue(requestId, out _))
                 cb.requests.TryRemove(requestId, out fn);
             else
                 fn = cb.fn;
