@@ -73,8 +73,8 @@ namespace Valvalix.Inverse
                 }
                 else
                 {
-                    // A null result means there is no client. The error event is skipped, but the
-                    // delay still applies, so the loop does not spin.
+                    // A null result means there is no client or no message. The error event is
+                    // skipped, but the delay still applies, so the loop does not spin.
                     if (retPoll != null)
                     {
                         ThreadPollError((Ret)retPoll);
