@@ -95,7 +95,7 @@ namespace Valvalix.HardwareAPI.Transport
                 // Wakeup sends 0x0a but expects 0x0b back. Unlike most commands here, the reply
                 // header differs from the request header, so the check below must not be changed
                 // to reuse the sent byte.
-                b = 0x0a;
+                b = (byte)HeaderCode.DEVICE_WAKEUP;
                 WriteHeaderByte(ref b);
 
                 // Send is called only after every header and payload byte has been written, so the
@@ -106,7 +106,7 @@ namespace Valvalix.HardwareAPI.Transport
                 ReceiveHeaderByte(ref byteIndex);
 
                 byteIndex = 0;
-                b = 0x0b;
+                b = (byte)HeaderCode.DEVICE_ID;
                 CheckHeaderByte(ref byteIndex, ref b);
 
                 // The reply header is one byte, so payload data starts at index 1. The same index
@@ -138,10 +138,10 @@ namespace Valvalix.HardwareAPI.Transport
                 // Extended commands use a two-byte header: group byte 0x0d, then the sub-command.
                 // Each reply byte is received and checked separately against the same pair, so a
                 // reply to a different sub-command is rejected at index 1.
-                b = 0x0d;
+                b = (byte)HeaderCode.DEVICE_INFO_EXT;
                 WriteHeaderByte(ref b);
 
-                b = 0xd1;
+                b = (byte)HeaderCode.DEVICE_INFO_EXT__DEVICE_ID;
                 WriteHeaderByte(ref b);
 
                 Send();
@@ -150,14 +150,14 @@ namespace Valvalix.HardwareAPI.Transport
                 ReceiveHeaderByte(ref byteIndex);
 
                 byteIndex = 0;
-                b = 0x0d;
+                b = (byte)HeaderCode.DEVICE_INFO_EXT;
                 CheckHeaderByte(ref byteIndex, ref b);
 
                 byteIndex = 1;
                 ReceiveHeaderByte(ref byteIndex);
 
                 byteIndex = 1;
-                b = 0xd1;
+                b = (byte)HeaderCode.DEVICE_INFO_EXT__DEVICE_ID;
                 CheckHeaderByte(ref byteIndex, ref b);
 
                 // Two header bytes precede the payload in extended replies, so the data offset is
@@ -186,10 +186,10 @@ namespace Valvalix.HardwareAPI.Transport
                 int byteIndex;
                 byte b;
 
-                b = 0x0d;
+                b = (byte)HeaderCode.DEVICE_INFO_EXT;
                 WriteHeaderByte(ref b);
 
-                b = 0xd2;
+                b = (byte)HeaderCode.DEVICE_INFO_EXT__FIRMWARE_VERSION;
                 WriteHeaderByte(ref b);
 
                 Send();
@@ -198,14 +198,14 @@ namespace Valvalix.HardwareAPI.Transport
                 ReceiveHeaderByte(ref byteIndex);
 
                 byteIndex = 0;
-                b = 0x0d;
+                b = (byte)HeaderCode.DEVICE_INFO_EXT;
                 CheckHeaderByte(ref byteIndex, ref b);
 
                 byteIndex = 1;
                 ReceiveHeaderByte(ref byteIndex);
 
                 byteIndex = 1;
-                b = 0xd2;
+                b = (byte)HeaderCode.DEVICE_INFO_EXT__FIRMWARE_VERSION;
                 CheckHeaderByte(ref byteIndex, ref b);
 
                 byteIndex = 2;
@@ -232,10 +232,10 @@ namespace Valvalix.HardwareAPI.Transport
 
                 // Configuration commands use group byte 0x0e. A save request has no payload, and
                 // its reply carries a single byte.
-                b = 0x0e;
+                b = (byte)HeaderCode.DEVICE_CONFIG;
                 WriteHeaderByte(ref b);
 
-                b = 0xe0;
+                b = (byte)HeaderCode.DEVICE_CONFIG__SAVE;
                 WriteHeaderByte(ref b);
 
                 Send();
@@ -244,14 +244,14 @@ namespace Valvalix.HardwareAPI.Transport
                 ReceiveHeaderByte(ref byteIndex);
 
                 byteIndex = 0;
-                b = 0x0e;
+                b = (byte)HeaderCode.DEVICE_CONFIG;
                 CheckHeaderByte(ref byteIndex, ref b);
 
                 byteIndex = 1;
                 ReceiveHeaderByte(ref byteIndex);
 
                 byteIndex = 1;
-                b = 0xe0;
+                b = (byte)HeaderCode.DEVICE_CONFIG__SAVE;
                 CheckHeaderByte(ref byteIndex, ref b);
 
                 byteIndex = 2;
@@ -276,16 +276,16 @@ namespace Valvalix.HardwareAPI.Transport
                 int byteIndex;
                 byte b;
 
-                b = 0x0e;
+                b = (byte)HeaderCode.DEVICE_CONFIG;
                 WriteHeaderByte(ref b);
 
-                b = 0xe1;
+                b = (byte)HeaderCode.DEVICE_CONFIG__GRAVITY_COMPENSATION;
                 WriteHeaderByte(ref b);
 
                 // For the configuration commands, a third byte selects the direction: 0x00 reads
                 // the current value and 0x01 sets it. The reply is checked against the first two
                 // bytes only and is not echoed as a third header byte.
-                b = 0x00;
+                b = (byte)HeaderCode.DEVICE_CONFIG__GET;
                 WriteHeaderByte(ref b);
                 // A get request still sends a payload-sized body of zeros. Here that is 5 bytes,
                 // matching the 5-byte gravity compensation payload expected in the reply, so get
@@ -298,14 +298,14 @@ namespace Valvalix.HardwareAPI.Transport
                 ReceiveHeaderByte(ref byteIndex);
 
                 byteIndex = 0;
-                b = 0x0e;
+                b = (byte)HeaderCode.DEVICE_CONFIG;
                 CheckHeaderByte(ref byteIndex, ref b);
 
                 byteIndex = 1;
                 ReceiveHeaderByte(ref byteIndex);
 
                 byteIndex = 1;
-                b = 0xe1;
+                b = (byte)HeaderCode.DEVICE_CONFIG__GRAVITY_COMPENSATION;
                 CheckHeaderByte(ref byteIndex, ref b);
 
                 byteIndex = 2;
@@ -330,16 +330,16 @@ namespace Valvalix.HardwareAPI.Transport
                 int byteIndex;
                 byte b;
 
-                b = 0x0e;
+                b = (byte)HeaderCode.DEVICE_CONFIG;
                 WriteHeaderByte(ref b);
 
-                b = 0xe1;
+                b = (byte)HeaderCode.DEVICE_CONFIG__GRAVITY_COMPENSATION;
                 WriteHeaderByte(ref b);
 
                 // The same command, with 0x01 selecting set, followed by the encoded request. The
                 // reply has the same 5-byte shape as the get reply, so it is decoded with the same
                 // reader.
-                b = 0x01;
+                b = (byte)HeaderCode.DEVICE_CONFIG__SET;
                 WriteHeaderByte(ref b);
                 Write(ref m_GravityCompensationPayloadWriter, ref requestData);
 
@@ -349,14 +349,14 @@ namespace Valvalix.HardwareAPI.Transport
                 ReceiveHeaderByte(ref byteIndex);
 
                 byteIndex = 0;
-                b = 0x0e;
+                b = (byte)HeaderCode.DEVICE_CONFIG;
                 CheckHeaderByte(ref byteIndex, ref b);
 
                 byteIndex = 1;
                 ReceiveHeaderByte(ref byteIndex);
 
                 byteIndex = 1;
-                b = 0xe1;
+                b = (byte)HeaderCode.DEVICE_CONFIG__GRAVITY_COMPENSATION;
                 CheckHeaderByte(ref byteIndex, ref b);
 
                 byteIndex = 2;
@@ -383,13 +383,13 @@ namespace Valvalix.HardwareAPI.Transport
                 int byteIndex;
                 byte b;
 
-                b = 0x0e;
+                b = (byte)HeaderCode.DEVICE_CONFIG;
                 WriteHeaderByte(ref b);
 
-                b = 0xe2;
+                b = (byte)HeaderCode.DEVICE_CONFIG__TORQUE_SCALING;
                 WriteHeaderByte(ref b);
 
-                b = 0x00;
+                b = (byte)HeaderCode.DEVICE_CONFIG__GET;
                 WriteHeaderByte(ref b);
                 // One zero byte pads the get request, matching the 1-byte torque scaling payload
                 // in the reply.
@@ -401,14 +401,14 @@ namespace Valvalix.HardwareAPI.Transport
                 ReceiveHeaderByte(ref byteIndex);
 
                 byteIndex = 0;
-                b = 0x0e;
+                b = (byte)HeaderCode.DEVICE_CONFIG;
                 CheckHeaderByte(ref byteIndex, ref b);
 
                 byteIndex = 1;
                 ReceiveHeaderByte(ref byteIndex);
 
                 byteIndex = 1;
-                b = 0xe2;
+                b = (byte)HeaderCode.DEVICE_CONFIG__TORQUE_SCALING;
                 CheckHeaderByte(ref byteIndex, ref b);
 
                 byteIndex = 2;
@@ -433,13 +433,13 @@ namespace Valvalix.HardwareAPI.Transport
                 int byteIndex;
                 byte b;
 
-                b = 0x0e;
+                b = (byte)HeaderCode.DEVICE_CONFIG;
                 WriteHeaderByte(ref b);
 
-                b = 0xe2;
+                b = (byte)HeaderCode.DEVICE_CONFIG__TORQUE_SCALING;
                 WriteHeaderByte(ref b);
 
-                b = 0x01;
+                b = (byte)HeaderCode.DEVICE_CONFIG__SET;
                 WriteHeaderByte(ref b);
                 Write(ref m_TorqueScalingPayloadWriter, ref requestData);
 
@@ -449,14 +449,14 @@ namespace Valvalix.HardwareAPI.Transport
                 ReceiveHeaderByte(ref byteIndex);
 
                 byteIndex = 0;
-                b = 0x0e;
+                b = (byte)HeaderCode.DEVICE_CONFIG;
                 CheckHeaderByte(ref byteIndex, ref b);
 
                 byteIndex = 1;
                 ReceiveHeaderByte(ref byteIndex);
 
                 byteIndex = 1;
-                b = 0xe2;
+                b = (byte)HeaderCode.DEVICE_CONFIG__TORQUE_SCALING;
                 CheckHeaderByte(ref byteIndex, ref b);
 
                 byteIndex = 2;
@@ -481,13 +481,13 @@ namespace Valvalix.HardwareAPI.Transport
                 int byteIndex;
                 byte b;
 
-                b = 0x0e;
+                b = (byte)HeaderCode.DEVICE_CONFIG;
                 WriteHeaderByte(ref b);
 
-                b = 0xe3;
+                b = (byte)HeaderCode.DEVICE_CONFIG__HANDEDNESS;
                 WriteHeaderByte(ref b);
 
-                b = 0x00;
+                b = (byte)HeaderCode.DEVICE_CONFIG__GET;
                 WriteHeaderByte(ref b);
                 // One zero byte pads the get request, matching the 1-byte handedness payload in
                 // the reply.
@@ -499,14 +499,14 @@ namespace Valvalix.HardwareAPI.Transport
                 ReceiveHeaderByte(ref byteIndex);
 
                 byteIndex = 0;
-                b = 0x0e;
+                b = (byte)HeaderCode.DEVICE_CONFIG;
                 CheckHeaderByte(ref byteIndex, ref b);
 
                 byteIndex = 1;
                 ReceiveHeaderByte(ref byteIndex);
 
                 byteIndex = 1;
-                b = 0xe3;
+                b = (byte)HeaderCode.DEVICE_CONFIG__HANDEDNESS;
                 CheckHeaderByte(ref byteIndex, ref b);
 
                 byteIndex = 2;
@@ -531,13 +531,13 @@ namespace Valvalix.HardwareAPI.Transport
                 int byteIndex;
                 byte b;
 
-                b = 0x0e;
+                b = (byte)HeaderCode.DEVICE_CONFIG;
                 WriteHeaderByte(ref b);
 
-                b = 0xe3;
+                b = (byte)HeaderCode.DEVICE_CONFIG__HANDEDNESS;
                 WriteHeaderByte(ref b);
 
-                b = 0x01;
+                b = (byte)HeaderCode.DEVICE_CONFIG__SET;
                 WriteHeaderByte(ref b);
                 Write(ref m_DeviceHandednessPayloadWriter, ref requestData);
 
@@ -547,14 +547,14 @@ namespace Valvalix.HardwareAPI.Transport
                 ReceiveHeaderByte(ref byteIndex);
 
                 byteIndex = 0;
-                b = 0x0e;
+                b = (byte)HeaderCode.DEVICE_CONFIG;
                 CheckHeaderByte(ref byteIndex, ref b);
 
                 byteIndex = 1;
                 ReceiveHeaderByte(ref byteIndex);
 
                 byteIndex = 1;
-                b = 0xe3;
+                b = (byte)HeaderCode.DEVICE_CONFIG__HANDEDNESS;
                 CheckHeaderByte(ref byteIndex, ref b);
 
                 byteIndex = 2;
@@ -581,7 +581,7 @@ namespace Valvalix.HardwareAPI.Transport
 
                 // The orientation request has no body, and the reply header echoes 0x0c. The reply
                 // carries 16 payload bytes.
-                b = 0x0c;
+                b = (byte)HeaderCode.DEVICE_ORIENTATION;
                 WriteHeaderByte(ref b);
 
                 Send();
@@ -590,7 +590,7 @@ namespace Valvalix.HardwareAPI.Transport
                 ReceiveHeaderByte(ref byteIndex);
 
                 byteIndex = 0;
-                b = 0x0c;
+                b = (byte)HeaderCode.DEVICE_ORIENTATION;
                 CheckHeaderByte(ref byteIndex, ref b);
 
                 byteIndex = 1;
@@ -618,7 +618,7 @@ namespace Valvalix.HardwareAPI.Transport
                 // The power, temperature and motor current requests are single-byte commands whose
                 // reply header echoes the request byte. Only the expected payload length differs:
                 // 1, 4 and 12 bytes respectively.
-                b = 0xac;
+                b = (byte)HeaderCode.STATUS_QUERY_POWER;
                 WriteHeaderByte(ref b);
 
                 Send();
@@ -627,7 +627,7 @@ namespace Valvalix.HardwareAPI.Transport
                 ReceiveHeaderByte(ref byteIndex);
 
                 byteIndex = 0;
-                b = 0xac;
+                b = (byte)HeaderCode.STATUS_QUERY_POWER;
                 CheckHeaderByte(ref byteIndex, ref b);
 
                 byteIndex = 1;
@@ -652,7 +652,7 @@ namespace Valvalix.HardwareAPI.Transport
                 int byteIndex;
                 byte b;
 
-                b = 0xaa;
+                b = (byte)HeaderCode.STATUS_QUERY_TEMPERATURE;
                 WriteHeaderByte(ref b);
 
                 Send();
@@ -661,7 +661,7 @@ namespace Valvalix.HardwareAPI.Transport
                 ReceiveHeaderByte(ref byteIndex);
 
                 byteIndex = 0;
-                b = 0xaa;
+                b = (byte)HeaderCode.STATUS_QUERY_TEMPERATURE;
                 CheckHeaderByte(ref byteIndex, ref b);
 
                 byteIndex = 1;
@@ -686,7 +686,7 @@ namespace Valvalix.HardwareAPI.Transport
                 int byteIndex;
                 byte b;
 
-                b = 0xab;
+                b = (byte)HeaderCode.STATUS_QUERY_MOTOR_CURRENTS;
                 WriteHeaderByte(ref b);
 
                 Send();
@@ -695,7 +695,7 @@ namespace Valvalix.HardwareAPI.Transport
                 ReceiveHeaderByte(ref byteIndex);
 
                 byteIndex = 0;
-                b = 0xab;
+                b = (byte)HeaderCode.STATUS_QUERY_MOTOR_CURRENTS;
                 CheckHeaderByte(ref byteIndex, ref b);
 
                 byteIndex = 1;
@@ -723,7 +723,7 @@ namespace Valvalix.HardwareAPI.Transport
                 // The joint torque command 0x1a is answered with header 0x1b. The joint angles
                 // command 0x1c gets the same 0x1b reply, so both return the same 24-byte joint
                 // state payload decoded by one shared reader.
-                b = 0x1a;
+                b = (byte)HeaderCode.JOINT_TORQUES;
                 WriteHeaderByte(ref b);
                 // The payload is written after the header byte, so it starts at index 1 of the
                 // outgoing frame.
@@ -735,7 +735,7 @@ namespace Valvalix.HardwareAPI.Transport
                 ReceiveHeaderByte(ref byteIndex);
 
                 byteIndex = 0;
-                b = 0x1b;
+                b = (byte)HeaderCode.JOINT_STATES;
                 CheckHeaderByte(ref byteIndex, ref b);
 
                 byteIndex = 1;
@@ -763,7 +763,7 @@ namespace Valvalix.HardwareAPI.Transport
                 int byteIndex;
                 byte b;
 
-                b = 0x1c;
+                b = (byte)HeaderCode.JOINT_ANGLES;
                 WriteHeaderByte(ref b);
                 Write(ref m_JointAnglesPayloadWriter, ref requestData);
 
@@ -773,7 +773,7 @@ namespace Valvalix.HardwareAPI.Transport
                 ReceiveHeaderByte(ref byteIndex);
 
                 byteIndex = 0;
-                b = 0x1b;
+                b = (byte)HeaderCode.JOINT_STATES;
                 CheckHeaderByte(ref byteIndex, ref b);
 
                 byteIndex = 1;
@@ -801,7 +801,7 @@ namespace Valvalix.HardwareAPI.Transport
                 // The end-effector force command 0x2a and the position command 0x2c are both
                 // answered with header 0x2b. Both replies are decoded as a 24-byte end-effector
                 // state.
-                b = 0x2a;
+                b = (byte)HeaderCode.END_EFFECTOR_FORCE;
                 WriteHeaderByte(ref b);
                 Write(ref m_EndEffectorForcePayloadWriter, ref requestData);
 
@@ -811,7 +811,7 @@ namespace Valvalix.HardwareAPI.Transport
                 ReceiveHeaderByte(ref byteIndex);
 
                 byteIndex = 0;
-                b = 0x2b;
+                b = (byte)HeaderCode.END_EFFECTOR_STATE;
                 CheckHeaderByte(ref byteIndex, ref b);
 
                 byteIndex = 1;
@@ -836,7 +836,7 @@ namespace Valvalix.HardwareAPI.Transport
                 int byteIndex;
                 byte b;
 
-                b = 0x2c;
+                b = (byte)HeaderCode.END_EFFECTOR_POSITION;
                 WriteHeaderByte(ref b);
                 Write(ref m_EndEffectorPositionPayloadWriter, ref requestData);
 
@@ -846,7 +846,7 @@ namespace Valvalix.HardwareAPI.Transport
                 ReceiveHeaderByte(ref byteIndex);
 
                 byteIndex = 0;
-                b = 0x2b;
+                b = (byte)HeaderCode.END_EFFECTOR_STATE;
                 CheckHeaderByte(ref byteIndex, ref b);
 
                 byteIndex = 1;
