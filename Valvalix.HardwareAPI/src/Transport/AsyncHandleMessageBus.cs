@@ -157,9 +157,7 @@ namespace Valvalix.HardwareAPI.Transport
 			{
 				Write((byte)HeaderCode.DEVICE_INFO_EXT__DEVICE_ID);
 
-				var result = WaitForReceive(ref m_DeviceIdExtPayloadPayload, m_DeviceIdExtPayloadPayloadMutex, token);
-
-				return result;
+				return WaitForReceive(ref m_DeviceIdExtPayloadPayload, m_DeviceIdExtPayloadPayloadMutex, token);
 			}
 			finally
 			{
@@ -203,9 +201,7 @@ namespace Valvalix.HardwareAPI.Transport
 			{
 				Write((byte)HeaderCode.DEVICE_INFO_EXT__FIRMWARE_VERSION);
 
-				var result = WaitForReceive(ref m_FirmwareVersionExtPayloadPayload, m_FirmwareVersionExtPayloadPayloadMutex, token);
-
-				return result;
+				return WaitForReceive(ref m_FirmwareVersionExtPayloadPayload, m_FirmwareVersionExtPayloadPayloadMutex, token);
 			}
 			finally
 			{
@@ -251,9 +247,7 @@ namespace Valvalix.HardwareAPI.Transport
 			{
 				Write((byte)HeaderCode.DEVICE_WAKEUP);
 
-				var result = WaitForReceive(ref m_HandleInfoPayloadPayload, m_HandleInfoPayloadPayloadMutex, token);
-
-				return result;
+				return WaitForReceive(ref m_HandleInfoPayloadPayload, m_HandleInfoPayloadPayloadMutex, token);
 			}
 			finally
 			{
@@ -297,9 +291,7 @@ namespace Valvalix.HardwareAPI.Transport
 				// HANDLE_ERROR code, since that code is both sent and received.
 				Write((byte)HeaderCode.HANDLE_ERROR, m_HandleErrorPayloadWriter, payload);
 
-				var result = WaitForReceive(ref m_HandleErrorPayloadPayload, m_HandleErrorPayloadPayloadMutex, token);
-
-				return result;
+				return WaitForReceive(ref m_HandleErrorPayloadPayload, m_HandleErrorPayloadPayloadMutex, token);
 			}
 			finally
 			{
@@ -352,9 +344,7 @@ namespace Valvalix.HardwareAPI.Transport
 			try
 			{
 
-				var result = WaitForReceive(ref m_HandleStatusPayloadPayload, m_HandleStatusPayloadPayloadMutex, token);
-
-				return result;
+				return WaitForReceive(ref m_HandleStatusPayloadPayload, m_HandleStatusPayloadPayloadMutex, token);
 			}
 			finally
 			{
