@@ -57,11 +57,11 @@ namespace Valvalix.HardwareAPI.Transport
 		}
 		
 		// payload mutexes
-		object m_DeviceIdExtPayloadPayloadMutex;
-		object m_FirmwareVersionExtPayloadPayloadMutex;
-		object m_HandleInfoPayloadPayloadMutex;
-		object m_HandleStatusPayloadPayloadMutex;
-		object m_HandleErrorPayloadPayloadMutex;
+		object m_DeviceIdExtPayloadMutex;
+		object m_FirmwareVersionExtPayloadMutex;
+		object m_HandleInfoPayloadMutex;
+		object m_HandleStatusPayloadMutex;
+		object m_HandleErrorPayloadMutex;
 
 		/// <summary>
 		/// Each payload kind has its own lock, so a reply of one kind never blocks a waiter for
@@ -70,11 +70,11 @@ namespace Valvalix.HardwareAPI.Transport
 		protected override void InitializePayloadMutexes()
 		{
 
-			m_DeviceIdExtPayloadPayloadMutex = new object();
-			m_FirmwareVersionExtPayloadPayloadMutex = new object();
-			m_HandleInfoPayloadPayloadMutex = new object();
-			m_HandleStatusPayloadPayloadMutex = new object();
-			m_HandleErrorPayloadPayloadMutex = new object();
+			m_DeviceIdExtPayloadMutex = new object();
+			m_FirmwareVersionExtPayloadMutex = new object();
+			m_HandleInfoPayloadMutex = new object();
+			m_HandleStatusPayloadMutex = new object();
+			m_HandleErrorPayloadMutex = new object();
 
 		}
 
@@ -121,17 +121,17 @@ namespace Valvalix.HardwareAPI.Transport
 		// protocol request interface
 		
 		// DeviceIdExtRequest
-		Nullable<DeviceIdExtPayload> m_DeviceIdExtPayloadPayload;
+		Nullable<DeviceIdExtPayload> m_DeviceIdExtPayload;
 		
 		/// <summary>
 		/// This handler runs on the receiving side and stores the reply under the lock that
 		/// WaitForReceive reads with.
 		/// </summary>
-		private void DeviceIdExtPayloadPayloadHandler(DeviceIdExtPayload payload)
+		private void DeviceIdExtPayloadHandler(DeviceIdExtPayload payload)
 		{
-			lock (m_DeviceIdExtPayloadPayloadMutex)
+			lock (m_DeviceIdExtPayloadMutex)
 			{
-				m_DeviceIdExtPayloadPayload = payload;
+				m_DeviceIdExtPayload = payload;
 			}
 		}
 
@@ -144,24 +144,24 @@ namespace Valvalix.HardwareAPI.Transport
 		{
 			// The slot is cleared before subscribing and sending, so a reply left over from an
 			// earlier call cannot satisfy this wait.
-			lock (m_DeviceIdExtPayloadPayloadMutex)
+			lock (m_DeviceIdExtPayloadMutex)
 			{
-				m_DeviceIdExtPayloadPayload = null;
+				m_DeviceIdExtPayload = null;
 			}
 
 			// The handler subscribes before Write so that a reply arriving straight after the send
 			// is not missed.
-			onReceiveDeviceIdExtPayload += DeviceIdExtPayloadPayloadHandler;
+			onReceiveDeviceIdExtPayload += DeviceIdExtPayloadHandler;
 
 			try
 			{
 				Write((byte)HeaderCode.DEVICE_INFO_EXT__DEVICE_ID);
 
-				return WaitForReceive(ref m_DeviceIdExtPayloadPayload, m_DeviceIdExtPayloadPayloadMutex, token);
+				return WaitForReceive(ref m_DeviceIdExtPayload, m_DeviceIdExtPayloadMutex, token);
 			}
 			finally
 			{
-				this.onReceiveDeviceIdExtPayload -= DeviceIdExtPayloadPayloadHandler;
+				this.onReceiveDeviceIdExtPayload -= DeviceIdExtPayloadHandler;
 			}
 		}
 
@@ -173,13 +173,13 @@ namespace Valvalix.HardwareAPI.Transport
 		}
 		
 		// FirmwareVersionExtRequest
-		Nullable<FirmwareVersionExtPayload> m_FirmwareVersionExtPayloadPayload;
+		Nullable<FirmwareVersionExtPayload> m_FirmwareVersionExtPayload;
 		
-		private void FirmwareVersionExtPayloadPayloadHandler(FirmwareVersionExtPayload payload)
+		private void FirmwareVersionExtPayloadHandler(FirmwareVersionExtPayload payload)
 		{
-			lock (m_FirmwareVersionExtPayloadPayloadMutex)
+			lock (m_FirmwareVersionExtPayloadMutex)
 			{
-				m_FirmwareVersionExtPayloadPayload = payload;
+				m_FirmwareVersionExtPayload = payload;
 			}
 		}
 
@@ -190,22 +190,22 @@ namespace Valvalix.HardwareAPI.Transport
 
 		public FirmwareVersionExtPayload FirmwareVersionExtRequest(CancellationToken token)
 		{
-			lock (m_FirmwareVersionExtPayloadPayloadMutex)
+			lock (m_FirmwareVersionExtPayloadMutex)
 			{
-				m_FirmwareVersionExtPayloadPayload = null;
+				m_FirmwareVersionExtPayload = null;
 			}
 
-			onReceiveFirmwareVersionExtPayload += FirmwareVersionExtPayloadPayloadHandler;
+			onReceiveFirmwareVersionExtPayload += FirmwareVersionExtPayloadHandler;
 
 			try
 			{
 				Write((byte)HeaderCode.DEVICE_INFO_EXT__FIRMWARE_VERSION);
 
-				return WaitForReceive(ref m_FirmwareVersionExtPayloadPayload, m_FirmwareVersionExtPayloadPayloadMutex, token);
+				return WaitForReceive(ref m_FirmwareVersionExtPayload, m_FirmwareVersionExtPayloadMutex, token);
 			}
 			finally
 			{
-				this.onReceiveFirmwareVersionExtPayload -= FirmwareVersionExtPayloadPayloadHandler;
+				this.onReceiveFirmwareVersionExtPayload -= FirmwareVersionExtPayloadHandler;
 			}
 		}
 
@@ -215,13 +215,13 @@ namespace Valvalix.HardwareAPI.Transport
 		}
 		
 		// DeviceWakeupRequest
-		Nullable<HandleInfoPayload> m_HandleInfoPayloadPayload;
+		Nullable<HandleInfoPayload> m_HandleInfoPayload;
 		
-		private void HandleInfoPayloadPayloadHandler(HandleInfoPayload payload)
+		private void HandleInfoPayloadHandler(HandleInfoPayload payload)
 		{
-			lock (m_HandleInfoPayloadPayloadMutex)
+			lock (m_HandleInfoPayloadMutex)
 			{
-				m_HandleInfoPayloadPayload = payload;
+				m_HandleInfoPayload = payload;
 			}
 		}
 
@@ -236,22 +236,22 @@ namespace Valvalix.HardwareAPI.Transport
 
 		public HandleInfoPayload DeviceWakeupRequest(CancellationToken token)
 		{
-			lock (m_HandleInfoPayloadPayloadMutex)
+			lock (m_HandleInfoPayloadMutex)
 			{
-				m_HandleInfoPayloadPayload = null;
+				m_HandleInfoPayload = null;
 			}
 
-			onReceiveHandleInfoPayload += HandleInfoPayloadPayloadHandler;
+			onReceiveHandleInfoPayload += HandleInfoPayloadHandler;
 
 			try
 			{
 				Write((byte)HeaderCode.DEVICE_WAKEUP);
 
-				return WaitForReceive(ref m_HandleInfoPayloadPayload, m_HandleInfoPayloadPayloadMutex, token);
+				return WaitForReceive(ref m_HandleInfoPayload, m_HandleInfoPayloadMutex, token);
 			}
 			finally
 			{
-				this.onReceiveHandleInfoPayload -= HandleInfoPayloadPayloadHandler;
+				this.onReceiveHandleInfoPayload -= HandleInfoPayloadHandler;
 			}
 		}
 
@@ -261,13 +261,13 @@ namespace Valvalix.HardwareAPI.Transport
 		}
 		
 		// HandleErrorRequest
-		Nullable<HandleErrorPayload> m_HandleErrorPayloadPayload;
+		Nullable<HandleErrorPayload> m_HandleErrorPayload;
 		
-		private void HandleErrorPayloadPayloadHandler(HandleErrorPayload payload)
+		private void HandleErrorPayloadHandler(HandleErrorPayload payload)
 		{
-			lock (m_HandleErrorPayloadPayloadMutex)
+			lock (m_HandleErrorPayloadMutex)
 			{
-				m_HandleErrorPayloadPayload = payload;
+				m_HandleErrorPayload = payload;
 			}
 		}
 
@@ -278,12 +278,12 @@ namespace Valvalix.HardwareAPI.Transport
 
 		public HandleErrorPayload HandleErrorRequest(HandleErrorPayload payload, CancellationToken token)
 		{
-			lock (m_HandleErrorPayloadPayloadMutex)
+			lock (m_HandleErrorPayloadMutex)
 			{
-				m_HandleErrorPayloadPayload = null;
+				m_HandleErrorPayload = null;
 			}
 
-			onReceiveHandleErrorPayload += HandleErrorPayloadPayloadHandler;
+			onReceiveHandleErrorPayload += HandleErrorPayloadHandler;
 
 			try
 			{
@@ -291,11 +291,11 @@ namespace Valvalix.HardwareAPI.Transport
 				// HANDLE_ERROR code, since that code is both sent and received.
 				Write((byte)HeaderCode.HANDLE_ERROR, m_HandleErrorPayloadWriter, payload);
 
-				return WaitForReceive(ref m_HandleErrorPayloadPayload, m_HandleErrorPayloadPayloadMutex, token);
+				return WaitForReceive(ref m_HandleErrorPayload, m_HandleErrorPayloadMutex, token);
 			}
 			finally
 			{
-				this.onReceiveHandleErrorPayload -= HandleErrorPayloadPayloadHandler;
+				this.onReceiveHandleErrorPayload -= HandleErrorPayloadHandler;
 			}
 		}
 
@@ -313,13 +313,13 @@ namespace Valvalix.HardwareAPI.Transport
 		}
 		
 		// ReceiveHandleStatus
-		Nullable<HandleStatusPayload> m_HandleStatusPayloadPayload;
+		Nullable<HandleStatusPayload> m_HandleStatusPayload;
 		
-		private void HandleStatusPayloadPayloadHandler(HandleStatusPayload payload)
+		private void HandleStatusPayloadHandler(HandleStatusPayload payload)
 		{
-			lock (m_HandleStatusPayloadPayloadMutex)
+			lock (m_HandleStatusPayloadMutex)
 			{
-				m_HandleStatusPayloadPayload = payload;
+				m_HandleStatusPayload = payload;
 			}
 		}
 
@@ -334,21 +334,21 @@ namespace Valvalix.HardwareAPI.Transport
 		/// </summary>
 		public HandleStatusPayload ReceiveHandleStatus(CancellationToken token)
 		{
-			lock (m_HandleStatusPayloadPayloadMutex)
+			lock (m_HandleStatusPayloadMutex)
 			{
-				m_HandleStatusPayloadPayload = null;
+				m_HandleStatusPayload = null;
 			}
 
-			onReceiveHandleStatusPayload += HandleStatusPayloadPayloadHandler;
+			onReceiveHandleStatusPayload += HandleStatusPayloadHandler;
 
 			try
 			{
 
-				return WaitForReceive(ref m_HandleStatusPayloadPayload, m_HandleStatusPayloadPayloadMutex, token);
+				return WaitForReceive(ref m_HandleStatusPayload, m_HandleStatusPayloadMutex, token);
 			}
 			finally
 			{
-				this.onReceiveHandleStatusPayload -= HandleStatusPayloadPayloadHandler;
+				this.onReceiveHandleStatusPayload -= HandleStatusPayloadHandler;
 			}
 		}
 
