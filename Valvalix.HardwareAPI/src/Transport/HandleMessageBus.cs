@@ -46,7 +46,7 @@ namespace Valvalix.HardwareAPI.Transport
 
 			try
 			{
-				int writtenByteCount;
+				int receivedDataByteCount;
 				int readByteCount;
 
 				byte headerByte;
@@ -78,10 +78,10 @@ namespace Valvalix.HardwareAPI.Transport
 				// The reply holds 17 data bytes: one ignored byte, then the 16-byte Guid of
 				// DeviceIdExtPayload.
 				int expectedDataByteCount = 17;
-				writtenByteCount = ReceiveDataBytes(ref readByteCount, ref expectedDataByteCount);
+				receivedDataByteCount = ReceiveDataBytes(ref readByteCount, ref expectedDataByteCount);
 
 				readByteCount = 2;
-				return Read<DeviceIdExtPayload, DeviceIdExtPayloadReader>(ref writtenByteCount, ref readByteCount, ref m_DeviceIdExtPayloadReader);
+				return Read<DeviceIdExtPayload, DeviceIdExtPayloadReader>(ref receivedDataByteCount, ref readByteCount, ref m_DeviceIdExtPayloadReader);
 			}
 			finally
 			{
@@ -95,7 +95,7 @@ namespace Valvalix.HardwareAPI.Transport
 
 			try
 			{
-				int writtenByteCount;
+				int receivedDataByteCount;
 				int readByteCount;
 
 				byte headerByte;
@@ -123,10 +123,10 @@ namespace Valvalix.HardwareAPI.Transport
 
 				readByteCount = 2;
 				int expectedDataByteCount = 17;
-				writtenByteCount = ReceiveDataBytes(ref readByteCount, ref expectedDataByteCount);
+				receivedDataByteCount = ReceiveDataBytes(ref readByteCount, ref expectedDataByteCount);
 
 				readByteCount = 2;
-				return Read<FirmwareVersionExtPayload, FirmwareVersionExtPayloadReader>(ref writtenByteCount, ref readByteCount, ref m_FirmwareVersionExtPayloadReader);
+				return Read<FirmwareVersionExtPayload, FirmwareVersionExtPayloadReader>(ref receivedDataByteCount, ref readByteCount, ref m_FirmwareVersionExtPayloadReader);
 			}
 			finally
 			{
@@ -140,7 +140,7 @@ namespace Valvalix.HardwareAPI.Transport
 
 			try
 			{
-				int writtenByteCount;
+				int receivedDataByteCount;
 				int readByteCount;
 
 				byte headerByte;
@@ -160,10 +160,10 @@ namespace Valvalix.HardwareAPI.Transport
 				// The reply holds 6 data bytes. The fields in HandleInfoPayload add up to
 				// 1+2+1+1+1 = 6.
 				int expectedDataByteCount = 6;
-				writtenByteCount = ReceiveDataBytes(ref readByteCount, ref expectedDataByteCount);
+				receivedDataByteCount = ReceiveDataBytes(ref readByteCount, ref expectedDataByteCount);
 
 				readByteCount = 1;
-				return Read<HandleInfoPayload, HandleInfoPayloadReader>(ref writtenByteCount, ref readByteCount, ref m_HandleInfoPayloadReader);
+				return Read<HandleInfoPayload, HandleInfoPayloadReader>(ref receivedDataByteCount, ref readByteCount, ref m_HandleInfoPayloadReader);
 			}
 			finally
 			{
@@ -177,7 +177,7 @@ namespace Valvalix.HardwareAPI.Transport
 
 			try
 			{
-				int writtenByteCount;
+				int receivedDataByteCount;
 				int readByteCount;
 
 				byte headerByte;
@@ -197,10 +197,10 @@ namespace Valvalix.HardwareAPI.Transport
 				readByteCount = 1;
 				// The reply holds 3 data bytes: a 2-byte deviceId and a 1-byte errorCode.
 				int expectedDataByteCount = 3;
-				writtenByteCount = ReceiveDataBytes(ref readByteCount, ref expectedDataByteCount);
+				receivedDataByteCount = ReceiveDataBytes(ref readByteCount, ref expectedDataByteCount);
 
 				readByteCount = 1;
-				return Read<HandleErrorPayload, HandleErrorPayloadReader>(ref writtenByteCount, ref readByteCount, ref m_HandleErrorPayloadReader);
+				return Read<HandleErrorPayload, HandleErrorPayloadReader>(ref receivedDataByteCount, ref readByteCount, ref m_HandleErrorPayloadReader);
 			}
 			finally
 			{
@@ -215,7 +215,7 @@ namespace Valvalix.HardwareAPI.Transport
 
 			try
 			{
-				int writtenByteCount;
+				int receivedDataByteCount;
 				int readByteCount;
 
 				byte headerByte;
@@ -235,10 +235,10 @@ namespace Valvalix.HardwareAPI.Transport
 				// The reply holds a fixed 25 data bytes. The fixed fields take 2+1+1+4*4 = 20
 				// bytes, which leaves 5 bytes for user data.
 				int expectedDataByteCount = 25;
-				writtenByteCount = ReceiveDataBytes(ref readByteCount, ref expectedDataByteCount);
+				receivedDataByteCount = ReceiveDataBytes(ref readByteCount, ref expectedDataByteCount);
 
 				readByteCount = 1;
-				return Read<HandleStatusPayload, HandleStatusPayloadReader>(ref writtenByteCount, ref readByteCount, ref m_HandleStatusPayloadReader);
+				return Read<HandleStatusPayload, HandleStatusPayloadReader>(ref receivedDataByteCount, ref readByteCount, ref m_HandleStatusPayloadReader);
 			}
 			finally
 			{
@@ -256,7 +256,7 @@ namespace Valvalix.HardwareAPI.Transport
 
 			try
 			{
-				int writtenByteCount;
+				int receivedDataByteCount;
 				int readByteCount;
 
 				byte headerByte;
@@ -274,10 +274,10 @@ namespace Valvalix.HardwareAPI.Transport
 
 				readByteCount = 1;
 				int expectedDataByteCount = 25;
-				writtenByteCount = ReceiveDataBytes(ref readByteCount, ref expectedDataByteCount);
+				receivedDataByteCount = ReceiveDataBytes(ref readByteCount, ref expectedDataByteCount);
 
 				readByteCount = 1;
-				return Read<BufferedHandleStatusPayload, BufferedHandleStatusPayloadReader>(ref writtenByteCount, ref readByteCount, ref m_BufferedHandleStatusPayloadReader);
+				return Read<BufferedHandleStatusPayload, BufferedHandleStatusPayloadReader>(ref receivedDataByteCount, ref readByteCount, ref m_BufferedHandleStatusPayloadReader);
 			}
 			finally
 			{
@@ -295,7 +295,7 @@ namespace Valvalix.HardwareAPI.Transport
 
 			try
 			{
-				int writtenByteCount;
+				int receivedDataByteCount;
 				int readByteCount;
 
 				byte headerByte;
@@ -314,10 +314,10 @@ namespace Valvalix.HardwareAPI.Transport
 
 				readByteCount = 1;
 				int expectedDataByteCount = 25;
-				writtenByteCount = ReceiveDataBytes(ref readByteCount, ref expectedDataByteCount);
+				receivedDataByteCount = ReceiveDataBytes(ref readByteCount, ref expectedDataByteCount);
 
 				readByteCount = 1;
-				return Read<HandleStatusPayload, HandleStatusPayloadReader>(ref writtenByteCount, ref readByteCount, ref m_HandleStatusPayloadReader);
+				return Read<HandleStatusPayload, HandleStatusPayloadReader>(ref receivedDataByteCount, ref readByteCount, ref m_HandleStatusPayloadReader);
 			}
 			finally
 			{
@@ -331,7 +331,7 @@ namespace Valvalix.HardwareAPI.Transport
 
 			try
 			{
-				int writtenByteCount;
+				int receivedDataByteCount;
 				int readByteCount;
 
 				byte headerByte;
@@ -350,10 +350,10 @@ namespace Valvalix.HardwareAPI.Transport
 
 				readByteCount = 1;
 				int expectedDataByteCount = 25;
-				writtenByteCount = ReceiveDataBytes(ref readByteCount, ref expectedDataByteCount);
+				receivedDataByteCount = ReceiveDataBytes(ref readByteCount, ref expectedDataByteCount);
 
 				readByteCount = 1;
-				return Read<BufferedHandleStatusPayload, BufferedHandleStatusPayloadReader>(ref writtenByteCount, ref readByteCount, ref m_BufferedHandleStatusPayloadReader);
+				return Read<BufferedHandleStatusPayload, BufferedHandleStatusPayloadReader>(ref receivedDataByteCount, ref readByteCount, ref m_BufferedHandleStatusPayloadReader);
 			}
 			finally
 			{
