@@ -35,8 +35,8 @@ public class BufferedHandleStatusPayloadReader : BufferedReaderBase, IMessageRea
         data.orientationX = reader.ReadSingle();
         data.orientationY = reader.ReadSingle();
         data.orientationZ = reader.ReadSingle();
-        // The buffer and offset are captured before ReadIntoBuffer, which takes them by ref and
-        // may replace or advance them.
+        // The buffer and offset are captured before ReadIntoBuffer fills the buffer; it takes them
+        // as in parameters, so neither is replaced or advanced.
         data.userDataBuffer = userDataBuffer;
         data.userDataOffset = userDataOffset;
         // The length byte is read as the last argument, after the orientation floats, matching the
