@@ -31,8 +31,8 @@ namespace Valvalix.HardwareAPI.Transport
 		}
 
 		/// <summary>
-		/// These are overrides called by the base class, so the writers, readers and mutexes may
-		/// not exist yet while the derived constructor body runs.
+		/// These are overrides called by the base constructor, so the writers, readers and mutexes
+		/// already exist before the derived constructor body runs.
 		/// </summary>
 		protected override void InitializeMessageWriters()
 		{

@@ -233,7 +233,7 @@ namespace Valvalix.HardwareAPI.Transport
 
 				readByteCount = 1;
 				// The reply holds a fixed 25 data bytes. The fixed fields take 2+1+1+4*4 = 20
-				// bytes, which leaves 5 bytes for user data.
+				// bytes, which leaves 5 bytes for the user data length byte and the user data.
 				int expectedDataByteCount = 25;
 				receivedDataByteCount = ReceiveDataBytes(ref readByteCount, ref expectedDataByteCount);
 

@@ -44,7 +44,7 @@ namespace Valvalix.HardwareAPI.Transport
 
         /// <summary>
         /// The base class is given a 1024-byte capacity, which must cover the largest header plus
-        /// payload this class sends or receives. The largest reply checked here is 21 payload bytes
+        /// payload this class sends or receives. The largest reply checked here is 24 payload bytes
         /// after a 1-byte header.
         /// </summary>
         public Inverse3MessageBus(Stream stream) : base(stream, 1024)
