@@ -1,6 +1,5 @@
 using System;
 using Valvalix.HardwareAPI.Transport;
-using Valvalix.IO;
 using Formatting = Valvalix.IO.Formatting;
 
 namespace Valvalix.HardwareAPI

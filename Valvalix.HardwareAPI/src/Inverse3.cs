@@ -2,7 +2,6 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
-using System.Net.Sockets;
 using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Threading.Tasks;
@@ -12,7 +11,6 @@ using Valvalix.HardwareAPI.Internal.Remote;
 using Valvalix.HardwareAPI.Runtime.Kinematics;
 using Valvalix.HardwareAPI.Runtime.Mathematics;
 using Valvalix.HardwareAPI.Transport;
-using Valvalix.IO;
 using Newtonsoft.Json;
 
 using static Valvalix.HardwareAPI.Internal.Async;

@@ -3,7 +3,6 @@ using System.Text.RegularExpressions;
 using System.IO;
 using System.Reflection;
 using Valvalix.HardwareAPI.Transport;
-using Valvalix.IO.Ports;
 using Valvalix.HardwareAPI.Internal;
 
 namespace Valvalix.HardwareAPI.Internal

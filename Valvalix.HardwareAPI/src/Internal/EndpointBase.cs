@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 
-using Newtonsoft.Json;
 
 namespace Valvalix.HardwareAPI.Internal
 {

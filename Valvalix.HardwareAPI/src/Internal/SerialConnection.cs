@@ -1,4 +1,3 @@
-using System.Linq;
 using Valvalix.HardwareAPI.Transport;
 
 namespace Valvalix.HardwareAPI.Internal

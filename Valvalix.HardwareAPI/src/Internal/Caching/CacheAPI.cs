@@ -1,5 +1,4 @@
 using System;
-using Valvalix.HardwareAPI.Internal;
 using Valvalix.HardwareAPI.Transport;
 
 namespace Valvalix.HardwareAPI.Internal.Caching

@@ -1,4 +1,3 @@
-using System;
 using Valvalix.HardwareAPI.Internal;
 using Valvalix.HardwareAPI.Transport;
 

@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using Process = System.Diagnostics.Process;
 
 namespace Valvalix.HardwareAPI.Internal.Caching

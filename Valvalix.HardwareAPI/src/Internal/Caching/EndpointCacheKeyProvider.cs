@@ -1,5 +1,3 @@
-using System;
-
 namespace Valvalix.HardwareAPI.Internal.Caching
 {
 	internal class EndpointCacheKeyProvider : ICacheKeyProvider<IEndpoint>

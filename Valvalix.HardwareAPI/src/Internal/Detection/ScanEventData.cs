@@ -1,5 +1,4 @@
 using System;
-using System.CodeDom;
 
 namespace Valvalix.HardwareAPI.Internal.Detection
 {

@@ -4,7 +4,6 @@ using System;
 using System.Threading.Tasks;
 using System.Net;
 using System.Net.Http;
-using Newtonsoft.Json.Serialization;
 
 namespace Valvalix.HardwareAPI.Internal.Remote
 {

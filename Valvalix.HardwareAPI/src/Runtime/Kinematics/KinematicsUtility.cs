@@ -1,5 +1,4 @@
 using Valvalix.HardwareAPI.Runtime.Mathematics;
-using System;
 
 using static System.Math;
 using static Valvalix.HardwareAPI.Runtime.Mathematics.MathUtility;

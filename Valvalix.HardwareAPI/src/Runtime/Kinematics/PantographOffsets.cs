@@ -1,5 +1,3 @@
-using Valvalix.HardwareAPI.Runtime.Mathematics;
-
 namespace Valvalix.HardwareAPI.Runtime.Kinematics
 {
     /// <summary>

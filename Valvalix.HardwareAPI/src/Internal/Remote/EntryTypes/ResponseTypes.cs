@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Valvalix.IO;
 
 namespace Valvalix.HardwareAPI.Internal.Remote.EntryTypes
 {
